@@ -25,8 +25,8 @@ public interface IAudioDevices
     IReadOnlyList<AudioDevice> Outputs();
 
     /// <summary>The default capture device.</summary>
-    AudioDevice DefaultInput();
+    AudioDevice? DefaultInput();
 
     /// <summary>The default playback device.</summary>
-    AudioDevice DefaultOutput();
+    AudioDevice? DefaultOutput();
 }

@@ -19,5 +19,5 @@ public interface ICaptureStream : IDisposable
     void OpenGate(long start);
 
     /// <summary>Ends the capture and returns the take's audio.</summary>
-    AudioData Finish();
+    AudioData? Finish();
 }

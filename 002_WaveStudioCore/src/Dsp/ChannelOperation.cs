@@ -17,7 +17,7 @@ public abstract record ChannelOperation
     /// <summary>
     /// Width shows Amount scaled to a percent with no decimals, formatted with the invariant
     /// culture; 1.255 displays as "126". Center uses the "extract" label only for
-    /// CenterExtractMode.Extract, and every other mode gets the "remove" label.
+    /// CenterMode.Keep, and every other mode gets the "remove" label.
     /// </summary>
     public string Title => this switch
     {
@@ -27,7 +27,7 @@ public abstract record ChannelOperation
         RightToBothChannels => Loc.L("Правый в оба канала"),
         InvertLeftChannel => Loc.L("Инвертировать фазу левого"),
         Width w => Loc.L("Ширина стереобазы {0}%", (w.Amount * 100.0).ToString("F0", CultureInfo.InvariantCulture)),
-        Center c => c.Settings.Mode == CenterExtractMode.Extract ? Loc.L("Извлечь центр") : Loc.L("Убрать центр"),
+        Center c => c.Settings.Mode == CenterMode.Keep ? Loc.L("Извлечь центр") : Loc.L("Убрать центр"),
         _ => ""
     };
 

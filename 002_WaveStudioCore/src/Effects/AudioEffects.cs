@@ -89,7 +89,7 @@ public static class AudioEffects
         if (preset == EffectPreset.Distortion)
             processed = AudioUnits.Distort(processed, V("preGain"), V("mix"));
 
-        if (preset is EffectPreset.Room or EffectPreset.Hall or EffectPreset.Cathedral)
+        if (preset is EffectPreset.Reverb or EffectPreset.Hall or EffectPreset.Cathedral)
             processed = AudioUnits.Reverb(processed,
                 preset == EffectPreset.Hall ? AudioUnits.ReverbSize.Hall :
                 preset == EffectPreset.Cathedral ? AudioUnits.ReverbSize.Cathedral : AudioUnits.ReverbSize.Room,

@@ -16,7 +16,7 @@ public static class EQDesign
     public const double GraphicQ = 1.41;
 
     /// <summary>Фиксированная база параметрического эквалайзера: ФВЧ, полка, 4 пика, полка, ФНЧ.</summary>
-    public static readonly ImmutableArray<EQBandSpec> ParametricBands = ImmutableCollectionsMarshal.AsImmutableArray([
+    public static readonly ImmutableArray<EQBandSpec> ParametricBands = ImmutableCollectionsMarshal.AsImmutableArray<EQBandSpec>([
         new("hp", Loc.L("ФВЧ"), EQBandKind.HighPass, 40, 0.707, false),
         new("ls", Loc.L("НЧ-полка"), EQBandKind.LowShelf, 100, 0.707, true),
         new("p1", Loc.L("Полоса 1"), EQBandKind.Peak, 250, 1.0, true),
@@ -55,7 +55,7 @@ public static class EQDesign
                     // designed at a fixed 48 kHz.
                     sections.Add(Biquad.Design(
                         kind: band.Kind,
-                        frequencyHz: preset.Value(band.Key("f"), parameters),
+                        frequency: preset.Value(band.Key("f"), parameters),
                         gainDB: gain,
                         q: preset.Value(band.Key("q"), parameters),
                         sampleRate: 48_000));
@@ -72,7 +72,7 @@ public static class EQDesign
                     if (Math.Abs(gain) < 1e-6) continue; // нулевая полоса не создаётся
                     sections.Add(Biquad.Design(
                         kind: EQBandKind.Peak,
-                        frequencyHz: GraphicFrequencies[i],
+                        frequency: GraphicFrequencies[i],
                         gainDB: gain,
                         q: GraphicQ,
                         sampleRate: 48_000));

@@ -55,7 +55,7 @@ public static class LoudnessMatch
     {
         // GainDB is reset because the normalization is already in the samples; keeping it would
         // apply the gain twice.
-        var replaced = track.ReplaceAudio(result.Audio, activeOnly: false) with { GainDB = 0 };
+        var replaced = track.ReplaceAudio(result.Audio, keepingHandles: false) with { GainDB = 0 };
         if (!result.Linearized) return replaced;
         return replaced with { Rack = ImmutableArray<EffectSlot>.Empty, EssentialSound = null };
     }

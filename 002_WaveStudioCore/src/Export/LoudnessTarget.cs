@@ -19,5 +19,7 @@ public enum LoudnessTarget
     Atsc
 }
 
+#if false // repeats ExportSampleRate in Export/ExportOptions.cs
 /// <summary>A bounce's sample rate.</summary>
 public enum ExportSampleRate { Hz44100 = 44100, Hz48000 = 48000, Hz96000 = 96000 }
+#endif

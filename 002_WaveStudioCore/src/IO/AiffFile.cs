@@ -150,4 +150,7 @@ public static class AiffFile
         bytes[1] = (byte)biased;
         BinaryPrimitives.WriteUInt64BigEndian(bytes[2..], mantissa);
     }
+
+    // SCAFFOLD: replaced by the real AIFF writer (issue "Core: the missing halves").
+    public static void Write(string path, IReadOnlyList<float[]> channels, int sampleRate, int bits) => throw new NotImplementedException("SCAFFOLD");
 }

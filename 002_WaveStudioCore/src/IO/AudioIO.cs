@@ -231,8 +231,8 @@ public static class AudioIO
                 int rate = (int)Math.Round(sampleRate);
                 switch (format)
                 {
-                    case ExportFormat.Wav24: WavFile.Write(temporary, channels, rate, 24); break;
-                    case ExportFormat.Wav16: WavFile.Write(temporary, channels, rate, 16); break;
+                    case ExportFormat.Wav24: WavFile.Write(temporary, channels, rate, 24, false); break;
+                    case ExportFormat.Wav16: WavFile.Write(temporary, channels, rate, 16, false); break;
                     case ExportFormat.Wav32f: WavFile.Write(temporary, channels, rate, 32, true); break;
                     case ExportFormat.Aiff24: AiffFile.Write(temporary, channels, rate, 24); break;
                     case ExportFormat.Flac: FlacFile.Write(temporary, channels, rate, 24); break;

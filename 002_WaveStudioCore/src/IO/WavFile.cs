@@ -148,7 +148,7 @@ public static class WavFile
             if (samplesPerBlock <= 0 || samplesPerBlock > full) samplesPerBlock = full;
             if (samplesPerBlock <= 0)
                 throw new StudioException(Loc.L("Повреждённый WAV-файл."));
-            var adpcm = new AdpcmLayout(format == 17 ? AdpcmKind.Ima : AdpcmKind.Ms,
+            var adpcm = new AdpcmLayout(format == 17 ? AdpcmKind.ImaWav : AdpcmKind.MsWav,
                 align, samplesPerBlock, coefficients);
             long frames = adpcm.Frames(dataLength, channels);
             // Кадров в чанке не должно быть больше, чем сказано в fact

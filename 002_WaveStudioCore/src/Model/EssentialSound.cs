@@ -68,7 +68,7 @@ public sealed record EssentialSound
         && double.IsFinite(Panorama.Amount) && Panorama.Amount >= -10 && Panorama.Amount <= 10
         && (HumFrequency is null or 50 or 60)
         && SlotIds.Count <= EssentialSoundInfo.Roles.Count
-        && SlotIds.Keys.All(k => EssentialRole.TryParse(k, out _))
+        && SlotIds.Keys.All(k => EssentialSoundInfo.RoleFromRawName(k) is not null)
         && SlotIds.Values.Distinct().Count() == SlotIds.Count;
 
     /// <summary>Effects only: the pan derived from Panorama, in -1..1.</summary>
@@ -112,7 +112,7 @@ public sealed record EssentialSound
                     Add(EssentialRole.Denoise, EffectPreset.AutoDenoise, ReduceNoise);
                     Add(EssentialRole.Rumble, EffectPreset.LowCut, ReduceRumble);
                     // Any HumFrequency other than 60, including null, uses the 50 Hz preset.
-                    Add(EssentialRole.Hum, HumFrequency == 60 ? EffectPreset.Hum60 : EffectPreset.Hum50, RemoveHum);
+                    Add(EssentialRole.Hum, HumFrequency == 60 ? EffectPreset.Dehum60 : EffectPreset.Dehum50, RemoveHum);
                     Add(EssentialRole.Deess, EffectPreset.Deesser, Deess);
                     Add(EssentialRole.Dynamics, EffectPreset.Compressor, Dynamics);
                     Add(EssentialRole.Eq, EssentialSoundInfo.Preset(EqPreset), Eq);

@@ -6,6 +6,7 @@ using static WaveStudio.Core.Loc;
 
 namespace WaveStudio.Core.Model;
 
+#if false // repeat SoundType and DialogueEQ of Model/EditorEnums.cs, EssentialRole of Model/EssentialRole.cs
 /// <summary>Тип шаблона. Сырое имя — имя члена в нижнем регистре.</summary>
 public enum SoundType { Dialogue, Music, Effects, Ambience }
 
@@ -15,6 +16,7 @@ public enum DialogueEQ { Telephone, Podcast, Radio, WarmVoice }
 /// <summary>Эффекты шаблона.</summary>
 public enum EssentialRole { Rumble, NoiseReduction, HumRemoval, Deesser, DialogueEQ,
     Reverb, Filter, Compress, LoudnessNormalization }
+#endif
 
 public static class EssentialSoundInfo
 {

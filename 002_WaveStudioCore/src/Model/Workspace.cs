@@ -216,8 +216,11 @@ public static class LaneLayout
 /// <summary>Быстрые обзорные данные аудио для отрисовки.</summary>
 public static class AudioOverview
 {
+    /// <summary>Bins of the peak overview and of each channel's envelope that a clip keeps.</summary>
+    public const int VisualBins = 1800, EnvelopeBins = 2400;
+
     /// <summary>Огибающая амплитуды: пары min/max по равномерному числу корзин, по которому рисуется дорожка.</summary>
-    public static EnvelopeBin[] Envelope(this AudioData audio, bool rightChannel, int bins = 2400)
+    public static EnvelopeBin[] Envelope(this AudioData audio, bool rightChannel, int bins = EnvelopeBins)
     {
         var samples = rightChannel ? audio.Right : audio.Left;
         if (samples.Length == 0) return [];
@@ -266,7 +269,7 @@ public static class AudioOverview
     }
 
     /// <summary>Пики по корзинам: наибольший модуль сэмпла по обоим каналам.</summary>
-    public static float[] FastPeaks(this AudioData audio, int bins = 1800)
+    public static float[] FastPeaks(this AudioData audio, int bins = VisualBins)
     {
         int count = audio.Count;
         if (count == 0) return [];

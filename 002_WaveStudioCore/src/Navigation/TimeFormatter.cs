@@ -1,5 +1,4 @@
 using System.Globalization;
-using WaveStudio.Core.Math;
 
 namespace WaveStudio.Core.Navigation;
 

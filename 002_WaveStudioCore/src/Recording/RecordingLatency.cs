@@ -1,5 +1,4 @@
 using System;
-using WaveStudio.Core.Math;
 
 namespace WaveStudio.Core.Recording
 {

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Immutable;
 using System.Linq;
-using WaveStudio.Core.Math;
 using WaveStudio.Core.Model;
 using WaveStudio.Core.Navigation;
 

@@ -36,13 +36,15 @@ public sealed record StudioSettings
 
     /// <summary>The export defaults decoded through the enum codecs.</summary>
     public ExportOptions ExportOptions =>
-        new(
-            Format: ExportFormatInfo.FromRawName(ExportFormat) ?? default,
-            Loudness: LoudnessTargetInfo.FromRawName(ExportLoudness)
-                ?? (ExportNormalize ? LoudnessTarget.PeakNormalize : LoudnessTarget.None),
-            SampleRate: ExportSampleRateInfo.FromValue(ExportSampleRate)
+        new()
+        {
+            Format = ExportFormatInfo.FromRawName(ExportFormat) ?? default,
+            Loudness = LoudnessTargetInfo.FromRawName(ExportLoudness)
+                ?? (ExportNormalize ? LoudnessTarget.Peak : LoudnessTarget.None),
+            SampleRate = ExportSampleRateInfo.FromValue(ExportSampleRate)
                 ?? Export.ExportSampleRate.Hz48000,
-            Dither: ExportDither);
+            Dither = ExportDither
+        };
 
     /// <summary>The copy with the export defaults written.</summary>
     public StudioSettings WithExportOptions(ExportOptions options) =>
