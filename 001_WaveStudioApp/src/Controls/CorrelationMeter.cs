@@ -10,8 +10,8 @@ public class CorrelationMeter : Control
     public static readonly StyledProperty<double?> ValueProperty =
         AvaloniaProperty.Register<CorrelationMeter, double?>(nameof(Value));
 
-    private static readonly IBrush empty = Theme.Paint.White(0.05);
-    private static readonly IBrush center = Theme.Paint.White(0.25);
+    private static readonly IBrush empty = WaveStudio.App.Theme.Paint.White(0.05);
+    private static readonly IBrush center = WaveStudio.App.Theme.Paint.White(0.25);
 
     /// <summary>
     /// Changing Value redraws the gauge.
@@ -38,7 +38,7 @@ public class CorrelationMeter : Control
         string[] labels = ["−1", "0", "+1"];
         for (var i = 0; i < 3; i++)
         {
-            var t = Text.Format(labels[i], 8, Theme.Paint.Secondary);
+            var t = Text.Format(labels[i], 8, WaveStudio.App.Theme.Paint.Secondary);
             var x = i switch { 0 => 0, 2 => w - t.Width, _ => (w - t.Width) / 2 };
             context.DrawText(t, new Point(x, 0));
         }
@@ -53,7 +53,7 @@ public class CorrelationMeter : Control
             // The bar always starts at the centre tick: Min picks the left edge and Abs the
             // length, so negative values grow leftward.
             context.DrawRectangle(
-                correlation < 0 ? Theme.Paint.Red : Theme.Paint.Accent,
+                correlation < 0 ? WaveStudio.App.Theme.Paint.Red : WaveStudio.App.Theme.Paint.Accent,
                 null, new Rect(System.Math.Min(mark, w / 2), 12, System.Math.Abs(mark - w / 2), 5));
         }
     }

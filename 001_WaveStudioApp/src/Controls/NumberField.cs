@@ -24,10 +24,18 @@ namespace WaveStudio.App.Controls;
 public class NumberField : TextBox
 {
     private double value;
+    private readonly int digits = 3;
 
     public NumberField()
     {
         Classes.Add("number");
+    }
+
+    /// <summary>A box showing <paramref name="digits"/> decimals, <paramref name="width"/> wide.</summary>
+    public NumberField(int digits, double width = 70) : this()
+    {
+        this.digits = digits;
+        Width = width;
     }
 
     protected override System.Type StyleKeyOverride => typeof(TextBox);
@@ -50,7 +58,7 @@ public class NumberField : TextBox
         }
     }
 
-    private static string Format(double v) => v.ToString("F3", CultureInfo.CurrentCulture);
+    private string Format(double v) => v.ToString("F" + digits, CultureInfo.CurrentCulture);
 
     /// <summary>
     /// The shown form, parsed: the culture the app formats with, then invariant. The same text a

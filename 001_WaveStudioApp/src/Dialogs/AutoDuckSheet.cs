@@ -80,7 +80,7 @@ public sealed class AutoDuckSheet : SheetContent
 
 		col.Children.Add(Buttons(null,
 			Cancel(Loc.L("Отмена"), () => c.ShowAutoDuck = false),
-			Default(Loc.L("Приглушить"), () => c.ConfirmAutoDuck(settings, voice), dflt: true)));
+			Default(Loc.L("Приглушить"), () => c.ConfirmAutoDuck(settings, voice), accent: true)));
 		Content = col;
 	}
 

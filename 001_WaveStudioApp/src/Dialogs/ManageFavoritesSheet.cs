@@ -36,7 +36,7 @@ public sealed class ManageFavoritesSheet : SheetContent
         var card = new Border { Child = list, Background = PanelBrushes.Panel, CornerRadius = new CornerRadius(6),
             ClipToBounds = true };
 
-        saveCurrent = Ui.Button(Loc.L("Сохранить текущую цепочку…"), () => c.OpenEffectsSheet(EffectsSheet.AskFavoriteName));
+        saveCurrent = Ui.Button(Loc.L("Сохранить текущую цепочку…"), () => c.OpenEffectsSheet(EffectsSheet.SaveFavorite));
 
         Content = new StackPanel
         {
@@ -47,7 +47,7 @@ public sealed class ManageFavoritesSheet : SheetContent
                 Ui.Text(Title, 14, weight: FontWeight.SemiBold),
                 empty,
                 card,
-                Buttons(saveCurrent, Default(Loc.L("Готово"), c.CloseEffectsSheet, primary: true)),
+                Buttons(saveCurrent, Default(Loc.L("Готово"), c.CloseEffectsSheet, accent: true)),
             },
         };
         // Refresh reads this Tag to show or hide the whole bordered card, not just the scroll
@@ -112,11 +112,11 @@ public sealed class ManageFavoritesSheet : SheetContent
                 // Replace passes false and Append passes true. The flag chooses whether the
                 // favourite's slots replace the clip's chain or are appended to it.
                 if (favorite is not null) c.ApplyFavorite(favorite, false);
-            }, false, false, true, accessibleName: Loc.L("Заменить цепочку выбранного клипа"));
+            }, false, false, true, help: Loc.L("Заменить цепочку выбранного клипа"));
             var append = Ui.Button(Loc.L("Добавить"), () =>
             {
                 if (favorite is not null) c.ApplyFavorite(favorite, true);
-            }, false, false, true, accessibleName: Loc.L("Добавить эффекты в конец цепочки (не более 8)"));
+            }, false, false, true, help: Loc.L("Добавить эффекты в конец цепочки (не более 8)"));
             var delete = Ui.IconButton(PanelIcon.Trash, Loc.L("Удалить из избранного"),
                 () => c.DeleteFavorite(id), size: 13);
             actions = Ui.HStack(6, apply, append, delete);

@@ -9,6 +9,7 @@ using Avalonia.Media;
 using WaveStudio.App.Views.Panels;
 using WaveStudio.Core;
 using WaveStudio.Core.Export;
+using WaveStudio.Core.Model;
 using WaveStudio.Core.Studio;
 
 namespace WaveStudio.App.Dialogs;
@@ -63,7 +64,7 @@ public sealed class MatchLoudnessSheet : SheetContent
 		measuring = Ui.HStack(8,
 			new ProgressBar { IsIndeterminate = true, Width = 60, VerticalAlignment = VerticalAlignment.Center },
 			Ui.Text(Loc.L("Измерение…"), 11, PanelBrushes.Secondary));
-		apply = Default(Loc.L("Применить"), () => c?.ApplyMatchLoudness(), dflt: true);
+		apply = Default(Loc.L("Применить"), () => c?.ApplyMatchLoudness(), accent: true);
 
 		var col = new StackPanel { Margin = new Thickness(26), Spacing = 16 };
 		col.Children.Add(Heading(Loc.L("Сопоставить громкость")));

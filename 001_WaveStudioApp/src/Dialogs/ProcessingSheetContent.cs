@@ -3,6 +3,7 @@ using Avalonia.Collections;
 using Avalonia.Controls;
 using Avalonia.Layout;
 using Avalonia.Media;
+using WaveStudio.App.Controls;
 using WaveStudio.App.Logic;
 using WaveStudio.App.Views.Panels;
 using WaveStudio.Core;
@@ -42,17 +43,17 @@ public sealed class ProcessingSheetContent : SheetContent
         stack.Children.Add(Heading(Title));
         switch (sheet)
         {
-            case ProcessingSheet.Stereo:
+            case ProcessingSheet.Width:
                 stack.Children.Add(Scope());
                 stack.Children.Add(SliderRow(Loc.L("Ширина"), 0, 200, 5,
                     () => d.WidthPercent, v => d.WidthPercent = v, v => PanelText.F(v, 0) + "%"));
                 stack.Children.Add(Ui.Hint(Loc.L("0% — моно, 100% — без изменений, 200% — вдвое более широкая "
                     + "стереокартина (усиление разностного сигнала)."), 10));
                 break;
-            case ProcessingSheet.CenterExtract:
+            case ProcessingSheet.Center:
                 stack.Children.Add(Scope());
-                Segmented<CenterMode> mode = new([(CenterMode.Center, CenterModeInfo.Title(CenterMode.Center)),
-                    (CenterMode.Side, CenterModeInfo.Title(CenterMode.Side))], m =>
+                Segmented<CenterMode> mode = new([(CenterMode.Keep, CenterModeInfo.Title(CenterMode.Keep)),
+                    (CenterMode.Remove, CenterModeInfo.Title(CenterMode.Remove))], m =>
                 {
                     // Center is read, changed and written back as a whole; this assumes the setter
                     // must be called so the change is stored.

@@ -50,8 +50,8 @@ public static class SheetPresenter
         if (c.EffectsSheet is { } effects)
             yield return ($"effects-{effects}", effects switch
             {
-                EffectsSheet.Save => static () => new SaveFavoriteSheet(),
-                EffectsSheet.Manage => static () => new ManageFavoritesSheet(),
+                EffectsSheet.SaveFavorite => static () => new SaveFavoriteSheet(),
+                EffectsSheet.ManageFavorites => static () => new ManageFavoritesSheet(),
                 _ => static () => new BatchSheet()
             });
         // Each processing sheet value gets its own id and window, built from that value when the
@@ -98,7 +98,7 @@ public static class SheetPresenter
                 or nameof(StudioController.ShowAutoDuck)
                 or nameof(StudioController.ShowMatchLoudness)
                 or nameof(StudioController.EffectsSheet)
-                or nameof(DiagnosticsController.Sheet))
+                or nameof(DiagnosticsState.Sheet))
                 Schedule();
         }
 

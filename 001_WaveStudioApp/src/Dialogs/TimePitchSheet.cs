@@ -24,7 +24,7 @@ public sealed class TimePitchSheet : SheetContent
 
     protected override void Build(StudioController c)
     {
-        scope = Ui.Text("", 11, style: PanelBrushes.Secondary, italic: true);
+        scope = Ui.Text("", 11, brush: PanelBrushes.Secondary, italic: true);
         // Rate from 0.5 to 2 in steps of 0.05, so ×1 is the middle of the range.
         rate = new CommitSlider(0.5, 2, 0.05);
         // Drag and commit both write the value, so the readouts follow the slider while it moves.
@@ -36,8 +36,8 @@ public sealed class TimePitchSheet : SheetContent
         pitch.Dragged += v => c.TimeSemitones = v;
         pitch.Committed += v => c.TimeSemitones = v;
         Ui.AutomationHelp(pitch, Loc.L("Тон"));
-        rateText = Ui.Text("", 12, style: PanelBrushes.Secondary);
-        pitchText = Ui.Text("", 12, style: PanelBrushes.Secondary);
+        rateText = Ui.Text("", 12, brush: PanelBrushes.Secondary);
+        pitchText = Ui.Text("", 12, brush: PanelBrushes.Secondary);
         apply = Default(Loc.L("Применить"), () => c.ApplyTimePitch(), true);
 
         Content = new StackPanel

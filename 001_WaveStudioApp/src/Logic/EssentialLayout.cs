@@ -16,34 +16,34 @@ public static class EssentialLayout
     /// </summary>
     public static IReadOnlyList<EssentialSection> Sections(SoundType type) => type switch
     {
-        SoundType.Speech => new[]
+        SoundType.Dialogue => new[]
         {
             new EssentialSection(Loc.L("Восстановление#repair"), new[]
             {
-                EssentialRow.Of(EssentialOption.NoiseReduction, Loc.L("Адаптивное шумоподавление по самым тихим участкам")),
-                EssentialRow.Of(EssentialOption.HumRemoval, Loc.L("Срез низких частот ниже 100 Гц")),
-                EssentialRow.Of(EssentialOption.HumRemovalHz, Loc.L("Частота сети 50 или 60 Гц определяется автоматически")),
+                EssentialRow.Of(EssentialOption.ReduceNoise, Loc.L("Адаптивное шумоподавление по самым тихим участкам")),
+                EssentialRow.Of(EssentialOption.ReduceRumble, Loc.L("Срез низких частот ниже 100 Гц")),
+                EssentialRow.Of(EssentialOption.RemoveHum, Loc.L("Частота сети 50 или 60 Гц определяется автоматически")),
                 EssentialRow.Of(EssentialOption.Deess, Loc.L("Де-эссер для шипящих")),
             }),
             new EssentialSection(Loc.L("Чёткость"), new[]
             {
-                EssentialRow.Of(EssentialOption.Leveling, Loc.L("Компрессор выравнивает громкость фраз")),
-                EssentialRow.Of(EssentialOption.Presence, Loc.L("Тембральный пресет для голоса")),
-                EssentialRow.Of(EssentialOption.Intelligibility, Loc.L("Подъём разборчивости в районе 3 кГц")),
+                EssentialRow.Of(EssentialOption.Dynamics, Loc.L("Компрессор выравнивает громкость фраз")),
+                EssentialRow.Of(EssentialOption.Eq, Loc.L("Тембральный пресет для голоса")),
+                EssentialRow.Of(EssentialOption.Enhance, Loc.L("Подъём разборчивости в районе 3 кГц")),
             }),
         },
         SoundType.Music => new[]
         {
             new EssentialSection(Loc.L("Приглушение"), new[] { EssentialRow.Duck }),
         },
-        SoundType.Effect => new[]
+        SoundType.Effects => new[]
         {
-            new EssentialSection(Loc.L("Творческие"), new[] { EssentialRow.Of(EssentialOption.SmallHall, Loc.L("Небольшая комната")) }),
+            new EssentialSection(Loc.L("Творческие"), new[] { EssentialRow.Of(EssentialOption.Reverb, Loc.L("Небольшая комната")) }),
             new EssentialSection(Loc.L("Панорама"), new[] { EssentialRow.Of(EssentialOption.Panorama, Loc.L("Положение звука в стерео: влево или вправо")) }),
         },
         _ => new[]
         {
-            new EssentialSection(Loc.L("Творческие"), new[] { EssentialRow.Of(EssentialOption.SmallHall, Loc.L("Большой зал")) }),
+            new EssentialSection(Loc.L("Творческие"), new[] { EssentialRow.Of(EssentialOption.Reverb, Loc.L("Большой зал")) }),
             new EssentialSection(Loc.L("Приглушение"), new[] { EssentialRow.Duck }),
         },
     };

@@ -395,7 +395,7 @@ public sealed class LaneHeadersPanel : Panel
     {
         Session session = controller.Session;
         var counts = new Dictionary<Guid, int>();
-        foreach (Track track in session.Tracks)
+        foreach (WaveStudio.Core.Model.Track track in session.Tracks)
         {
             if (track.LaneId is { } laneId)
             {

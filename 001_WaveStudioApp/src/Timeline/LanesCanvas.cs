@@ -207,7 +207,7 @@ public sealed partial class LanesCanvas : Control
             context.FillRectangle(selectionEdge, new Rect(x + selectionWidth - 1, row0 * rh, 1, rh));
         }
 
-        if (controller.TimeFormat == TimeFormat.BarsBeats)
+        if (controller.TimeFormat == TimeFormat.Bars)
         {
             var (bars, eighths) = TimelineMath.BeatLines(session.Grid, scale.Duration, w);
             foreach (var px in eighths)
@@ -805,9 +805,9 @@ public sealed partial class LanesCanvas : Control
             { Part: ClipPart.VolumePoint or ClipPart.PanPoint } => PointTip(hovered!.Value),
             { Part: ClipPart.Body } => detailed
                 ? Loc.L("Перетаскивание — выделение; Alt + перетаскивание — сдвиг клипа по времени")
-                : controller.TimelineTool == TimelineTool.Cut
+                : controller.TimelineTool == TimelineTool.Razor
                     ? Loc.L("Щелчок — разделить клип")
-                    : controller.TimelineTool == TimelineTool.TimeShift
+                    : controller.TimelineTool == TimelineTool.Select
                         ? Loc.L("Перетаскивание — выделение; Alt + перетаскивание или инструмент «Перемещение» — сдвиг клипа по времени и на другую дорожку; край клипа — обрезка")
                         : Loc.L("Щелчок — выбрать клип; перетаскивание — переместить; край — обрезать; T — выделить время; R — разделить"),
             { } => null,
@@ -852,7 +852,7 @@ public sealed partial class LanesCanvas : Control
         // disabled.
         Add(Loc.L("Разделить в позиции курсора"), controller.Split, time > clip.Start && time < clip.End);
         Add(Loc.L("Дублировать клип"), controller.DuplicateClip, controller.CanDuplicateClip);
-        Add(Loc.L("Волна"), () => { controller.SwitchMode(EditorMode.WaveEditor); }, true);
+        Add(Loc.L("Волна"), () => { controller.SwitchMode(EditorMode.Waveform); }, true);
         menu.Items.Add(new Separator());
         Add(Loc.L("Удалить клип"), controller.RemoveClip);
         menu.Open(this);

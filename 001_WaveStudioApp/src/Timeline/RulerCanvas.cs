@@ -68,7 +68,7 @@ public sealed class RulerCanvas : Control
     public override void Render(DrawingContext context)
     {
         var width = scale.Width;
-        context.FillRectangle(Theme.Paint.Background, new Rect(0, 0, width, TimeTop));
+        context.FillRectangle(WaveStudio.App.Theme.Paint.Background, new Rect(0, 0, width, TimeTop));
         foreach (var (marker, rect) in MarkerButtons())
         {
             // Clipping to the pill keeps the glyph and its label inside the button.
@@ -76,8 +76,8 @@ public sealed class RulerCanvas : Control
             var glyph = Icons.Get("bookmark.fill");
             // The bookmark glyph is scaled to 62.5% and placed 2 px below the pill top.
             using (context.PushTransform(Matrix.CreateScale(0.625, 0.625) * Matrix.CreateTranslation(rect.X, rect.Y + 2)))
-                if (glyph?.Fill is not null) context.DrawGeometry(Theme.Paint.Orange, null, glyph.Fill);
-            var text = Text.Format(marker.Name, 9, Theme.Paint.Orange);
+                if (glyph?.Fill is not null) context.DrawGeometry(WaveStudio.App.Theme.Paint.Orange, null, glyph.Fill);
+            var text = Text.Format(marker.Name, 9, WaveStudio.App.Theme.Paint.Orange);
             text.MaxLineCount = 1;
             // The label starts 13 px in, past the glyph. The minimum of 1 keeps the text width
             // positive on narrow pills.
@@ -86,7 +86,7 @@ public sealed class RulerCanvas : Control
             context.DrawText(text, new Point(rect.X + 13, rect.Y + 7 - text.Height / 2));
         }
         var tickArea = new Rect(0, TimeTop, width, 29);
-        context.FillRectangle(Theme.Paint.Panel, tickArea);
+        context.FillRectangle(WaveStudio.App.Theme.Paint.Panel, tickArea);
         var session = controller.Session;
         var (majors, minors) = TimelineMath.RulerTicks(scale.Duration, width, controller.TimeFormat, session.Grid);
         foreach (var minor in minors)
@@ -99,7 +99,7 @@ public sealed class RulerCanvas : Control
         {
             var majorX = Math.Round(major.X) + 0.5;
             context.DrawLine(majorPen, new Point(majorX, 43), new Point(majorX, tickArea.Bottom));
-            var label = Text.Format(major.Label, 9, Theme.Paint.Gray, true);
+            var label = Text.Format(major.Label, 9, WaveStudio.App.Theme.Paint.Gray, true);
             context.DrawText(label, new Point(major.X + 6, 35 - label.Height / 2));
         }
     }
@@ -152,6 +152,6 @@ public sealed class RulerCanvas : Control
     string? tip;
     TimeScale scale = new(10, 900);
 
-    static readonly IPen minorPen = new Pen(Theme.Paint.White(0.14));
-    static readonly IPen majorPen = new Pen(Theme.Paint.White(0.30));
+    static readonly IPen minorPen = new Pen(WaveStudio.App.Theme.Paint.White(0.14));
+    static readonly IPen majorPen = new Pen(WaveStudio.App.Theme.Paint.White(0.30));
 }

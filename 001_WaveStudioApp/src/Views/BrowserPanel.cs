@@ -139,7 +139,7 @@ public sealed class BrowserPanel : Border
         return label;
     }
 
-    private Avalonia.Controls.Control ClipRow(Track track, Lane lane)
+    private Avalonia.Controls.Control ClipRow(WaveStudio.Core.Model.Track track, Lane lane)
     {
         var icon = new IconView { Icon = "waveform", Width = 14, Height = 14, Foreground = Paint.Track(track.Color), VerticalAlignment = VerticalAlignment.Center };
         var texts = UI.Column(5,

@@ -6,12 +6,7 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Media.Imaging;
 using WaveStudio.App.Controls;
-using WaveStudio.Platform.Interop;
 using WaveStudio.App.Theme;
-using WaveStudio.Core.Display;
-using WaveStudio.Core.Editing;
-using WaveStudio.Core.Selection;
-using WaveStudio.Core.Transport;
 using WaveStudio.Core.Studio;
 namespace WaveStudio.App.Views;
 

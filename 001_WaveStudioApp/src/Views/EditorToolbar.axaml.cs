@@ -9,7 +9,7 @@ using WaveStudio.Core.Studio;
 using WaveStudio.App.Controls;
 using WaveStudio.App.Theme;
 using WaveStudio.App.Timeline;
-using static WaveStudio.App.UI;
+using static WaveStudio.App.Views.UI;
 
 namespace WaveStudio.App.Views;
 
@@ -28,7 +28,7 @@ public sealed class EditorToolbar : Border
             var (icon, key) = tool switch
             {
                 TimelineTool.Move => ("arrow.up.left.and.arrow.down.right", "V"),
-                TimelineTool.Eraser => ("scissors", "R"),
+                TimelineTool.Razor => ("scissors", "R"),
                 _ => ("selection.pin.in.out", "T")
             };
             var button = Tool(icon, $"{WorkspaceInfo.Title(tool)} ({key})",
@@ -40,7 +40,7 @@ public sealed class EditorToolbar : Border
         var redo = Tool("arrow.uturn.forward", Loc.L("Повторить (Ctrl+Shift+Z)"), c.Redo);
         var cut = Tool("scissors", Loc.L("Вырезать"), c.Cut);
         var split = Tool("rectangle.split.2x1", Loc.L("Разделить в позиции курсора (Ctrl+K)"), c.Split);
-        var crop = Tool("crop", Loc.L("Обрезать по выделению"), () => c.Edit(EditAction.Crop));
+        var crop = Tool("crop", Loc.L("Обрезать по выделению"), () => c.Edit(EditAction.Trim));
         var copy = Tool("square.on.square", Loc.L("Копировать фрагмент"), () => c.Copy(false));
         var paste = Tool("doc.on.clipboard", Loc.L("Вставить фрагмент"), c.Paste);
         var marker = Tool("bookmark", Loc.L("Добавить маркер (M)"), c.AddMarker);
@@ -53,7 +53,7 @@ public sealed class EditorToolbar : Border
         watch.On(() => paste.IsEnabled = c.Clipboard is not null, nameof(c.Clipboard));
         watch.On(() => marker.IsEnabled = !c.Session.Tracks.IsEmpty, nameof(c.Session));
 
-        var view = Tip(new SegmentedControl
+        var view = UI.Tip(new SegmentedControl
         {
             Items = [Loc.L("Волна#wave"), Loc.L("Спектр")],
             Width = 132,
@@ -61,9 +61,9 @@ public sealed class EditorToolbar : Border
         }, Loc.L("Волновая форма или спектрограмма 45 Гц – 22 кГц"));
         view.Picked += index => c.SpectralView = index == 1;
         watch.On(() => view.SelectedIndex = c.SpectralView ? 1 : 0, nameof(c.SpectralView));
-        // The view switch is locked while the Spectral editor mode is active. In that mode it
-        // keeps showing the current SpectralView value.
-        watch.On(() => view.IsEnabled = c.EditorMode != EditorMode.Spectral, nameof(c.EditorMode));
+        // The view switch is locked in the Mixer, which shows no timeline. There it keeps showing
+        // the current SpectralView value.
+        watch.On(() => view.IsEnabled = c.EditorMode != EditorMode.Mixer, nameof(c.EditorMode));
         var spectral = new SpectralToolbar(c, watch, popupOpen);
         watch.On(() => spectral.IsVisible = c.CanShowSpectralTools, nameof(c.CanShowSpectralTools));
         var snapping = Tool("point.topleft.down.to.point.bottomright.curvepath",
@@ -79,7 +79,7 @@ public sealed class EditorToolbar : Border
 
         // Вертикальная амплитуда волны: видна только в волновом отображении
         // (в спектре высота — это полоса частот)
-        var ampText = Tip(Label("", 10), Loc.L("Вертикальное увеличение волны"));
+        var ampText = UI.Tip(Label("", 10), Loc.L("Вертикальное увеличение волны"));
         ampText.Width = 36;
         ampText.TextAlignment = TextAlignment.Center;
         var ampOut = Tool("arrow.down.right.and.arrow.up.left", Loc.L("Уменьшить амплитуду"),
@@ -93,7 +93,7 @@ public sealed class EditorToolbar : Border
         watch.On(() => ampIn.IsEnabled = c.CanAmplitudeZoomIn, nameof(c.CanAmplitudeZoomIn));
         // The amplitude group includes its trailing divider, so the divider hides together with
         // it.
-        watch.On(() => amplitude.IsVisible = c.EditorMode == EditorMode.Wave && !c.SpectralView,
+        watch.On(() => amplitude.IsVisible = c.EditorMode == EditorMode.Waveform && !c.SpectralView,
             nameof(c.EditorMode), nameof(c.SpectralView));
 
         var zoomOut = Tool("minus.magnifyingglass", Loc.L("Уменьшить (Ctrl+−)"), c.ZoomOut);
@@ -185,13 +185,13 @@ public sealed class EditorToolbar : Border
         // Clipping on the left side also covers the case where even the sparsest layout is wider
         // than the row.
         left.ClipToBounds = true;
-        second.Children.Add(Dock(right, Avalonia.Controls.Dock.Right));
-        second.Children.Add(Dock(left, Avalonia.Controls.Dock.Left));
+        second.Children.Add(UI.Dock(right, Avalonia.Controls.Dock.Right));
+        second.Children.Add(UI.Dock(left, Avalonia.Controls.Dock.Left));
 
         var first = new DockPanel { Height = 36, LastChildFill = false };
         var tabs = Row(1, [.. tools, ToolDivider(), undo, redo, ToolDivider(), cut, split, crop, copy, paste]);
-        first.Children.Add(Dock(tabs, Avalonia.Controls.Dock.Left));
-        first.Children.Add(Dock(marker, Avalonia.Controls.Dock.Right));
+        first.Children.Add(UI.Dock(tabs, Avalonia.Controls.Dock.Left));
+        first.Children.Add(UI.Dock(marker, Avalonia.Controls.Dock.Right));
 
         Child = Column(0, first, second);
         // While the controller is locked, the whole toolbar is disabled, including the tool

@@ -1,4 +1,5 @@
 using System.Linq;
+using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
 using WaveStudio.App.Controls;
 using WaveStudio.App.Theme;
@@ -35,7 +36,7 @@ public sealed class HeaderBar : Border
         var inspector = UI.Tool("sidebar.right", Loc.L("Панель эффектов"), () => c.ShowInspector = !c.ShowInspector, Paint.Accent);
         var open = UI.Tool("folder", Loc.L("Открыть аудио или проект"), () => c.OpenPanel());
         var save = UI.Tool("square.and.arrow.down", Loc.L("Сохранить проект"), () => c.SaveProject());
-        var export = UI.Button(Loc.L("Экспорт"), c.OpenExport, icon: "square.and.arrow.up", fontSize: 13);
+        var export = UI.Button(Loc.L("Экспорт"), c.OpenExport, icon: "square.and.arrow.up", size: 13);
         export.Padding = new(10, 4);
 
         var right = UI.Row(6, browser, inspector, open, save,

@@ -1,4 +1,5 @@
 using System.Linq;
+using Avalonia.Controls;
 using WaveStudio.App.Controls;
 using WaveStudio.App.Theme;
 using WaveStudio.Core;
@@ -102,7 +103,7 @@ public sealed class SpectralToolbar : StackPanel
         var scale = new SegmentedControl { Items = [.. SpectralScaleInfo.All.Select(SpectralScaleInfo.Title)], IsSmall = true };
         // Index 0 means logarithmic and anything else means 1. Picked indexes
         // SpectralScaleInfo.All, so the two agree only while Logarithmic is its first entry.
-        scale.SelectedIndex = c.SpectralDisplay.Scale == SpectralScale.Logarithmic ? 0 : 1;
+        scale.SelectedIndex = c.SpectralDisplay.Scale == SpectralScale.Log ? 0 : 1;
         scale.Picked += index =>
         {
             // The display is read, changed and assigned back whole, so the controller sees a new
@@ -132,7 +133,7 @@ public sealed class SpectralToolbar : StackPanel
             range.Value = 66;
             scale.SelectedIndex = 0;
             c.SpectralDisplay = new SpectralDisplay();
-        }, fontSize: 11);
+        }, size: 11);
         reset.HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Left;
 
         var panel = UI.Column(12,
@@ -143,7 +144,7 @@ public sealed class SpectralToolbar : StackPanel
         panel.Width = 222;
         return (panel, () =>
         {
-            scale.SelectedIndex = c.SpectralDisplay.Scale == SpectralScale.Logarithmic ? 0 : 1;
+            scale.SelectedIndex = c.SpectralDisplay.Scale == SpectralScale.Log ? 0 : 1;
             range.Value = c.SpectralDisplay.DynamicRange;
         });
     }

@@ -71,14 +71,14 @@ public sealed class TempoControl : StackPanel
         }
 
         var flyout = new Flyout { Placement = PlacementMode.Top };
-        var cancel = UI.Button(Loc.L("Отмена"), () => flyout.Hide(), fontSize: 12);
+        var cancel = UI.Button(Loc.L("Отмена"), () => flyout.Hide(), size: 12);
         var apply  = UI.Button(Loc.L("Применить"), () =>
         {
             // Combo index 0 is "1/4", so the index plus one is the beats per bar; this relies on
             // the list running 1..16 in order.
             c.SetTempo(TempoValue(), meterBox.SelectedIndex + 1);
             flyout.Hide();
-        }, prominent: true, fontSize: 12);
+        }, accent: true, size: 12);
 
         var tempoRow = new DockPanel
         {

@@ -23,9 +23,10 @@ public static class UI
     /// rather than wrapped.
     /// </summary>
     public static TextBlock Label(string text = "", double size = 11, IBrush? brush = null,
-        bool mono = false, FontWeight weight = FontWeight.Normal) => new()
+        bool mono = false, FontWeight weight = FontWeight.Normal, bool center = false) => new()
     {
         Text = text, FontSize = size, Foreground = brush ?? Paint.Primary, FontWeight = weight,
+        TextAlignment = center ? TextAlignment.Center : TextAlignment.Left,
         VerticalAlignment = VerticalAlignment.Center,
         FontFamily = mono ? Paint.Mono : FontFamily.Default,
         TextTrimming = TextTrimming.CharacterEllipsis

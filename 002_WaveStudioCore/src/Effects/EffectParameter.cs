@@ -28,6 +28,14 @@ public sealed class EffectParameter(string key, string title, double min, double
         return Log ? Min * Math.Pow(Max / Min, p) : Min + p * (Max - Min);
     }
 
+    /// <summary>A value with its unit, as a caption shows it: whole above 10, up to two decimals below.</summary>
+    public string Display(double value)
+    {
+        var number = Num.Rounded(value * (Math.Abs(value) < 10 ? 100 : 1)) / (Math.Abs(value) < 10 ? 100 : 1);
+        var text = number.ToString("0.##", System.Globalization.CultureInfo.InvariantCulture);
+        return Unit.Length == 0 ? text : text + " " + Unit;
+    }
+
     /// <summary>The slider position from 0 to 1 of a value.</summary>
     public double Position(double value)
     {

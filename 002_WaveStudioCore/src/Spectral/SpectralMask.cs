@@ -42,7 +42,7 @@ public sealed record SpectralMask(
 
     /// <summary>Bounding box of the painted additions, as (time range,
     /// position range); null when empty.</summary>
-    public ((double, double) Time, (double, double) Position)? Extent
+    public ((double Start, double End) Time, (double Min, double Max) Position)? Extent
     {
         get
         {

@@ -4,6 +4,7 @@ using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Media;
+using WaveStudio.App.Controls;
 using WaveStudio.App.Logic;
 using WaveStudio.Core;
 using WaveStudio.Core.Model;

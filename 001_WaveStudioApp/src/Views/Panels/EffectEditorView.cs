@@ -100,17 +100,17 @@ public sealed class EffectEditorView : ControllerView
 
         if (EffectPresetInfo.IsEqualizer(preset))
         {
-            curve = new EqCurveControl(preset, beginEdit: c.Stop,
+            curve = new EqCurveControl(preset, begin: c.Stop,
                 commit: values => c.SetEffectParams(trackId, slotId, values))
             {
                 Height = 230,
-                SelectedBand = preset == EffectPreset.ParametricEq ? band : "",
+                SelectedBand = preset == EffectPreset.ParametricEQ ? band : "",
             };
             curve.BandSelected += id =>
             {
                 // Only the parametric EQ has selectable bands; clicks on other equalizer graphs
                 // are ignored.
-                if (preset != EffectPreset.ParametricEq) return;
+                if (preset != EffectPreset.ParametricEQ) return;
                 band = id;
                 // Graph and picker are kept in step in both directions; the picker's callback
                 // mirrors this by setting the graph's SelectedBand.
@@ -121,7 +121,7 @@ public sealed class EffectEditorView : ControllerView
         }
 
         var parameters = EffectPresetParameters.Parameters(preset);
-        if (preset == EffectPreset.ParametricEq)
+        if (preset == EffectPreset.ParametricEQ)
         {
             bandPicker = new Segmented<string>(
                 EQDesign.ParametricBands.Select(b => (b.Id, b.Title)),
@@ -136,7 +136,7 @@ public sealed class EffectEditorView : ControllerView
             root.Children.Add(Ui.Text(
                 Loc.L("У этого эффекта нет настраиваемых параметров."),
                 11, PanelBrushes.Secondary, FontWeight.Normal, false, true, false));
-        else if (preset == EffectPreset.GraphicEq)
+        else if (preset == EffectPreset.GraphicEQ)
             // Полосы графического EQ — в две колонки: одной стопкой они
             // вышли бы выше экрана.
             root.Children.Add(Ui.Columns(2, 14, 8, [.. parameters.Select(p => Row(c, p))]));

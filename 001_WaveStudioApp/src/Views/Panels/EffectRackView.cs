@@ -250,7 +250,7 @@ public sealed class EqCurveControl : Control
                 context.DrawEllipse(node.Enabled ? new ImmutableSolidColorBrush(color) : null, stroke, point, radius, radius);
                 // The frequency caption is drawn only for the selected band of the ten-band
                 // preset, and only when that band has a frequency parameter.
-                if (active && preset == EffectPreset.Eq10)
+                if (active && preset == EffectPreset.GraphicEQ)
                 {
                     string? key = node.FrequencyKey;
                     if (key is not null)

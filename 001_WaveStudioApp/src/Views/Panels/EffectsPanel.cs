@@ -337,7 +337,7 @@ public sealed class EffectsPanel : ControllerView
         // Save is enabled only when the selected track's rack has at least one effect; the enabled
         // state is fixed when the menu is filled, which is why Refresh tracks rack emptiness.
         var save = new MenuItem { Header = L("Сохранить цепочку в избранное…"), IsEnabled = c.SelectedTrack is { Rack.IsEmpty: false } };
-        save.Click += (_, _) => c.OpenEffectsSheet(EffectsSheet.Filter);
+        save.Click += (_, _) => c.OpenEffectsSheet(EffectsSheet.SaveFavorite);
         menu.Items.Add(save);
 
         // The favorites separator and items are added only when there are favorites, so an empty
@@ -357,7 +357,7 @@ public sealed class EffectsPanel : ControllerView
 
         menu.Items.Add(new Avalonia.Controls.Separator());
         var organize = new MenuItem { Header = L("Управление избранным…") };
-        organize.Click += (_, _) => c.OpenEffectsSheet(EffectsSheet.Favorites);
+        organize.Click += (_, _) => c.OpenEffectsSheet(EffectsSheet.ManageFavorites);
         var batch = new MenuItem { Header = L("Пакетная обработка…") };
         batch.Click += (_, _) => c.OpenEffectsSheet(EffectsSheet.Batch);
         menu.Items.Add(organize);

@@ -7,6 +7,7 @@ using WaveStudio.Core;
 using WaveStudio.Core.Effects;
 using WaveStudio.Core.Model;
 using WaveStudio.Core.Studio;
+using WaveStudio.App.Controls;
 using WaveStudio.App.Logic;
 
 namespace WaveStudio.App.Views.Panels;
@@ -52,6 +53,73 @@ public sealed class ProcessingPanel : ControllerView
 
     // Мастер.
     private readonly ValueSlider master;
+
+    public ProcessingPanel()
+    {
+        noClip = Ui.Hint(Loc.L("Выберите клип на дорожке, чтобы обработать его звук."), 11);
+        laneTitle = Ui.Subhead("");
+        laneGroup = Ui.VStack(6, laneTitle, Ui.Hint(Loc.L("Щёлкните клип на дорожке, чтобы обработать его звук.")));
+
+        clipProperties = new ContentControl();
+        var tiles = Ui.Columns(4, 6, 6,
+            [EditTile(EditAction.Normalize), EditTile(EditAction.Reverse), EditTile(EditAction.FadeIn), EditTile(EditAction.FadeOut)]);
+        var clipCommands = Ui.Columns(3, 6, 6,
+        [
+            Ui.Button(Loc.L("Дублировать клип"), duplicateClip, wide: true, small: true),
+            Ui.Button(EditActionInfo.Title(EditAction.Trim), cropClip, wide: true, small: true),
+            Ui.Button(Loc.L("Удалить клип"), removeClip, wide: true, small: true),
+        ]);
+
+        // Усиление: пик клипа, область действия и величина в дБ.
+        peak = Ui.Text("", 11, PanelBrushes.Accent, FontWeight.Normal, true);
+        scope = Ui.Hint("", 10);
+        gain = new NumberField(1, 70);
+        gain.Committed += onGainSlider;
+        Ui.AutomationHelp(gain, EditActionInfo.Title(EditAction.Gain));
+        var gainRow = Ui.Row(Ui.Text(Loc.L("Усиление, дБ"), 11), gain,
+            Ui.Button(Loc.L("Применить"), applyNumericGain, small: true));
+
+        effect = new Picker<EffectPreset>(
+            EffectPresetInfo.ProcessingCases.Select(p => (p, EffectPresetInfo.Title(p))),
+            onEffect, Loc.L("Эффект")) { HorizontalAlignment = HorizontalAlignment.Stretch };
+        var effectRow = Ui.Row(effect, Ui.Button(Loc.L("Применить"), applyEffect, small: true));
+        var timePitch = Ui.Button(Loc.L("Скорость и тон"), openTimePitch, wide: true, small: true);
+
+        noiseHint = Ui.Hint("", 10);
+        noiseHint.TextWrapping = TextWrapping.Wrap;
+        learnNoise = Ui.Button(Loc.L("Запомнить шум"), learnProfile, wide: true, small: true);
+        strength = new ValueSlider(Loc.L("Сила подавления"), 0, 1, PanelText.Percent, false);
+        strength.Committed += onStrength;
+        reduceNoise = Ui.Button(Loc.L("Подавить шум"), applyReduce, wide: true, accent: true);
+
+        spectral = new SpectralRepairView();
+        spectralGroup = Ui.VStack(14, Ui.Divider(), spectral);
+
+        clipGroup = Ui.VStack(14,
+            clipProperties,
+            Ui.Divider(),
+            Ui.Section(Loc.L("ПРАВКА")), tiles, clipCommands,
+            Ui.VStack(8, Ui.Row(Ui.Text(Loc.L("Пик"), 11), peak), scope, gainRow),
+            Ui.Divider(),
+            Ui.Section(Loc.L("ЭФФЕКТ")), effectRow, timePitch,
+            Ui.Divider(),
+            Ui.Section(Loc.L("ШУМОПОДАВЛЕНИЕ")), noiseHint, learnNoise, strength, reduceNoise,
+            spectralGroup);
+
+        // The master level applies to the whole mix, so it stays below whatever is selected.
+        master = new ValueSlider(Loc.L("Громкость микса"), -60, 12, StudioController.Decibels, false);
+        master.Began += stopPlayback;
+        master.Committed += onMaster;
+
+        var root = Ui.VStack(14, noClip, laneGroup, clipGroup, Ui.Divider(), master);
+        root.Margin = new Thickness(14);
+        Content = new ScrollViewer
+        {
+            Content = root,
+            HorizontalScrollBarVisibility = Avalonia.Controls.Primitives.ScrollBarVisibility.Disabled,
+            Background = PanelBrushes.Panel,
+        };
+    }
 
     /// <summary>Плитка одного действия правки.</summary>
     private Button EditTile(EditAction action)
@@ -195,7 +263,7 @@ public sealed class ProcessingPanel : ControllerView
 
     private void duplicateClip() => c?.DuplicateClip();
 
-    private void cropClip() => c?.Edit(EditAction.Crop);
+    private void cropClip() => c?.Edit(EditAction.Trim);
 
     private void removeClip() => c?.RemoveClip();
 

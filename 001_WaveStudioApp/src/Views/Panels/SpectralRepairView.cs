@@ -28,7 +28,7 @@ public sealed class SpectralRepairView : UserControl
         attenuation.Committed += value => c?.SetSpectralAttenuation(value);
         ToolTip.SetTip(attenuation, Loc.L("Насколько приглушить выделенную область: 40 дБ и больше — практически тишина"));
         heal = Ui.Button(Loc.L("Восстановить#heal"), () => c?.RepairArea(true),
-            icon: PanelIcon.Bandage, tip: Loc.L("Заполнить область по соседним участкам до и после неё, сохраняя фазу"));
+            icon: PanelIcon.Bandage, help: Loc.L("Заполнить область по соседним участкам до и после неё, сохраняя фазу"));
         // The label's text shows the chosen amount ("Attenuate by N dB"); it is set in Show.
         var content = Ui.Label(PanelIcon.SpeakerWave, "", PanelBrushes.Text);
         // Index 1 is taken to be the label's text block after its icon; the cast fails if Ui.Label

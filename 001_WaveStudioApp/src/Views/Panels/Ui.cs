@@ -11,9 +11,10 @@ public static class Ui
     public static readonly FontFamily Mono = new("Cascadia Mono, Consolas, Menlo, Courier New");
 
     public static TextBlock Text(string text, double size = 11, IBrush? brush = null, FontWeight weight = FontWeight.Normal,
-        bool mono = false, bool wrap = false, bool trim = false)
+        bool mono = false, bool wrap = false, bool trim = false, bool italic = false)
     {
         var t = new TextBlock { Text = text, FontSize = size, FontWeight = weight, VerticalAlignment = VerticalAlignment.Center };
+        if (italic) t.FontStyle = FontStyle.Italic;
         if (brush is not null) t.Foreground = brush;
         if (mono) t.FontFamily = Mono;
         if (wrap) t.TextWrapping = TextWrapping.Wrap;
@@ -27,7 +28,7 @@ public static class Ui
     public static TextBlock Subhead(string text) =>
         new() { Text = text, Classes = { "subhead" }, TextWrapping = TextWrapping.Wrap };
 
-    public static TextBlock Hint(string text, double size = 10) =>
+    public static TextBlock Hint(string text = "", double size = 10) =>
         new() { Text = text, FontSize = size, Classes = { "hint" } };
 
     public static Border Divider(double vertical = 0) => new()
