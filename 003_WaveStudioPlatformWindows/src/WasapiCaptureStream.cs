@@ -85,7 +85,7 @@ internal sealed partial class WasapiCaptureStream : ICaptureStream
     /// </summary>
     public int Frames => rate == Constants.SampleRate ? buffer.Frames : (int)Math.Min(int.MaxValue, (long)buffer.Frames * Constants.SampleRate / rate);
 
-    public (float L, float R) ReadPeaks() => buffer.ReadPeaks();
+    public (float Left, float Right) ReadPeaks() => buffer.ReadPeaks();
 
     /// <summary>
     /// Interlocked is used because the capture thread reads the gate through Interlocked.Read.
@@ -167,9 +167,9 @@ internal sealed partial class WasapiCaptureStream : ICaptureStream
                     MonitorRing monitorRing = ring;
                     try
                     {
-                        // When routing is off, the monitor plays on the default output device and
-                        // not on the chosen one.
-                        string monitorDevice = request.Route == MonitorRoute.Off ? "" : request.OutputDevice;
+                        // When the monitor shares the record engine, it plays on the default output
+                        // device and not on the chosen one.
+                        string monitorDevice = request.Route == MonitorRoute.RecordEngine ? "" : request.OutputDevice;
                         // The monitor runs at the capture rate in endless mode, so an empty ring
                         // plays silence instead of ending.
                         monitor = new WasapiRenderer(monitorDevice, rate,

@@ -51,7 +51,7 @@ internal sealed class WasapiDevices : IAudioDevices
         }
     }
 
-    private static string Name(MMDevice device)
+    internal static string Name(MMDevice device)
     {
         // Falls back to the ID when the name property cannot be read.
         try { return device.FriendlyName; }
