@@ -151,6 +151,48 @@ public static class AiffFile
         BinaryPrimitives.WriteUInt64BigEndian(bytes[2..], mantissa);
     }
 
-    // SCAFFOLD: replaced by the real AIFF writer (issue "Core: the missing halves").
-    public static void Write(string path, IReadOnlyList<float[]> channels, int sampleRate, int bits) => throw new NotImplementedException("SCAFFOLD");
+    /// <summary>
+    /// Writes big-endian integer PCM as a plain AIFF file: a COMM chunk, then an SSND chunk with
+    /// zero offset and block size.
+    /// </summary>
+    public static void Write(string path, IReadOnlyList<float[]> channels, int sampleRate, int bits)
+    {
+        // Any width other than 8, 16 or 32 falls back to 24-bit, as in WavFile.Write.
+        SampleFormat format = bits switch
+        {
+            8 => SampleFormat.S8,
+            16 => SampleFormat.S16BE,
+            32 => SampleFormat.S32BE,
+            _ => SampleFormat.S24BE
+        };
+        int count = channels.Count;
+        int frames = count == 0 ? 0 : channels[0].Length;
+        int sampleBytes = Pcm.BytesPerSample(format);
+        // Done in long so that frames times channels times width cannot overflow int.
+        long dataBytes = (long)frames * count * sampleBytes;
+        // The FORM size counts what follows its own 8-byte header: the form type (4), COMM (8 +
+        // 18), the SSND header (8 + 8), the samples and the pad byte.
+        long formSize = 4 + 26 + 16 + dataBytes + (dataBytes & 1);
+        if (formSize > uint.MaxValue)
+            throw new StudioException(Loc.L("Файл AIFF получился бы больше 4 ГБ."));
+        using var output = new FileStream(path, FileMode.Create, FileAccess.Write, FileShare.None, 1 << 16);
+        Span<byte> header = stackalloc byte[54];
+        header.Clear();
+        "FORM"u8.CopyTo(header);
+        BinaryPrimitives.WriteUInt32BigEndian(header[4..], (uint)formSize);
+        "AIFF"u8.CopyTo(header[8..]);
+        "COMM"u8.CopyTo(header[12..]);
+        BinaryPrimitives.WriteUInt32BigEndian(header[16..], 18);
+        BinaryPrimitives.WriteInt16BigEndian(header[20..], (short)count);
+        BinaryPrimitives.WriteUInt32BigEndian(header[22..], (uint)frames);
+        BinaryPrimitives.WriteInt16BigEndian(header[26..], (short)(sampleBytes * 8));
+        WriteExtended(sampleRate, header.Slice(28, 10));
+        "SSND"u8.CopyTo(header[38..]);
+        // The SSND size counts its offset and block-size fields, which stay zero.
+        BinaryPrimitives.WriteUInt32BigEndian(header[42..], (uint)(8 + dataBytes));
+        output.Write(header);
+        Pcm.WriteInterleaved(output, channels, format);
+        // The pad byte keeps the chunk length even and matches the size counted in formSize.
+        if ((dataBytes & 1) != 0) output.WriteByte(0);
+    }
 }

@@ -288,7 +288,7 @@ public static partial class PropertyList
         finally { if (File.Exists(temporary)) File.Delete(temporary); }
     }
 
-    private sealed class BinaryWriter
+    private sealed partial class BinaryWriter
     {
         /// <summary>
         /// Maps a type kind plus canonical value to an object index so equal scalars are written
