@@ -1,0 +1,100 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Headless.XUnit;
+using Avalonia.Media;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
+using WaveStudio.App.Dialogs;
+using WaveStudio.App.Views.Panels;
+using WaveStudio.Core;
+using WaveStudio.Core.Audio;
+using WaveStudio.Core.Studio;
+using Xunit;
+
+[assembly: AvaloniaTestApplication(typeof(WaveStudio.Tests.AppViewTests))]
+
+namespace WaveStudio.Tests;
+
+/// <summary>
+/// The App's views on a real <see cref="StudioController"/> over the NullAudioPlatform, in the
+/// App's own Application (App.axaml and its theme resources), headless.
+/// </summary>
+public sealed class AppViewTests
+{
+    public static AppBuilder BuildAvaloniaApp() =>
+        AppBuilder.Configure<WaveStudio.App.App>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
+
+    static StudioController Controller() =>
+        new(new NullAudioPlatform(), new UiThread(), new NoAnswers(),
+            new StudioPaths(Directory.CreateTempSubdirectory("wavestudio-app").FullName), autosave: false);
+
+    static Color ColorOf(IBrush? brush) => Assert.IsAssignableFrom<ISolidColorBrush>(brush).Color;
+
+    [AvaloniaFact]
+    public void ExportSheetOpensAndClosesWithItsFlagInAStyledWindow()
+    {
+        var c = Controller();
+        var owner = new Window();
+        owner.Show();
+        SheetPresenter.Attach(owner, c);
+
+        c.OpenExport();
+        Dispatcher.UIThread.RunJobs();
+        var window = Assert.Single(owner.OwnedWindows.OfType<SheetWindow>());
+        Assert.IsType<ExportSheet>(window.Sheet);
+        // The sheet built its controls and filled them from the controller: the format picker
+        // shows the controller's format.
+        var format = window.GetVisualDescendants().OfType<Picker<WaveStudio.Core.IO.ExportFormat>>().Single();
+        Assert.Equal(c.ExportFormat, format.Value);
+        // PanelStyles.axaml loaded from avares://WaveStudio/Views/Panels/ and styles the hint.
+        var hint = window.GetVisualDescendants().OfType<TextBlock>().First(t => t.Classes.Contains("hint"));
+        Assert.Equal(Color.Parse("#8C9096"), ColorOf(hint.Foreground));
+
+        c.ShowExport = false;
+        Dispatcher.UIThread.RunJobs();
+        Assert.Empty(owner.OwnedWindows.OfType<SheetWindow>());
+    }
+
+    [AvaloniaFact]
+    public async Task InspectorShowsTheSelectedClipsRackAndFollowsTheTab()
+    {
+        var c = Controller();
+        var inspector = new InspectorView { DataContext = c };
+        var window = new Window { Content = inspector, Width = 320, Height = 700 };
+        window.Show();
+        // The application's theme resources (App.axaml → Themes/Brushes.axaml → Colors.axaml).
+        Assert.Equal(Color.Parse("#1D1F21"), ColorOf(inspector.Background));
+
+        await c.LoadDemo();
+        var clip = c.Session.Tracks[1];
+        c.SelectClip(clip.Id);
+        Dispatcher.UIThread.RunJobs();
+        var effects = inspector.GetVisualDescendants().OfType<EffectsPanel>().Single();
+        Assert.True(effects.IsVisible);
+        Assert.Contains(effects.GetVisualDescendants().OfType<TextBlock>(), t => t.Text == clip.Name && t.IsEffectivelyVisible);
+
+        c.InspectorTab = 2;
+        Dispatcher.UIThread.RunJobs();
+        Assert.False(effects.IsVisible);
+        Assert.True(inspector.GetVisualDescendants().OfType<DiagnosticsPanel>().Single().IsVisible);
+    }
+
+    sealed class UiThread : IUiDispatcher
+    {
+        public bool CheckAccess() => Dispatcher.UIThread.CheckAccess();
+        public void Post(Action action) => Dispatcher.UIThread.Post(action);
+    }
+
+    /// <summary>Declines every question and picker.</summary>
+    sealed class NoAnswers : IUserInteraction
+    {
+        public Task<IReadOnlyList<string>?> PickFilesToOpen(string title, IReadOnlyList<FileFilter> filters, bool multiple) => Task.FromResult<IReadOnlyList<string>?>(null);
+        public Task<string?> PickFileToSave(string title, IReadOnlyList<FileFilter> filters, string suggestedName) => Task.FromResult<string?>(null);
+        public Task<string?> PickFolder(string title, string acceptButton) => Task.FromResult<string?>(null);
+        public Task<int> Ask(string message, string details, IReadOnlyList<string> buttons) => Task.FromResult(0);
+        public Task<SaveChangesChoice> AskToSaveChanges(string message, string projectTitle) => Task.FromResult(SaveChangesChoice.Discard);
+        public void Reveal(IReadOnlyList<string> paths) { }
+        public bool OpenGuide() => false;
+    }
+}
