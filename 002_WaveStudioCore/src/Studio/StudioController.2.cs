@@ -4,7 +4,6 @@ using System.IO;
 using System.Runtime.InteropServices;
 using System.Text.Json.Nodes;
 using System.Linq;
-using WaveStudio.Core.Algorithm.Dsp;
 using WaveStudio.Core.Audio;
 using WaveStudio.Core.Effects;
 using WaveStudio.Core.IO;
@@ -320,10 +319,10 @@ public sealed partial class StudioController : ObservableObject, IDisposable
     {
         switch (args.PropertyName)
         {
-            case nameof(Playback.Playing) or nameof(Playback.Recording):
+            case nameof(IAudioTransport.Playing) or nameof(IAudioTransport.Recording):
                 RaiseDerived();  // toolbar (player checked states, title bar) and analysis
                 break;
-            case nameof(Playback.Position):
+            case nameof(IAudioTransport.Position):
                 OnPropertyChanged(nameof(Playhead));
                 OnPropertyChanged(nameof(TimeReadout));
                 if (Transport.Recording) OnPropertyChanged(nameof(TimelineDuration));
@@ -367,7 +366,7 @@ public sealed partial class StudioController : ObservableObject, IDisposable
         // At most twelve undo steps; the thirteenth push drops the oldest before the memory check
         // runs.
         if (undoStack.Count > 12) undoStack.RemoveAt(0);
-        while (undoStack.Count > 1 && undoStack.Sum(e => e.State.Bytes) > 536870912L) undoStack.RemoveAt(0);   // keep the newest step unconditionally
+        while (undoStack.Count > 1 && undoStack.Sum(e => e.Before.Bytes) > 536870912L) undoStack.RemoveAt(0);   // keep the newest step unconditionally
         // A fresh edit forks history: anything undone before it can no longer be redone.
         redoStack.Clear();
         SyncHistory();
@@ -563,7 +562,7 @@ public sealed partial class StudioController : ObservableObject, IDisposable
             {
                 string when = copy.Date is { } date ? Loc.L("Wave Studio не был закрыт штатно. Копия от {0}. Восстановить её?", date.ToLocalTime().ToString("dd.MM.yyyy, HH:mm", System.Globalization.CultureInfo.InvariantCulture)) : Loc.L("Wave Studio не был закрыт штатно. Восстановить её?");
                 int choice = await interaction.Ask(Loc.L("Найдена автосохранённая копия проекта"), when,
-                    new(Loc.L("Восстановить"), Loc.L("Удалить копию")));
+                    [Loc.L("Восстановить"), Loc.L("Удалить копию")]);
                 // Choice 0 restores, 1 deletes the copy and moves on to the next; any other answer
                 // stops offering.
                 if (choice == 1) { copy.Delete(); continue; }
@@ -659,6 +658,6 @@ public sealed partial class StudioController : ObservableObject, IDisposable
             Error = Loc.L("Файл «{0}» не найден.", Path.GetFileName(path));
             return Task.CompletedTask;
         }
-        return Open(path);
+        return Open([path]);
     }
 }

@@ -1,12 +1,13 @@
 using System.Collections.Immutable;
 using WaveStudio.Core.Audio;
 using WaveStudio.Core.Effects;
+using WaveStudio.Core.Export;
 using WaveStudio.Core.IO;
 using WaveStudio.Core.Model;
 using WaveStudio.Core.Navigation;
 using WaveStudio.Core.Recording;
 using WaveStudio.Core.Settings;
-using WaveStudio.Core.Denoise;
+using WaveStudio.Core.Spectral;
 
 namespace WaveStudio.Core.Studio;
 
@@ -136,13 +137,11 @@ public sealed partial class StudioController : ObservableObject, IDisposable
 			await Launch(async () =>
 			{
 				var loaded = await Background(() => ProjectIO.Load(project));
-				session.Replace(loaded);
+				Session = loaded;
 				ResetHistoryAndView();
 				ResetTracksView();
 				ProjectPath = project;
 				Dirty = false;
-				Preview = null;
-				RecoveredBaselineFlag = false;
 				ClearPlaybackError();
 				Status = Loc.L("Открыт «{0}»", Path.GetFileName(project));
 				NoteRecent(project);
@@ -185,11 +184,11 @@ public sealed partial class StudioController : ObservableObject, IDisposable
 				try
 				{
 					var track = await Background(() =>
-						new Track(Path.GetFileNameWithoutExtension(path), AudioFileReader.Read(path),
+						new Track(Path.GetFileNameWithoutExtension(path), AudioIO.Read(path),
 							0, color % 8));
 					// The memory limit is checked after decoding, so an oversized file is still
 					// read in full before it is rejected.
-					if (total + track.Audio.Bytes > Session.MaximumBytes)
+					if (total + track.Audio.Bytes > Session.MemoryLimit)
 					{
 						skipped.Add(Path.GetFileName(path));
 						continue;
@@ -211,7 +210,7 @@ public sealed partial class StudioController : ObservableObject, IDisposable
 				return;
 			}
 			SelectedId = tracks[0].Id;
-			Session = session.WithTracks([.. tracks]);
+			Session = tracks.Aggregate(session, (next, track) => next.AppendOnNewLane(track));
 			Status = Loc.L("Добавлено дорожек: {0}", tracks.Count);
 			Important(FormatSkipped(skipped));
 		});
@@ -266,7 +265,7 @@ public sealed partial class StudioController : ObservableObject, IDisposable
 		Status = Loc.L("Экспорт…");
 		await Launch(async () =>
 		{
-			await Background(() => ExportService.Export(snapshot, path, options, range));
+			await Background(() => ExportPipeline.Export(snapshot.Mixed(range), path, options));
 			Status = Loc.L("Аудио экспортировано");
 		});
 	}
@@ -305,7 +304,8 @@ public sealed partial class StudioController : ObservableObject, IDisposable
 		{
 			try
 			{
-				await Transport.Play(snapshot, range, looping, clicks, CancellationToken.None);
+				var mixed = await Background(() => snapshot.Mixed(range));
+				Transport.Play(mixed, range.Lower, looping, clicks);
 			}
 			catch (OperationCanceledException)
 			{
@@ -313,18 +313,17 @@ public sealed partial class StudioController : ObservableObject, IDisposable
 				// touched.
 				return;
 			}
-			await dispatcher.Ui(() =>
+			await dispatcher.Ui();
 			{
 				Busy = false;
 				if (Transport.Playing)
 				{
 					Status = looping
 						? Loc.L("Петля: {0} – {1}#start - end", Texts.TimeLabel(range.Lower), Texts.TimeLabel(range.Upper))
-						: Loc.L("Воспроизведение{0}");
-					SeekBack = range.Lower;
+						: Loc.L("Воспроизведение{0}", "");
 				}
 				RaiseDerived();
-			});
+			}
 		});
 	}
 
@@ -384,10 +383,10 @@ public sealed partial class StudioController : ObservableObject, IDisposable
 		// the selected lane overlaps the punch window.
 		var plan = PunchPlan.Make(cursor, selection, preferences.PreRoll);
 		if (plan.Window is { } window)
-			plan.Target = selectedId
+			plan = plan with { Target = selectedId
 				?? (selectedLaneId is { } lane
 					? session.Clip(lane, window)?.Id
-					: null);
+					: null) };
 		// The lane limit matters only when no target clip exists, because only then does a new
 		// lane have to be created.
 		if (!session.CanAddClip || plan.Target == null && !session.CanAddLane)
@@ -524,9 +523,9 @@ public sealed partial class StudioController : ObservableObject, IDisposable
 		if (Locked || SelectedTrack is not { } track) return Task.CompletedTask;
 		Stop();
 		var range = track.Frames(selection);
-		// Silence, Delete and Crop need a selection. Gain and both fades apply to the whole clip
+		// Silence, Delete and Trim need a selection. Gain and both fades apply to the whole clip
 		// when there is no selection.
-		if (action is EditAction.Silence or EditAction.Delete or EditAction.Crop && selection is null)
+		if (action is EditAction.Silence or EditAction.Delete or EditAction.Trim && selection is null)
 		{
 			Error = Loc.L("Сначала выделите фрагмент в клипе.");
 			return Task.CompletedTask;
@@ -535,16 +534,6 @@ public sealed partial class StudioController : ObservableObject, IDisposable
 		Busy = true;
 		return Launch(async () =>
 		{
-			var edited = await Background(() => action switch
-			{
-				EditAction.Delete => track.Deleted(range),
-				EditAction.Crop => track.Cropped(range),
-				EditAction.Silence => track.Silenced(range),
-				EditAction.Gain => track.WithGain(range, Math.Pow(10, gain / 20)),
-				EditAction.FadeIn => range.IsEmpty ? track.FadeIn() : track.FadingIn(range),
-				EditAction.FadeOut => range.IsEmpty ? track.FadeOut() : track.FadingOut(range),
-				_ => throw new InvalidOperationException()
-			});
 			// The range passed to Apply must cover the frames the edit actually changed. A
 			// whole-clip fade-in covers the entire clip. A whole-clip fade-out covers only its
 			// tail: FadeOut seconds times the rate, at least one frame. At a rate of 48000, a
@@ -554,10 +543,26 @@ public sealed partial class StudioController : ObservableObject, IDisposable
 				: action is EditAction.FadeOut && range.IsEmpty
 					? new FrameRange(
 						Math.Max(0, track.Audio.Count
-							- Math.Max(1, (int)Math.Round(AudioData.Rate * track.FadeOut))),
+							- Math.Max(1, (int)Math.Round(AudioData.SampleRate * track.FadeOut))),
 						track.Audio.Count)
 					: range;
-			Apply(tracks => edited.Audio, operationRange, Texts.EditName(action));
+			var edited = await Background(() => AudioEdits.Apply(action, track.Audio, operationRange, gain));
+			if (action == EditAction.Trim)
+			{
+				// The kept frames stay where they sound on the timeline: the clip starts that much
+				// later, and its automation is cropped to them.
+				Checkpoint(Texts.EditName(action));
+				Session = session.UpdateTrack(track.Id, t => (t.ReplaceAudio(edited) with
+				{
+					Start = t.Start + range.Lower / (double)AudioData.SampleRate
+				}).CropAutomation(range, track.Audio.Count));
+				Selection = null;
+				Status = Texts.EditName(action);
+				return;
+			}
+			// A deletion leaves no new frames: the range it changed is empty at its start.
+			Apply(tracks => edited, action == EditAction.Delete ? new FrameRange(range.Lower, range.Lower) : operationRange,
+				Texts.EditName(action));
 		});
 	}
 
@@ -591,14 +596,14 @@ public sealed partial class StudioController : ObservableObject, IDisposable
 		return Launch(async () =>
 		{
 			var slice = track.Audio.Slice(range.Lower, range.Upper);
-			var processed = await Background(() => AudioEffects.Process(slice, effect));
+			var processed = await Background(() => AudioEffects.Apply(effect, slice));
 			// Effects may change the slice length, so the spliced range starts at range.Lower and
 			// spans the processed length. It is kept at least one frame long, so a processed
 			// result of length zero still gives a non-empty range.
 			Apply(tracks => Splice(tracks, range, processed),
 				new FrameRange(range.Lower,
 					Math.Max(range.Lower + 1, range.Lower + processed.Count)),
-				EditAction.Effect);
+				EffectPresetInfo.Title(effect));
 		});
 	}
 
@@ -638,10 +643,10 @@ public sealed partial class StudioController : ObservableObject, IDisposable
 		Status = Loc.L("Анализ шума…");
 		return Launch(async () =>
 		{
-			NoiseProfile = await Background(() => NoiseReduction.Learn(slice));
-			Status = range.Count / AudioData.Rate < 1.5
-				? Loc.L("Шум запомнен по {0} с — участок короткий, лучше выделить 1–3 с", (range.Count / AudioData.Rate).ToString("0.##"))
-				: Loc.L("Шум запомнен по {0} с", (range.Count / AudioData.Rate).ToString("0.##"));
+			NoiseProfile = await Background(() => NoiseReduction.Profile(slice));
+			Status = range.Count / (double)AudioData.SampleRate < 1.5
+				? Loc.L("Шум запомнен по {0} с — участок короткий, лучше выделить 1–3 с", (range.Count / (double)AudioData.SampleRate).ToString("0.##"))
+				: Loc.L("Шум запомнен по {0} с", (range.Count / (double)AudioData.SampleRate).ToString("0.##"));
 		});
 	}
 
@@ -665,9 +670,8 @@ public sealed partial class StudioController : ObservableObject, IDisposable
 		Status = Loc.L("Шумоподавление…");
 		return Launch(async () =>
 		{
-			var slice = new AudioData(track.Audio.Left[range.Lower..range.Upper], track.Audio.Right[range.Lower..range.Upper]);
-			var cleaned = await Background(() => NoiseReduction.Process(slice, profile, strength));
-			Apply(tracks => Splice(tracks, range, cleaned), range, EditAction.Denoise);
+			var cleaned = await Background(() => NoiseReduction.Apply(profile, track.Audio, range.Lower, range.Upper, strength));
+			Apply(tracks => cleaned, range, Loc.L("Шумоподавление"));
 		});
 	}
 
@@ -694,7 +698,7 @@ public sealed partial class StudioController : ObservableObject, IDisposable
 	{
 		if (Locked || SelectedTrack is not { } track) return Task.CompletedTask;
 		// Rate is clamped to the range 0.5 to 2 and semitones to -12 to 12. Values that are not
-		// finite fall back to neutral. Rate and its inverse are both passed to Process.
+		// finite fall back to neutral.
 		var rate = Math.Min(2, Math.Max(0.5, double.IsFinite(timeRate) ? timeRate : 1));
 		var semitones = Math.Min(12, Math.Max(-12, double.IsFinite(timeSemitones) ? timeSemitones : 0));
 		if (rate == 1 && semitones == 0)
@@ -715,11 +719,11 @@ public sealed partial class StudioController : ObservableObject, IDisposable
 		return Launch(async () =>
 		{
 			var slice = track.Audio.Slice(range.Lower, range.Upper);
-			var processed = await Background(() => TimeStretch.Process(slice, rate, 1 / rate, semitones));
+			var processed = await Background(() => AudioEffects.TimePitch(slice, rate, semitones));
 			Apply(tracks => Splice(tracks, range, processed),
 				new FrameRange(range.Lower,
 					Math.Max(range.Lower + 1, range.Lower + processed.Count)),
-				EditAction.Timebase);
+				Loc.L("Скорость и тон"));
 		});
 	}
 
@@ -739,15 +743,15 @@ public sealed partial class StudioController : ObservableObject, IDisposable
 		var display = spectralDisplay;
 		Launch(async () =>
 		{
-			var bitmap = await Background(() => Spectrogram.Compute(audio, display));
+			var bitmap = await Background(() => SpectralAnalysis.Spectrogram(audio, display: display));
 			spectrogramJobs.Remove(id);
 			// Вкладку могли переключить, пока считали: тогда результат не нужен.
 			if (!spectralView) return;
 			var current = session.Tracks.FirstOrDefault(t => t.Id == id);
 			// The result is discarded if the clip was removed or edited during the computation. A
 			// notification is still raised so the view can request the spectrogram again.
-			if (current != null && current.Revision == revision)
-				spectrograms[id] = new SpectrogramEntry(revision, bitmap, display);
+			if (current != null && current.Revision == revision && bitmap is not null)
+				Spectrograms = spectrograms.SetItem(id, new SpectrogramEntry(revision, bitmap, display));
 			NotifySpectrogram(id);
 		});
 	}

@@ -44,7 +44,7 @@ public sealed partial class StudioController : ObservableObject, IDisposable
         if (index < 0 || index + offset < 0 || index + offset >= track.Rack.Length) return;
         ChangeTrack(track.Id, Loc.L("Порядок эффектов"), track => track with
         {
-            Rack = track.Rack.Move(index, index + offset)
+            Rack = track.Rack.RemoveAt(index).Insert(index + offset, track.Rack[index])
         });
     }
     public Task FlattenRack()
@@ -61,12 +61,11 @@ public sealed partial class StudioController : ObservableObject, IDisposable
             try
             {
                 AudioData rendered = await Background(
-                    () => ProcessingPipeline.RenderedTrack(track));
+                    () => RackRenderer.Render(track));
                 // The undo point is created only after rendering succeeds.
                 Checkpoint(Loc.L("Применение цепочки"));
-                Session = session.UpdateTrack(track.Id, track => track with
+                Session = session.UpdateTrack(track.Id, track => track.ReplaceAudio(rendered) with
                 {
-                    Audio = rendered,
                     Rack = ImmutableArray<EffectSlot>.Empty
                 });
                 Status = Loc.L("Цепочка «{0}» применена", track.Name);
@@ -149,11 +148,11 @@ public sealed partial class StudioController : ObservableObject, IDisposable
         {
             try
             {
-                DiagnosticReport report = await Background(
-                    () => DiagnosticsPipeline.Scan(track.Audio, range, kind, settings));
+                IReadOnlyList<DiagnosticFinding> findings = await Background(
+                    () => AudioDiagnostics.Scan(kind, track.Audio, range.Lower, range.Upper, settings));
                 // Session navigation runs while the scan awaits its background worker.
                 // Never apply a report computed for a detached track snapshot.
-                if (session.TrackWithId(track.Id) is null || track.Revision != session.Revision)
+                if (session.TrackWithId(track.Id) is not { } current || track.Revision != current.Revision)
                 {
                     Error = Loc.L("Дорожка изменилась во время сканирования. Запустите сканирование ещё раз.");
                     return;
@@ -166,13 +165,12 @@ public sealed partial class StudioController : ObservableObject, IDisposable
                 Diagnostics.ScannedKind = kind;
                 Diagnostics.ScannedRange = range;
                 Diagnostics.FindingSelection = selection;
-                Diagnostics.Findings = report.Findings;
-                Diagnostics.QualityDescription = report.Description;
+                Diagnostics.Findings = [.. findings];
                 // The HashSet drops duplicate ids. Every finding starts out selected after a scan.
-                Guid[] retained = new HashSet<Guid>(report.Findings.Select(f => f.Id)).ToArray();
-                Diagnostics.Selected = retained;
+                Guid[] retained = new HashSet<Guid>(findings.Select(f => f.Id)).ToArray();
+                Diagnostics.Selected = [.. retained];
                 Cursor = Math.Clamp(Cursor, range.Lower / 48_000.0, range.Upper / 48_000.0);
-                Status = Loc.L("{0} находок", report.Findings.Length);
+                Status = Loc.L("{0} находок", findings.Count);
             }
             catch (Exception exception) { Error = Describe(exception); }
             Busy = false;
@@ -247,41 +245,23 @@ public sealed partial class StudioController : ObservableObject, IDisposable
             {
                 // The whole clip is handed to the fix, not just the scanned range. The replacement
                 // below therefore covers frames 0..Count.
-                AudioData region = track.Audio.Slice(new FrameRange(0, track.Audio.Count));
-                ProcessingResult result = await Background(
-                    () => DiagnosticsPipeline.Fix(region, settings, kind, targets, order =>
-                        targets[order - 1], headroom));
+                AudioData region = track.Audio.Slice(0, track.Audio.Count);
+                AudioData result = await Background(
+                    () => AudioDiagnostics.Repair(kind, region, targets, settings, headroom));
                 // The undo point is taken only after the background work succeeds, so a failed fix
                 // leaves no empty undo entry.
                 Checkpoint(name);
                 // Apply through the current immutable session graph rather than
                 // replacing it with the detached scan snapshot. This also keeps
-                // neighbouring edits valid and marks their player chunks stale.
-                Session = session.ReplaceAudio(id, new FrameRange(0, track.Audio.Count), result.Audio);
-                Selection = result.SelectedRegion is { } selected
-                    ? new ClosedRange(track.Start + selected.Lower / 48_000.0,
-                        track.Start + selected.Upper / 48_000.0) : null;
-                // When the fix returns a sheet, the tone generator is prefilled with a 1000 Hz
-                // sine at the sheet's level. Its duration matches the fixed audio, for example
-                // 96,000 frames gives 2 s.
-                if (result.Sheet is { } sheet)
-                {
-                    Diagnostics.ToneFrequency = 1000;
-                    Diagnostics.ToneLevelDB = sheet.LevelDBFS;
-                    Diagnostics.ToneDuration = result.Audio.Count / 48_000.0;
-                    Diagnostics.ToneWaveform = ToneWaveform.Sine;
-                    Diagnostics.Sheet = ProcessingSheet.Tone;
-                    Status = Loc.L("Заглушение тишины: откройте Сигнал для заполнения шумом или тоном");
-                }
-                else
-                {
-                    bool deletedSilence = kind == DiagnosticKind.Silence && settings.SilenceDelete;
-                    Status = deletedSilence
-                        ? Loc.L("Удалено: {0} участков", result.Fixed)
-                        : kind == DiagnosticKind.Silence
-                            ? Loc.L("Заглушено {0} участков тишины", result.Fixed)
-                            : Loc.L("Исправлено: {0} из {1}", result.Fixed, targets.Count);
-                }
+                // neighbouring edits valid.
+                Session = session.UpdateTrack(id, t => t.ReplaceAudio(result));
+                Selection = null;
+                bool deletedSilence = kind == DiagnosticKind.Silence && settings.SilenceDelete;
+                Status = deletedSilence
+                    ? Loc.L("Удалено: {0} участков", targets.Count)
+                    : kind == DiagnosticKind.Silence
+                        ? Loc.L("Заглушено {0} участков тишины", targets.Count)
+                        : Loc.L("Исправлено: {0} из {1}", targets.Count, targets.Count);
             }
             catch (Exception exception) { Error = Describe(exception); }
             Busy = false;
@@ -310,22 +290,17 @@ public sealed partial class StudioController : ObservableObject, IDisposable
             try
             {
                 AudioData next = await Background(() => ChannelOps.Apply(
-                    track.Audio, range, operation));
+                    operation, track.Audio, range.Lower, range.Upper));
                 Checkpoint(operation.Title);
                 // Keep edits made on other clips while the background DSP
                 // ran. Replacing Session with the detached snapshot would
-                // revert them, reset revisions, and reuse stale player caches.
-                Session = session.ReplaceAudio(track.Id, range, next);
+                // revert them and reset revisions.
+                Session = session.UpdateTrack(track.Id, t => t.ReplaceAudio(next));
                 if (operation is ChannelOperation.Width width)
                 {
-                    // Width values are written to settings only after the operation has been
-                    // applied successfully.
-                    settings = settings with
-                    {
-                        WidthPercent = width.PercentValue,
-                        WidthLowHz = width.LowHz,
-                        WidthTransitionHz = width.TransitionHz
-                    };
+                    // The width is kept for the sheet only after the operation has been applied
+                    // successfully.
+                    Diagnostics.WidthPercent = width.Amount * 100;
                 }
                 Status = Loc.L("Применено: {0}", operation.Title);
             }
@@ -333,13 +308,6 @@ public sealed partial class StudioController : ObservableObject, IDisposable
             Busy = false;
         });
     }
-    public static IReadOnlyList<ChannelOperation> MenuChannelOperations { get; } = [
-        ChannelOperation.Mono, ChannelOperation.MidSideDecode,
-        new ChannelOperation.Width(1), new ChannelOperation.DcRemove(),
-        new ChannelOperation.Phase(false),
-        new ChannelOperation.Invert(ChannelPick.Left), new ChannelOperation.Invert(ChannelPick.Right),
-        new ChannelOperation.Swap(), new ChannelOperation.RightToLeft(),
-        new ChannelOperation.LeftToRight(), new ChannelOperation.Reverse()];
     private Task GenerateTrack(string name, double duration, Func<AudioData> make)
     {
         if (Locked) return Task.CompletedTask;
@@ -455,17 +423,16 @@ public sealed partial class StudioController : ObservableObject, IDisposable
         {
             try
             {
-                AudioData audio = await Background(() => AudioData.Dismantle(
-                    AudioData.Rebuild(track.Audio, frame,
-                        new AudioData([new float[frames]], new float[frames])),
-                    FrameRange.Empty, null));
+                AudioData audio = await Background(() => AudioEdits.Paste(
+                    new AudioData(new float[frames], new float[frames]), track.Audio, frame));
                 Checkpoint(Loc.L("Вставка тишины"));
-                var next = track with { Audio = audio };
+                // Automation after the insert point moves with the audio it belongs to.
+                var next = track.ReplaceAudio(audio).RebaseAutomation(new FrameRange(frame, frame), frames);
                 Session = session.UpdateTrack(track.Id, _ => next);
                 // The new selection covers exactly the inserted silence.
                 Selection = new ClosedRange(next.Start + frame / 48_000.0,
                     next.Start + (frame + frames) / 48_000.0);
-                Status = Loc.L("Вставлено {0} тишины — клип стал длиннее", Motion.FormatDuration(seconds));
+                Status = Loc.L("Вставлено {0} тишины — клип стал длиннее", Texts.TimeLabel(seconds));
             }
             catch (Exception exception) { Error = Describe(exception); }
             Busy = false;
@@ -526,9 +493,7 @@ public sealed partial class StudioController : ObservableObject, IDisposable
         // An unchanged frame count skips the update, so small pointer moves that snap to the same
         // frame cause no property change.
         if (frames == drag.Frames) return;
-        drag.Frames = frames;
-        drag.Span = track.TrimmedSpan(drag.Edge, frames);
-        TrimDrag = drag;
+        TrimDrag = drag with { Frames = frames, Span = track.TrimmedSpan(drag.Edge, frames) };
     }
     public void EndTrim()
     {
@@ -577,12 +542,12 @@ public sealed partial class StudioController : ObservableObject, IDisposable
     }
     public void DragLane(Guid id, double dy, double rowHeight)
     {
-        if (laneDragOrigin is not { } origin || origin.Id != id) return;
+        if (laneDragOrigin is not { } origin || origin.Lane != id) return;
         // The target is computed from the lane's index at drag start and the total offset, not
         // from its current position. The session is published only when the order actually
         // changes.
         Session moved = session.MoveLane(id,
-            LaneLayout.ReorderTarget(origin.Index, dy, rowHeight, session.Lanes.Length),
+            LaneLayout.ReorderTarget(origin.From, dy, rowHeight, session.Lanes.Length),
             out bool changed);
         if (changed) Session = moved;
     }

@@ -25,7 +25,7 @@ public sealed partial class StudioController : ObservableObject, IDisposable
 			? L("Сброс эффекта: {0}", EffectPresetInfo.Title(slot.Preset))
 			: L("Параметры: {0}", EffectPresetInfo.Title(slot.Preset)), t => t with
 			{
-				Rack = t.Rack.Select(s => s.Id != slotId ? s : s with { Parameters = clean }).ToImmutableArray(),
+				Rack = t.Rack.Select(s => s.Id != slotId ? s : s with { Params = clean }).ToImmutableArray(),
 				RackBypassed = false
 			});
 		Status = L("Параметры эффекта изменены");
@@ -307,7 +307,7 @@ public sealed partial class StudioController : ObservableObject, IDisposable
 		// for nothing.
 		var options = settings ?? new AutoDuckSettings();
 		if (Locked || Session.TrackWithId(trackId) is not { } music) return Task.CompletedTask;
-		var voiceList = Session.Tracks.Where(t => t.Kind == TrackKind.Regular
+		var voiceList = Session.Tracks.Where(t => t.LaneId != music.LaneId
 			&& (voiceTrackIds is not { Count: > 0 } || voiceTrackIds.Contains(t.Id))).ToList();
 		if (voiceList.Count == 0)
 		{
@@ -319,16 +319,19 @@ public sealed partial class StudioController : ObservableObject, IDisposable
 		Status = L("Поиск речи…");
 		// The voice clips' audio, start and duration are captured now, on the caller's thread. The
 		// background work then does not read Session, which may change meanwhile.
-		var inputs = voiceList.Select(t => new WaveStudio.Core.Model.AutoDuck.Voice(t.Audio, t.Start, t.Audio.Duration)).ToList();
+		var inputs = voiceList.Select(t => new WaveStudio.Core.Model.AutoDuck.Voice(t.Audio, t.Start, t.GainDB)).ToList();
 		var start = music.Start;
 		var duration = music.Audio.Duration;
 		return Launch(() =>
 		{
-			// The rule is built inside Launch, and only then is the track changed. A failed
-			// detection adds no rule and no undo step.
-			var rule = WaveStudio.Core.Model.AutoDuck.Build(inputs, start, duration, music.Id, options);
-			ChangeTrack(trackId, L("Автоприглушение музыки"),
-				t => t with { DuckingRules = t.DuckingRules.Add(rule), DuckingEnabled = true });
+			// The envelope is built inside Launch, and only then is the track changed. A failed
+			// detection adds no envelope and no undo step.
+			var regions = WaveStudio.Core.Model.AutoDuck.SpeechRegions(inputs, options.ThresholdDB, options.HoldMS / 1000);
+			var envelope = WaveStudio.Core.Model.AutoDuck.Keyframes(regions, start, duration, options);
+			// The detection is done, so the lock is released before ChangeTrack, which refuses a
+			// locked timeline.
+			Busy = false;
+			ChangeTrack(trackId, L("Автоприглушение музыки"), t => t with { VolumeEnvelope = envelope });
 			Status = L("Автоприглушение добавлено правилом ducking.");
 			return Task.CompletedTask;
 		});
@@ -393,8 +396,6 @@ public sealed partial class StudioController : ObservableObject, IDisposable
 		// unchanged.
 		return CommitEssential(track.Id, track.EssentialSound, L("Основной звук: громкость"), true);
 	}
-
-	public static IReadOnlyList<double> EssentialTargets { get; }
 
 	public Task SetEssentialMatchLoudness(bool on)
 		=> UpdateEssential(L("автосовпадение"), s => s with { MatchLoudness = on });

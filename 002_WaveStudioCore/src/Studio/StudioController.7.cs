@@ -6,11 +6,9 @@ using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Threading.Tasks;
 using WaveStudio.Core.Audio;
-using WaveStudio.Core.Editing;
 using WaveStudio.Core.Effects;
 using WaveStudio.Core.Export;
 using WaveStudio.Core.IO;
-using WaveStudio.Core.Media;
 using WaveStudio.Core.Model;
 using WaveStudio.Core.Spectral;
 using WaveStudio.Core.Settings;
@@ -26,7 +24,7 @@ namespace WaveStudio.Core.Studio
 
         /// Trimming is Select-tool, waveform, not detailed work (Shift).
         public bool TrimEnabled(bool detailed) => !detailed && timelineTool != TimelineTool.Razor &&
-            (!spectralView || spectralTool == SpectralTool.SelectContent || timelineTool == TimelineTool.Move);
+            (!spectralView || spectralTool == SpectralTool.Rectangle || timelineTool == TimelineTool.Move);
 
         /// Envelopes are editable with the Select tool, on the waveform or with the spectral rectangle tool.
         public bool EnvelopesEditable => timelineTool == TimelineTool.Select &&
@@ -44,7 +42,7 @@ namespace WaveStudio.Core.Studio
             {
                 laneSelecting = true;
                 Stop();
-                if (laneId is { } id) { SelectedId = null; SelectLane(id, extending: false); }
+                if (laneId is { } id) { SelectedId = null; SelectLane(id, clip: false); }
             }
             // Times are clamped to the timeline first and then snapped.
             double Time(double t) => Snapped(Math.Min(TimelineDuration, Math.Max(0, t)));
@@ -102,7 +100,7 @@ namespace WaveStudio.Core.Studio
                 Cursor = Snapped(Math.Min(session.Duration, Math.Max(0, p.Time)));
                 return;
             }
-            else if (spectralView && spectralTool != SpectralTool.SelectContent &&
+            else if (spectralView && spectralTool != SpectralTool.Rectangle &&
                      timelineTool != TimelineTool.Move && !gestureMoving)
             {
                 // The spectrogram has its own selection tools, except while the Move tool is active
@@ -182,7 +180,7 @@ namespace WaveStudio.Core.Studio
             // The razor cuts here, on release, even when the drag only placed the cut point.
             if (timelineTool == TimelineTool.Razor) { Split(); }
             if (gestureMoving) { EndTrackDrag(); }
-            if (gestureSelecting && spectralView && spectralTool != SpectralTool.SelectContent)
+            if (gestureSelecting && spectralView && spectralTool != SpectralTool.Rectangle)
             {
                 FinishSpectralShape();
             }
@@ -202,7 +200,7 @@ namespace WaveStudio.Core.Studio
         // MARK: export
 
         /// The export dialog is open.
-        public bool ShowExport => showExport;
+        public bool ShowExport { get => showExport; set => Set(ref showExport, value); }
 
         /// Only the selected clip rather than the whole project.
         public bool ExportSelection { get => exportSelection; set => Set(ref exportSelection, value); }
@@ -348,15 +346,6 @@ namespace WaveStudio.Core.Studio
 
         public bool MatchProcessAudio { get => matchProcessAudio; set { if (Set(ref matchProcessAudio, value)) { RaiseDerived(); } } }
 
-        /// The loudness targets the matching picker offers.
-        public static IReadOnlyList<LoudnessTarget> MatchTargets { get; } = new[]
-        {
-            LoudnessTarget.Cinema,
-            LoudnessTarget.PodcastBroadcast,
-            LoudnessTarget.Spotify,
-            LoudnessTarget.AppleMusic,
-        };
-
         /// Something measurable to apply: not while measuring, and only on an unlocked timeline.
         public bool CanApplyMatchLoudness => !matchMeasuring && !matchEntries.IsEmpty && !Locked;
 
@@ -370,9 +359,7 @@ namespace WaveStudio.Core.Studio
 
         /// One row per track for the matching dialog.
         public IReadOnlyList<MatchLoudnessRow> MatchLoudnessRows => session.Tracks
-            .Select(track => new MatchLoudnessRow(track,
-                                                  matchEntries.TryGetValue(track.Id, out var entry) ? entry : null,
-                                                  matchProcessAudio)).ToList();
+            .Select(BuildMatchRow).ToList();
 
         /// Decode every track off the main actor and merge each one's reading as it lands, so the dialog
         /// has something to show before the last track is done; a new run cancels the previous one.
@@ -471,8 +458,7 @@ namespace WaveStudio.Core.Studio
         {
             if (SelectedTrack?.EssentialSound is not { } settings) { return Task.CompletedTask; }
             var amount = EssentialValue(option, settings);
-            amount.Enabled = enabled;
-            var value = amount;
+            var value = amount with { Enabled = enabled };
             return UpdateEssential(EssentialOptionTitle(option, settings), s => WithValue(s, option, value));
         }
 
@@ -484,8 +470,7 @@ namespace WaveStudio.Core.Studio
             var current = EssentialValue(option, settings);
             // Worked example: an amount of 0.347 becomes 3.47 × 10, rounds to 3, and is stored as
             // 0.3.
-            current.Amount = Num.Rounded(amount * 10) / 10;
-            var value = current;
+            var value = current with { Amount = Num.Rounded(amount * 10) / 10 };
             return UpdateEssential(EssentialOptionTitle(option, settings), s => WithValue(s, option, value));
         }
 
@@ -548,38 +533,34 @@ namespace WaveStudio.Core.Studio
             {
                 try
                 {
+                    double? matched = null;
                     if (needsMatch)
                     {
-                        var peaks = (await Background(() => LoudnessMeasurer.MeasurePeakPair(track))).Peaks;
-                        // Between the await and this check the track may have been removed, the
-                        // timeline locked, or its Essential Sound settings replaced. The change is
+                        // The loudness is read from the track snapshot taken before the await,
+                        // rendered through the chain this change derives.
+                        var rack = EssentialSoundEngine.Apply(settings, previous, track.Rack).Rack;
+                        matched = await Background(() => EssentialSoundEngine.MatchedGain(track with { Rack = rack }, settings.TargetLUFS));
+                        // Between the await and this check the track may have been removed, a
+                        // recording started, or its Essential Sound settings replaced. The change is
                         // dropped unless the settings are still the exact `previous` instance this
                         // commit started from, so a stale analysis never overwrites a newer edit.
-                        if (Locked || session.TrackWithId(id) is not { } current ||
+                        if (Transport.Recording || session.TrackWithId(id) is not { } current ||
                             !ReferenceEquals(current.EssentialSound, previous)) { return; }
-                        // The loudness reading comes from the track snapshot taken before the
-                        // await. Peaks arrive as a pair, with index 0 stored as the left true peak
-                        // and 1 as the right.
-                        settings = settings with { IntegratedLoudnessDB = track.Audio.IntegratedLoudness,
-                                                   TruePeakDB = peaks[0], RightTruePeakDB = peaks[1] };
                     }
-                    double? humHz = null;
+                    int? humHz = null;
                     if (needsHum)
                     {
-                        humHz = await Background(() => {
-                                  var regions = AutoDuck.ClipRegions(track);
-                                  return EssentialSoundEngine.DetectHum(track.Audio, regions);
-                              });
+                        humHz = await Background(() => EssentialSoundEngine.DetectHum(track.Audio));
                         // This is the same staleness guard after hum detection. Both awaits need
                         // it because either one can outlast another edit.
-                        if (Locked || session.TrackWithId(id) is not { } current ||
+                        if (Transport.Recording || session.TrackWithId(id) is not { } current ||
                             !ReferenceEquals(current.EssentialSound, previous)) { return; }
                         settings = settings with { HumFrequency = humHz };
                     }
                     var result = EssentialSoundEngine.Apply(settings, previous, track.Rack);
                     Stop();
                     Checkpoint(name);
-                    StoreEssential(id, result, previous, null);
+                    StoreEssential(id, result, previous, matched);
                     Status = settings == null ? Loc.L("Основной звук сброшен") : Loc.L("Основной звук обновлён");
                 }
                 catch (Exception exception) { Error = Describe(exception); }
@@ -608,12 +589,12 @@ namespace WaveStudio.Core.Studio
                 if (result.Settings?.Pan is { } pan) { track = track with { Pan = pan }; }
                 else if (previous?.Pan is not null) { track = track with { Pan = 0 }; }
                 // A ducking change drops the track's volume automation.
-                if (ducking.Cleared) { track = track with { VolumeEnvelope = ImmutableArray<AutomationPoint>.Empty }; }
+                if (ducking.On || ducking.Off) { track = track with { VolumeEnvelope = ImmutableArray<AutomationPoint>.Empty }; }
                 return track;
             });
             // Ducking is re-derived later through Defer, tagged with the edit counter current at
             // this store.
-            if (ducking.Changed) { EssentialDuckingChanged(new[] { id }, editCounter); }
+            if (ducking.On || ducking.Off) { EssentialDuckingChanged(new[] { id }, editCounter); }
         }
 
         /// <summary>
@@ -647,13 +628,13 @@ namespace WaveStudio.Core.Studio
             }
             var settings = new AutoDuckSettings();
             // Voices are collected on the calling thread before any background work. A voice
-            // counts as silent when the track is muted or an enabled rack slot sends SetMute.
-            var voices = session.Tracks.Where(t => t.EssentialSound?.Type == SoundType.Dialogue)
-                .Select(t => new AutoDuck.Voice(t.Id, t.Audio, TrackRenderer.FaderGain(t),
-                    t.Muted || t.Rack.Any(s => s.Message is EffectMessage.SetMute && s.Enabled),
-                    AutoDuck.ClipRegions(t))).ToList();
-            // Only tracks with PlaybackDuck equal to 0 receive the voice info.
-            var targets = session.Tracks.Where(t => t.PlaybackDuck == 0)
+            // counts as silent when its track or lane is muted, and is left out; its clip and lane
+            // gain scale the threshold.
+            var voices = session.Tracks.Where(t => t.EssentialSound?.Type == SoundType.Dialogue && !session.IsMuted(t))
+                .Select(t => new WaveStudio.Core.Model.AutoDuck.Voice(t.Audio, t.Start,
+                    t.GainDB + (session.LaneFor(t)?.GainDB ?? 0))).ToList();
+            // Only the ducked tracks receive the voice info.
+            var targets = session.Tracks.Where(t => ducked.Contains(t.Id))
                 .Select(t => (Id: t.Id, Start: t.Start, Duration: t.Audio.Duration)).ToList();
             Stop();
             Busy = true;
@@ -662,13 +643,17 @@ namespace WaveStudio.Core.Studio
             {
                 try
                 {
-                    var infos = await Background(() => TrackRenderer.VoiceActivityByTrack(voices, settings));
-                    AutoDuck.ApplyVoiceInfo(infos, targets);
-                    var changes = await Background(() => AutoDuck.Edits(infos, session, settings, ducked));
+                    var regions = await Background(() => WaveStudio.Core.Model.AutoDuck.SpeechRegions(voices, settings.ThresholdDB, settings.HoldMS / 1000));
+                    // An empty envelope would erase the track's volume automation, so it is left
+                    // out.
+                    var changes = await Background(() => targets
+                        .Select(target => (target.Id, Envelope: WaveStudio.Core.Model.AutoDuck.Keyframes(regions, target.Start, target.Duration, settings)))
+                        .Where(change => !change.Envelope.IsEmpty).ToList());
                     // The edits are applied to the session as it stands after both awaits. A null
                     // result from TryUpdateSession means nothing was stored, so the success status
                     // is skipped. With a step number, the undo label names the step.
-                    if (Locked || TryUpdateSession(changes.Select(change => change.ApplyingTo(session)).ToArray(),
+                    if (Transport.Recording || TryUpdateSession(changes.Select(change => session.TrackWithId(change.Id) is { } track
+                            ? track with { VolumeEnvelope = change.Envelope } : null).OfType<Track>().ToArray(),
                         step is { } n ? Loc.L("ReplaceAutomation {0}", n) : Loc.L("Приглушение")) == null) { return; }
                     // The count is the number of tracks asked for, not how many actually changed.
                     Status = Loc.L("Приглушение: к {0} дорожкам", ducked.Count);

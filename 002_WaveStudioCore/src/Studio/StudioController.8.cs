@@ -9,7 +9,6 @@ using WaveStudio.Core.Audio;
 using WaveStudio.Core.Dsp;
 using WaveStudio.Core.Effects;
 using WaveStudio.Core.Export;
-using WaveStudio.Core.Ffmpeg;
 using WaveStudio.Core.IO;
 using WaveStudio.Core.Model;
 using WaveStudio.Core.Spectral;
@@ -18,6 +17,10 @@ namespace WaveStudio.Core.Studio;
 
 public sealed partial class StudioController : ObservableObject, IDisposable
 {
+    /// <summary>
+    /// These names are the command-state properties that change together. Each one must match an
+    /// existing property name, or its change notification will not update any binding.
+    /// </summary>
     static readonly string[] CommandFlags =
     [
         "CanNewProject", "CanOpen", "CanSave", "CanExport", "CanUndo", "CanRedo", "UndoTitle", "RedoTitle", "CanCopy",
@@ -91,14 +94,7 @@ public sealed partial class StudioController : ObservableObject, IDisposable
         Busy = true; Status = heal ? Loc.L("Спектральное восстановление…") : Loc.L("Ослабление области…");
         return Launch(async () =>
         {
-            // Each region's outcome is gathered during the repair and summarised afterwards, so
-            // the notice can report filled and untouched regions.
-            await RunDspAsync(title, track, data => { var outcomes = new List<RepairOutcome>();
-                var result = SpectralRepair.Repair(data, mask, mode, (i, o) => outcomes.Add(new RepairOutcome(i, o)));
-                spectralSummary = SpectralRepair.Summarise(outcomes); return result; }, false);
-            // The notice appears only when a summary was produced for this run.
-            if (spectralSummary is { } summary) ShowNotice(Loc.L("Заполнено областей: {0}; оставлены без изменений: {1}.",
-                summary.Repaired, summary.Rejected.Length));
+            await RunDspAsync(title, track, data => SpectralRepair.Repair(data, mask, mode), false);
             await RecolorLiveSpectrogram(track);
         }); }
 
@@ -137,7 +133,7 @@ public sealed partial class StudioController : ObservableObject, IDisposable
         // never counts as limited.
         bool limited = peak.GetValueOrDefault(double.NegativeInfinity) > LoudnessTargetInfo.Ceiling(matchTarget) + 0.05;
         return new MatchLoudnessRow(track.Id, track.Name,
-            entry is null ? "…" : Fmt.Minus(entry.Measurement.Lufs, 1, false),
+            entry is null ? "…" : Fmt.Minus(entry.Measurement.Lufs ?? double.NegativeInfinity, 1, false),
             entry is null ? "…" : Fmt.Minus(entry.Measurement.TruePeak, 1, false),
             gain is { } gainDb ? Fmt.Minus(gainDb, 1, true) + " dB" : "—",
             matchProcessAudio && limited ? Loc.L("лимитер") : peak is { } resulting ? Fmt.Minus(resulting, 1, false) : "—",

@@ -18,11 +18,6 @@ public sealed partial class StudioController:ObservableObject,IDisposable{
     private string analysisFailure;
     private string analysisKey;
     private System.Threading.CancellationTokenSource analysisCancellation;
-    /// <summary>
-    /// These names are the command-state properties that change together. Each one must match an
-    /// existing property name, or its change notification will not update any binding.
-    /// </summary>
-    private static readonly string[] CommandFlags=["CanNewProject","CanOpen","CanSave","CanExport","CanUndo","CanRedo","CanCopy","CanPaste","CanSelectAll","CanNewLane","CanSplit","CanDuplicateClip","CanDuplicateLane","CanRemoveClip","CanMoveLaneUp","CanMoveLaneDown","CanToggleAutoCrossfade","CanSetEssentialType","CanResetEssentialSound","CanOpenAutoDuck","CanClearEnvelopes","CanBounce","CanSwitchMode","CanZoomIn","CanZoomOut","CanZoomToSelection","CanAmplitudeZoomIn","CanAmplitudeZoomOut","CanShowSpectralTools","CanToggleEnvelopes","CanAddMarker","CanExportMarkerRanges","CanExportMarkerCsv","CanGoToMarker","CanEdit","CanApplyEffect","CanReduceNoise","CanMatchLoudness","CanTimePitch","CanRepairSpectral","CanApplyChannelOperation","CanScanDiagnostics","CanFixSelectedFindings","CanFixAllFindings","CanClearSpectralMask","CanSaveFavorite","CanApplyFavorite","CanManageFavorites","CanBatch","CanAddRackEffect","CanFlattenRack","CanGenerate","CanInsertSilence","CanSeekToStart","CanStop","CanPlay","CanRecord","CanToggleLoop","PlayButtonTitle","RecordButtonTitle"];
     private readonly WaveStudio.Core.Audio.IAudioPlatform platform;
     private readonly WaveStudio.Core.Studio.IUiDispatcher dispatcher;
     private readonly WaveStudio.Core.Studio.IUserInteraction interaction;
@@ -65,12 +60,11 @@ public sealed partial class StudioController:ObservableObject,IDisposable{
     private CancellationTokenSource matchCancellation;
     public Core.Navigation.NavigationViewport Viewport{get;set;}=new();
     private TrimDrag? trimDrag;
-    private (Guid Track,int Lane)? laneDragOrigin;
+    private (Guid Lane,int From)? laneDragOrigin;
     private StudioSettings settings;
     private WaveStudio.Core.Model.Session session=new();
     private double zoom=1;
     bool busy,dirty;string status=Loc.L("Готово#ready"),error,projectPath;
-    RecoveryCopy recoverySlot;
     private Guid recoveryGeneration=Guid.NewGuid();
     bool recordingTask;
     CancellationTokenSource countdown;
@@ -87,7 +81,6 @@ public sealed partial class StudioController:ObservableObject,IDisposable{
     private int editCounter,autosavedCounter;
     private bool autosaveInFlight;
     private int pendingWork;
-    private static readonly string[] derived;
     public const int RecentLimit=10;
     public const int RackLimit=8;
     private BatchProcessing batch;
@@ -207,7 +200,7 @@ public sealed partial class StudioController:ObservableObject,IDisposable{
     public bool CanShowSpectralTools=>spectralView && editorMode!=EditorMode.Mixer;
     public bool CanToggleEnvelopes=>editorMode!=EditorMode.Mixer;
     public bool CanAddMarker=>!Locked && HasClips;
-    public bool CanExportMarkerRanges=>!Locked && HasClips && session.Markers.Any(m=>m.Range is not null);
+    public bool CanExportMarkerRanges=>!Locked && HasClips && session.Markers.Any(m=>m.End is not null);
     public bool CanExportMarkerCsv=>!Locked && !session.Markers.IsEmpty;
     public bool CanGoToMarker=>!Locked;
     public bool CanEdit=>!Locked && HasClip;
@@ -255,7 +248,6 @@ public sealed partial class StudioController:ObservableObject,IDisposable{
     public void SetSelectedLaneColor(int color){if(selectedLaneId is {} id)SetLaneColor(id,color);}
     public void OpenEffectsSheet(EffectsSheet sheet)=>EffectsSheet=sheet;
     public static IReadOnlyList<string> LaneColorNames=>[Loc.L("Зелёный"),Loc.L("Голубой"),Loc.L("Оранжевый"),Loc.L("Красный"),Loc.L("Лавандовый"),Loc.L("Жёлтый"),Loc.L("Бирюзовый"),Loc.L("Пурпурный")];
-    public static IReadOnlyList<EffectPreset> RackMenuPresets{get;}
     /// <summary>
     /// Playback stops and the time selection is cleared whenever a different clip is selected.
     /// </summary>
