@@ -53,6 +53,7 @@ public sealed partial class StudioController : ObservableObject, IDisposable
         "BatchRackSummary", "SavedInputMissing", "MatchLoudnessRows", "CanApplyMatchLoudness", "SelectionScopeText",
         "AutoDuckVoiceChoices", "BatchSources", "CanStartBatch", "DefaultFavoriteName", "TimePitchScopeText",
         "ExportSelectedTrackHelp", "MatchCeilingLabel", "MatchLoudnessHint", "EnvelopesEditable", "SavedOutputMissing",
+        "LoopText", "SelectionFormatted", "SelectedLength", "FrequencySelection", "TotalLength", "TrackOffsetText",
         .. CommandFlags
     ];
 

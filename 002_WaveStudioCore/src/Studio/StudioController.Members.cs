@@ -241,4 +241,212 @@ public sealed partial class StudioController
             Status = Loc.L("Громкость обработана ({0}): дорожек {1}", LoudnessTargetInfo.Title(target), results.Count);
         });
     }
+
+    // --- The members the window calls ---
+
+    /// <summary>The first work of a started window: the copy a crash left behind is offered first; unless it
+    /// is restored, the files given to the program open, or the demo with <paramref name="demo"/>.</summary>
+    public async Task Startup(IReadOnlyList<string> paths, bool demo)
+    {
+        if (HasRecovery && await OfferRecovery()) return;
+        if (paths.Count > 0) await Open(paths);
+        else if (demo) await LoadDemo();
+    }
+
+    public bool CanLearnNoise => !Locked && HasClip && selection is not null;
+    public bool CanExportSelection => !Locked && HasClips && selection is not null;
+
+    /// <summary>The selected clip in the waveform editor, the selected lane elsewhere — what
+    /// <see cref="IsolatedExportSession"/> exports.</summary>
+    public bool CanExportSelectedTrack => !Locked && (editorMode == EditorMode.Waveform ? HasClip : SelectedLane is not null);
+
+    public bool CanRemoveLane => !Locked && SelectedLane is not null;
+    public bool CanSetLaneColor => !Locked && SelectedLane is not null;
+
+    /// <summary>The view keeps the playhead in sight while the transport runs, when the settings ask for it.</summary>
+    public bool ShouldFollowPlayhead => settings.FollowPlayhead && (Transport.Playing || Transport.Recording);
+
+    public void SeekToStart() => Seek(0);
+
+    public void ToggleLoop()
+    {
+        if (Locked) return;
+        Loop = !loop;
+        OnPropertyChanged(nameof(LoopText));
+    }
+
+    /// <summary>The loop note after the project length; empty while playback does not loop.</summary>
+    public string LoopText => loop ? Loc.L("  ·  повтор") : "";
+
+    public void ToggleMetronome() => Metronome = !metronome;
+
+    /// <summary>Sets the project's tempo and beats per bar, held to the ranges the beat grid accepts.</summary>
+    public void SetTempo(double tempo, int beatsPerBar)
+    {
+        if (Locked) return;
+        var grid = new BeatGrid(tempo, beatsPerBar);
+        if (grid.Tempo == session.Tempo && grid.BeatsPerBar == session.BeatsPerBar) return;
+        Stop();
+        Checkpoint(Loc.L("Темп и размер"));
+        Session = session with { Tempo = grid.Tempo, BeatsPerBar = grid.BeatsPerBar };
+        Status = Loc.L("Темп {0} BPM, {1}/4", Fmt.F(grid.Tempo, 0), grid.BeatsPerBar);
+    }
+
+    public void CycleTimeFormat() => TimeFormat = TimeFormat.Next();
+
+    public void ClearSelection() => Selection = null;
+
+    /// <summary>The selection's start and end in the chosen time format; empty without a selection.</summary>
+    public string SelectionFormatted => selection is { } range
+        ? TimeFormatter.Format(range.Lower, TimeFormat, session.Grid) + " – " + TimeFormatter.Format(range.Upper, TimeFormat, session.Grid)
+        : "";
+
+    /// <summary>The selection's length in the chosen time format; empty without a selection.</summary>
+    public string SelectedLength => selection is { } range ? TimeFormatter.Duration(range.Length, TimeFormat, session.Grid) : "";
+
+    /// <summary>The spectral band of the selection, in hertz; empty without one.</summary>
+    public string FrequencySelection => freqSelection is { } band
+        ? Loc.L("{0} – {1} Гц", Fmt.F(band.Lower, 0), Fmt.F(band.Upper, 0))
+        : "";
+
+    /// <summary>The project's length in the chosen time format.</summary>
+    public string TotalLength => Loc.L("Всего {0}", TimeFormatter.Duration(session.Duration, TimeFormat, session.Grid));
+
+    /// <summary>Where the selected clip starts on the timeline; empty with no clip selected.</summary>
+    public string TrackOffsetText => SelectedTrack is { } track
+        ? Loc.L("клип с {0}", TimeFormatter.Format(track.Start, TimeFormat, session.Grid))
+        : "";
+
+    public void ZoomIn() => Zoom = Math.Min(32, zoom * 2);
+
+    public void ZoomOut() => Zoom = Math.Max(1, zoom / 2);
+
+    /// <summary>Zooms so that the selection, or else the selected clip, fills the view, and pins its start
+    /// to the left edge.</summary>
+    public void ZoomToSelection()
+    {
+        var target = selection ?? (SelectedTrack is { } track ? new ClosedRange(track.Start, track.End) : null);
+        if (target is not { } range) return;
+        Zoom = Math.Clamp(TimelineDuration / Math.Max(range.Length, 1e-3), 1, 32);
+        ZoomFocus = new ZoomFocus(range.Lower, 0);
+    }
+
+    /// <summary>The whole project in view.</summary>
+    public void ZoomToFit()
+    {
+        Zoom = 1;
+        ZoomFocus = new ZoomFocus(0, 0);
+    }
+
+    /// <summary>Steps the waveform's vertical zoom through <see cref="NavigationMath.AmplitudeZooms"/>.</summary>
+    public void ChangeAmplitudeZoom(bool zoomIn)
+    {
+        var steps = NavigationMath.AmplitudeZooms;
+        AmplitudeZoom = zoomIn
+            ? steps.FirstOrDefault(step => step > amplitudeZoom, steps[^1])
+            : steps.LastOrDefault(step => step < amplitudeZoom, steps[0]);
+    }
+
+    /// <summary>A click on the ruler puts the playhead there; playback goes on from it.</summary>
+    public void RulerClick(double time) => Seek(Snapped(time));
+
+    /// <summary>Heals the spectral selection from its surroundings, or attenuates it by <see cref="SpectralAttenuation"/>.</summary>
+    public Task RepairArea(bool heal)
+        => RepairSpectral(heal ? SpectralRepairMode.Heal : SpectralRepairMode.Attenuate(spectralAttenuation));
+
+    public void ClearSpectralMask()
+    {
+        SpectralMask = new SpectralMask();
+        SpectralMaskTrackId = null;
+    }
+
+    /// <summary>
+    /// Exports every marker range to its own file in a chosen folder, with the export sheet's
+    /// settings. Files already there are replaced only when the user says so; otherwise the new
+    /// ones are numbered beside them.
+    /// </summary>
+    public async Task ExportMarkerRanges()
+    {
+        if (!CanExportMarkerRanges) return;
+        if (await interaction.PickFolder(Loc.L("Папка для диапазонов маркеров"), Loc.L("Экспортировать")) is not { } directory) return;
+        var options = ExportOptions;
+        var snapshot = session;
+        bool replace = false;
+        if (MarkerExport.Existing(snapshot, directory, options) is { Count: > 0 } existing)
+        {
+            int choice = await interaction.Ask(Loc.L("Заменить существующие файлы?"),
+                Loc.L("В папке уже есть файлы с такими именами: {0}.", existing.Count),
+                [Loc.L("Заменить"), Loc.L("Сохранить рядом"), Loc.L("Отмена")]);
+            if (choice is not (0 or 1)) return;
+            replace = choice == 0;
+        }
+        SaveExportDefaults();
+        ShowExport = false;
+        Busy = true;
+        Status = Loc.L("Экспорт…");
+        await Launch(async () =>
+        {
+            try
+            {
+                var files = await Background(() => MarkerExport.Export(snapshot, directory, options, replace));
+                Status = Loc.L("Экспортировано файлов: {0} в «{1}»", files.Count, Path.GetFileName(Path.TrimEndingDirectorySeparator(directory)));
+                // Files are revealed only after a successful export.
+                interaction.Reveal(files);
+            }
+            catch (Exception e)
+            {
+                Error = Describe(e);
+                Status = Loc.L("Ошибка экспорта");
+            }
+        });
+    }
+
+    /// <summary>Writes the markers as a CSV table, in the conventions of the current culture.</summary>
+    public async Task ExportMarkerCsv()
+    {
+        if (!CanExportMarkerCsv) return;
+        var path = await interaction.PickFileToSave(Loc.L("Экспорт маркеров"), [new FileFilter("CSV", ["csv"])], Title + ".csv");
+        if (path is null) return;
+        try
+        {
+            File.WriteAllText(path, MarkerExport.Csv(session.Markers, System.Globalization.CultureInfo.CurrentCulture));
+            Status = Loc.L("Маркеры экспортированы: {0}", session.Markers.Length);
+        }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException)
+        {
+            Error = Describe(e);
+        }
+    }
+
+    /// <summary>
+    /// Mixes the project — or the selected time range — down to a new clip on a new lane, without
+    /// the master gain. The mix is rendered off the UI thread; the memory cap is checked against
+    /// the session as it stands when the mix is done.
+    /// </summary>
+    public Task Bounce()
+    {
+        if (!CanBounce) return Task.CompletedTask;
+        if (!session.CanAddLane || !session.CanAddClip)
+        {
+            Error = Loc.L("Достигнут предел проекта: {0} дорожек и {1} клипов.", 32, 256);
+            return Task.CompletedTask;
+        }
+        Stop();
+        var snapshot = session;
+        var range = selection;
+        var name = Loc.L("Сведение");
+        int color = session.Lanes.Length % 8;
+        Busy = true;
+        Status = Loc.L("Сведение…");
+        return Launch(async () =>
+        {
+            var track = await Background(() => Mixdown.Track(snapshot, range, name, color));
+            if (session.Bytes + track.Audio.Bytes > Session.MemoryLimit)
+                throw new StudioException(Loc.L("Недостаточно памяти проекта для новой дорожки."));
+            Checkpoint(Loc.L("Свести в новую дорожку"));
+            Session = session.AppendOnNewLane(track, out var id);
+            SelectedId = id;
+            Status = Loc.L("Сведено в «{0}»: {1}", name, Texts.TimeLabel(track.Audio.Duration));
+        });
+    }
 }
