@@ -58,7 +58,7 @@ public sealed class ProcessingSheetContent : SheetContent
                     // Center is read, changed and written back as a whole; this assumes the setter
                     // must be called so the change is stored.
                     var settings = d.Center;
-                    settings.Mode = m;
+                    settings = settings with { Mode = m };
                     d.Center = settings;
                 });
                 // Without this, the segmented choice would stay on its first value after
@@ -66,8 +66,8 @@ public sealed class ProcessingSheetContent : SheetContent
                 updates.Add(a => mode.Value = d.Center.Mode);
                 stack.Children.Add(mode);
                 NumberField low = new(0, 70), high = new(0, 70);
-                low.Committed += v => { var settings = d.Center; settings.LowHz = v; d.Center = settings; };
-                high.Committed += v => { var settings = d.Center; settings.HighHz = v; d.Center = settings; };
+                low.Committed += v => { var settings = d.Center; settings = settings with { LowHz = v }; d.Center = settings; };
+                high.Committed += v => { var settings = d.Center; settings = settings with { HighHz = v }; d.Center = settings; };
                 updates.Add(_ => { low.Value = d.Center.LowHz; high.Value = d.Center.HighHz; });
                 Ui.AutomationHelp(low, Loc.L("от"));
                 Ui.AutomationHelp(high, Loc.L("до"));

@@ -92,7 +92,7 @@ public sealed class SelectionBar : Border
         // One handler refreshes every selection readout, because the text depends on the
         // selection, the frequency selection, the time format and the session; the selected row
         // and the placeholder are always shown one at a time.
-        watch.On(delegate { start.Value = c.Selection?.Start ?? 0; end.Value = c.Selection?.End ?? 0; formatted.Text = c.SelectionFormatted; length.Text = c.SelectedLength; frequencies.Text = c.FrequencySelection; selected.IsVisible = c.Selection is not null; none.IsVisible = c.Selection is null; total.Text = $"{c.TotalLength}  {c.TrackOffsetText}{c.LoopText}"; }, "Selection", "FreqSelection", "TimeFormat", "Session");
+        watch.On(delegate { start.Value = c.Selection?.Lower ?? 0; end.Value = c.Selection?.Upper ?? 0; formatted.Text = c.SelectionFormatted; length.Text = c.SelectedLength; frequencies.Text = c.FrequencySelection; selected.IsVisible = c.Selection is not null; none.IsVisible = c.Selection is null; total.Text = $"{c.TotalLength}  {c.TrackOffsetText}{c.LoopText}"; }, "Selection", "FreqSelection", "TimeFormat", "Session");
         watch.On(delegate { IsEnabled = !c.Locked; }, "Locked");
     }
 }

@@ -29,12 +29,12 @@ public sealed class EmptyState : Panel, IWorkspace
         };
         var title = UI.Label(L("Новый проект"), 22, weight: FontWeight.Medium);
         title.HorizontalAlignment = HorizontalAlignment.Center;
-        var open = UI.Button(L("Открыть аудио"), c.OpenPanel, "folder", accent: true, size: 13);
-        var record = UI.Button(L("Записать"), c.Record, "mic", size: 13);
+        var open = UI.Button(L("Открыть аудио"), () => c.OpenPanel(), "folder", accent: true, size: 13);
+        var record = UI.Button(L("Записать"), () => c.Record(), "mic", size: 13);
         var row = UI.Row(12, open, record);
         row.HorizontalAlignment = HorizontalAlignment.Center;
         // A flat button holding a text label acts as a link, and the hand cursor marks it as one.
-        var demo = UI.Flat(UI.Label(L("Демо-проект"), 12, Paint.Accent), c.LoadDemo);
+        var demo = UI.Flat(UI.Label(L("Демо-проект"), 12, Paint.Accent), () => c.LoadDemo());
         demo.HorizontalAlignment = HorizontalAlignment.Center;
         demo.Cursor = new Cursor(StandardCursorType.Hand);
         // Opening a link goes through the controller so that a failure can be reported instead of
