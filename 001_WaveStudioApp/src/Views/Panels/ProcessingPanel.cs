@@ -63,12 +63,13 @@ public sealed class ProcessingPanel : ControllerView
         clipProperties = new ContentControl();
         var tiles = Ui.Columns(4, 6, 6,
             [EditTile(EditAction.Normalize), EditTile(EditAction.Reverse), EditTile(EditAction.FadeIn), EditTile(EditAction.FadeOut)]);
-        var clipCommands = Ui.Columns(3, 6, 6,
-        [
-            Ui.Button(Loc.L("Дублировать клип"), duplicateClip, wide: true, small: true),
-            Ui.Button(EditActionInfo.Title(EditAction.Trim), cropClip, wide: true, small: true),
-            Ui.Button(Loc.L("Удалить клип"), removeClip, wide: true, small: true),
-        ]);
+        var clipCommands = Ui.VStack(6,
+            Ui.Columns(2, 6, 6,
+            [
+                Ui.Button(Loc.L("Дублировать клип"), duplicateClip, wide: true, small: true),
+                Ui.Button(Loc.L("Удалить клип"), removeClip, wide: true, small: true),
+            ]),
+            Ui.Button(EditActionInfo.Title(EditAction.Trim), cropClip, wide: true, small: true));
 
         // Усиление: пик клипа, область действия и величина в дБ.
         peak = Ui.Text("", 11, PanelBrushes.Accent, FontWeight.Normal, true);
