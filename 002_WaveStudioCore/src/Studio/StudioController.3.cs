@@ -319,7 +319,7 @@ public sealed partial class StudioController : ObservableObject, IDisposable
 				if (Transport.Playing)
 				{
 					Status = looping
-						? Loc.L("Петля: {0} – {1}#start - end", Texts.TimeLabel(range.Lower), Texts.TimeLabel(range.Upper))
+						? Loc.L("Петля: {0} – {1}#start-end", Texts.TimeLabel(range.Lower), Texts.TimeLabel(range.Upper))
 						: Loc.L("Воспроизведение{0}", "");
 				}
 				RaiseDerived();
