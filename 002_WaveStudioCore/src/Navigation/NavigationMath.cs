@@ -9,7 +9,7 @@ public static class NavigationMath
     /// <summary>
     /// The dB marks of the amplitude scale at a zoom: each mark's level and its distance from the
     /// centre line as a fraction of the half height, only the marks inside the view and at least
-    /// <paramref name="minimumSpacing"/> pixels from the previous one, from 0 dB down.
+    /// <paramref name="minimumSpacing"/> pixels from the previous one and from the centre line, from 0 dB down.
     /// </summary>
     public static IEnumerable<(int Db, double Fraction)> AmplitudeMarks(double zoom, double halfHeight, double minimumSpacing)
     {
@@ -18,6 +18,8 @@ public static class NavigationMath
         {
             var fraction = Math.Pow(10, db / 20.0) * zoom;
             if (fraction > 1) continue;
+            // Marks closer to the centre line than the spacing would crowd its own label.
+            if (fraction * halfHeight < minimumSpacing) yield break;
             if (last is { } previous && (previous - fraction) * halfHeight < minimumSpacing) continue;
             last = fraction;
             yield return (db, fraction);
