@@ -1,10 +1,12 @@
-// SCAFFOLD: replaced by the real dispatcher (issue "The start").
+using Avalonia.Threading;
 using WaveStudio.Core.Studio;
 
 namespace WaveStudio.App.Services;
 
+/// <summary>The controller's UI thread: Avalonia's dispatcher.</summary>
 public sealed class AvaloniaUiDispatcher : IUiDispatcher
 {
-    public bool CheckAccess() => throw new NotImplementedException("SCAFFOLD");
-    public void Post(Action action) => throw new NotImplementedException("SCAFFOLD");
+    public bool CheckAccess() => Dispatcher.UIThread.CheckAccess();
+
+    public void Post(Action action) => Dispatcher.UIThread.Post(action);
 }

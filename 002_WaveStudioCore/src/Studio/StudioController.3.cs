@@ -117,7 +117,7 @@ public sealed partial class StudioController : ObservableObject, IDisposable
 		var files = await interaction.PickFilesToOpen(
 			Loc.L("Открыть аудио или проект"),
 			[FileFilter.AudioAndProjects, FileFilter.Audio, FileFilter.Projects], true);
-		if (files.Count == 0) return;
+		if (files is null || files.Count == 0) return;
 		await Open(files);
 	}
 
