@@ -11,7 +11,10 @@ public static class AppPaths
         : OperatingSystem.IsMacOS()
             ? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile),
                 "Library", "Application Support", "Wave Studio (Windows port)")
-            : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Wave Studio");
+            // Create: without it the path is empty where ~/.config does not exist yet, and the
+            // files would land in the working folder.
+            : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData,
+                Environment.SpecialFolderOption.Create), "Wave Studio");
     /// <summary>
     /// The local folder differs from the roaming data folder only on Windows.
     /// </summary>
