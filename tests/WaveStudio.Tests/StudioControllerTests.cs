@@ -575,9 +575,10 @@ public class StudioControllerTests
         Assert.True(h.C.Transport.Playing);
         await Task.Delay(150);
         Assert.True(h.C.Playhead > 0);
-        for (var waited = 0; h.C.Transport.Playing && waited < 3000; waited += 20) await Task.Delay(20);
-        Assert.False(h.C.Transport.Playing);
+        // The end arrives on a timer thread: wait for its last step, the status line.
+        for (var waited = 0; h.C.Status != "Воспроизведение завершено" && waited < 3000; waited += 20) await Task.Delay(20);
         Assert.Equal("Воспроизведение завершено", h.C.Status);
+        Assert.False(h.C.Transport.Playing);
         Assert.Equal(0.3, h.C.Cursor, 3);
     }
 
