@@ -1,6 +1,9 @@
 using System.Buffers.Binary;
+using System.Runtime.Versioning;
+using NAudio.CoreAudioApi;
 using NAudio.MediaFoundation;
 using NAudio.Wave;
+using WaveStudio.Core;
 
 namespace WaveStudio.Platform.Windows;
 
@@ -35,6 +38,33 @@ internal readonly record struct SampleFormat(SampleKind Kind, int Channels, int 
             _ => throw new NotSupportedException($"Unsupported device format: {format}"),
         };
         return new SampleFormat(kind, format.Channels, format.SampleRate);
+    }
+
+    /// <summary>
+    /// Opens a device in shared, event-driven mode: in stereo float at <paramref name="rate"/> when
+    /// the device takes it, else in its mix format (always with <see cref="WasapiOptions.ForceMixFormat"/>).
+    /// The description names the device and the format it runs in.
+    /// </summary>
+    [SupportedOSPlatform("windows")]
+    public static (AudioClient Client, SampleFormat Format, string Description) OpenShared(MMDevice device, int rate,
+        long bufferDuration)
+    {
+        AudioClient client = device.AudioClient;
+        try
+        {
+            WaveFormat wanted = WaveFormat.CreateIeeeFloatWaveFormat(rate, 2);
+            WaveFormat chosen = !WasapiOptions.ForceMixFormat && client.IsFormatSupported(AudioClientShareMode.Shared, wanted)
+                ? wanted
+                : client.MixFormat;
+            client.Initialize(AudioClientShareMode.Shared, AudioClientStreamFlags.EventCallback, bufferDuration, 0, chosen, Guid.Empty);
+            var format = From(chosen);
+            return (client, format, Loc.L("{0}: {1} Гц, {2} кан., {3}", WasapiDevices.Name(device), format.Rate, format.Channels, format.Kind));
+        }
+        catch
+        {
+            client.Dispose();
+            throw;
+        }
     }
 
     /// <summary>

@@ -1,7 +1,5 @@
 using System.Runtime.Versioning;
 using NAudio.CoreAudioApi;
-using NAudio.Wave;
-using WaveStudio.Core;
 
 namespace WaveStudio.Platform.Windows;
 
@@ -20,22 +18,8 @@ internal sealed partial class WasapiCaptureStream
     [SupportedOSPlatform("windows")]
     private (AudioClient Client, SampleFormat Format) Initialize(MMDevice device)
     {
-        AudioClient client = device.AudioClient;
-        try
-        {
-            WaveFormat wanted = WaveFormat.CreateIeeeFloatWaveFormat(Constants.SampleRate, 2);
-            WaveFormat chosen = !WasapiOptions.ForceMixFormat && client.IsFormatSupported(AudioClientShareMode.Shared, wanted)
-                ? wanted
-                : client.MixFormat;
-            client.Initialize(AudioClientShareMode.Shared, AudioClientStreamFlags.EventCallback, BufferDuration, 0, chosen, Guid.Empty);
-            var format = SampleFormat.From(chosen);
-            Description = Loc.L("{0}: {1} Гц, {2} кан., {3}", WasapiDevices.Name(device), format.Rate, format.Channels, format.Kind);
-            return (client, format);
-        }
-        catch
-        {
-            client.Dispose();
-            throw;
-        }
+        var (client, format, description) = SampleFormat.OpenShared(device, Constants.SampleRate, BufferDuration);
+        Description = description;
+        return (client, format);
     }
 }

@@ -1,7 +1,5 @@
 using System.Runtime.Versioning;
 using NAudio.CoreAudioApi;
-using NAudio.Wave;
-using WaveStudio.Core;
 
 namespace WaveStudio.Platform.Windows;
 
@@ -16,16 +14,10 @@ internal sealed partial class WasapiRenderer
     [SupportedOSPlatform("windows")]
     private (AudioClient Client, SampleFormat Format, RenderConverter? Converter) Initialize(MMDevice device)
     {
-        AudioClient client = device.AudioClient;
+        var (client, format, description) = SampleFormat.OpenShared(device, rate, bufferDuration);
+        Description = description;
         try
         {
-            WaveFormat wanted = WaveFormat.CreateIeeeFloatWaveFormat(rate, 2);
-            WaveFormat chosen = !WasapiOptions.ForceMixFormat && client.IsFormatSupported(AudioClientShareMode.Shared, wanted)
-                ? wanted
-                : client.MixFormat;
-            client.Initialize(AudioClientShareMode.Shared, AudioClientStreamFlags.EventCallback, bufferDuration, 0, chosen, Guid.Empty);
-            var format = SampleFormat.From(chosen);
-            Description = Loc.L("{0}: {1} Гц, {2} кан., {3}", WasapiDevices.Name(device), format.Rate, format.Channels, format.Kind);
             return (client, format, format.Rate == rate ? null : new RenderConverter(rate, format, source, endless));
         }
         catch

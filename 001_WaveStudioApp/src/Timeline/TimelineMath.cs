@@ -73,17 +73,6 @@ public static class TimelineMath
     public static double ClipWidth(Track clip, TimeScale scale) => clip.Audio.Duration * scale.PixelsPerSecond;
 
     /// <summary>
-    /// The gain a fade shape gives at a fraction of its length: straight, a quarter sine that
-    /// rises fast, or an S-curve — as the fades sound.
-    /// </summary>
-    private static double Shape(WaveStudio.Core.Model.FadeCurve curve, double x) => curve switch
-    {
-        WaveStudio.Core.Model.FadeCurve.Logarithmic => Math.Sin(x * Math.PI / 2),
-        WaveStudio.Core.Model.FadeCurve.Cosine => (1 - Math.Cos(x * Math.PI)) / 2,
-        _ => x,
-    };
-
-    /// <summary>
     /// A fade's gain line between <paramref name="top"/> (full gain) and <paramref name="bottom"/>
     /// (silence). A fade-in starts at <paramref name="edge"/> and runs right; a fade-out ends
     /// there, so <paramref name="edge"/> is the clip's start or end.
@@ -98,7 +87,7 @@ public static class TimelineMath
         for (var i = 0; i <= count; i++)
         {
             var t = i / (double)count;
-            var gain = Shape(curve, rising ? t : 1 - t);
+            var gain = Automation.Shape(curve, rising ? t : 1 - t);
             points.Add((left + t * width, bottom - gain * (bottom - top)));
         }
         return points;

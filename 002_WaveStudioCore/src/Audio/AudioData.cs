@@ -32,16 +32,7 @@ public sealed class AudioData
     public long Bytes => Count * 8L;
 
     /// <summary>The largest absolute sample of both channels, linear.</summary>
-    public float Peak
-    {
-        get
-        {
-            float peak = 0;
-            foreach (var s in Left) peak = Math.Max(peak, Math.Abs(s));
-            foreach (var s in Right) peak = Math.Max(peak, Math.Abs(s));
-            return peak;
-        }
-    }
+    public float Peak => Math.Max(Loudness.MaxMagnitude(Left), Loudness.MaxMagnitude(Right));
 
     /// <summary>A copy of frames [from, toExclusive).</summary>
     public AudioData Slice(int from, int toExclusive) => new(Left[from..toExclusive], Right[from..toExclusive]);

@@ -167,8 +167,8 @@ public static class Automation
 
     static double ValueAt(ReadOnlySpan<AutomationPoint> points, double time) => Interpolated(points, Next(points, time), time);
 
-    /// <summary>The rising gain of a fade shape at position x from 0 to 1.</summary>
-    static double Shape(FadeCurve curve, double x) => curve switch
+    /// <summary>The rising gain of a fade shape at position x from 0 to 1; the timeline draws fades with it.</summary>
+    public static double Shape(FadeCurve curve, double x) => curve switch
     {
         FadeCurve.Logarithmic => Math.Sin(x * Math.PI / 2),
         FadeCurve.Cosine => (1 - Math.Cos(x * Math.PI)) / 2,
