@@ -9,6 +9,7 @@ using WaveStudio.App.Dialogs;
 using WaveStudio.App.Views.Panels;
 using WaveStudio.Core;
 using WaveStudio.Core.Audio;
+using WaveStudio.Core.Model;
 using WaveStudio.Core.Studio;
 using Xunit;
 
@@ -78,6 +79,32 @@ public sealed class AppViewTests
         Dispatcher.UIThread.RunJobs();
         Assert.False(effects.IsVisible);
         Assert.True(inspector.GetVisualDescendants().OfType<DiagnosticsPanel>().Single().IsVisible);
+    }
+
+    [AvaloniaFact]
+    public async Task DiagnosticsListShowsAFreshScanAndWhatAFixLeaves()
+    {
+        var c = Controller();
+        var panel = new DiagnosticsPanel { DataContext = c };
+        new Window { Content = panel, Width = 320, Height = 500 }.Show();
+        var audio = StudioHarness.Tone(6, 200, 0.1);
+        for (var i = 0; i < 8; i++) audio.Left[24000 + i * 33000] = audio.Right[24000 + i * 33000] = 0.9f;
+        c.Session = new Session().AppendOnNewLane(new Track("Clip", audio, 0, 0));
+        c.SelectClip(c.Session.Tracks[0].Id);
+        c.Diagnostics.Kind = WaveStudio.Core.Diagnostics.DiagnosticKind.Clicks;
+        var list = panel.GetVisualDescendants().OfType<ListBox>().Single();
+        // More findings than the list shows at once, a second scan over the listed ones, a fix of
+        // one, a fix of the rest: the rows are recycled each time.
+        foreach (var (step, rows) in new (Func<Task>, int)[] { (() => c.ScanDiagnostics(), 8), (() => c.ScanDiagnostics(), 8),
+            (() => { c.SelectFindings([c.Diagnostics.Findings[7].Id]); return c.FixDiagnostics(false); }, 7), (() => c.FixDiagnostics(true), 0) })
+        {
+            await step();
+            Dispatcher.UIThread.RunJobs();
+            if (list.ItemCount > 0) list.ScrollIntoView(list.ItemCount - 1);
+            Dispatcher.UIThread.RunJobs();
+            Assert.Null(c.Error);
+            Assert.Equal(rows, list.ItemCount);
+        }
     }
 
     sealed class UiThread : IUiDispatcher

@@ -347,11 +347,33 @@ public class StudioControllerTests
         h.Load(audio);
         h.C.Diagnostics.Kind = DiagnosticKind.Clicks;
         await h.C.ScanDiagnostics();
-        Assert.NotEmpty(h.C.Diagnostics.Findings);
-        Assert.True(h.C.CanFixAllFindings);
+        Assert.Equal(3, h.C.Diagnostics.Findings.Length);
+        // Fixing one leaves the other two listed and fixable without a rescan.
+        h.C.SelectFindings([h.C.Diagnostics.Findings[1].Id]);
+        await h.C.FixDiagnostics(all: false);
+        Assert.Null(h.C.Error);
+        Assert.Equal(2, h.C.Diagnostics.Findings.Length);
+        Assert.False(h.C.CanFixSelectedFindings);
+        Assert.True(Math.Abs(h.C.SelectedTrack!.Audio.Left[24000]) < 0.5);
         await h.C.FixDiagnostics(all: true);
         Assert.Null(h.C.Error);
-        Assert.True(Math.Abs(h.C.SelectedTrack!.Audio.Left[24000]) < 0.5);
+        Assert.False(h.C.CanFixAllFindings);
+        Assert.True(Math.Abs(h.C.SelectedTrack!.Audio.Left[36000]) < 0.5);
+
+        // Deleting silence counts the cuts made: a pause shorter than the one kept is not cut.
+        var gaps = Tone(4, 200, 0.3);
+        Array.Clear(gaps.Left, 48000, 48000); Array.Clear(gaps.Right, 48000, 48000);
+        Array.Clear(gaps.Left, 120000, 24000); Array.Clear(gaps.Right, 120000, 24000);
+        h.Load(gaps);
+        h.C.Diagnostics.Kind = DiagnosticKind.Silence;
+        h.C.Diagnostics.SilenceMinDuration = 0.3;
+        h.C.Diagnostics.SilenceDelete = true;
+        h.C.Diagnostics.SilenceKeepPause = 0.6;
+        await h.C.ScanDiagnostics();
+        Assert.Equal(2, h.C.Diagnostics.Findings.Length);
+        await h.C.FixDiagnostics(all: true);
+        Assert.Equal("Удалено: 1 участков", h.C.Status);
+        Assert.Empty(h.C.Diagnostics.Findings);
     }
 
     [Fact]

@@ -165,6 +165,7 @@ public sealed partial class StudioController : ObservableObject, IDisposable
                 Diagnostics.ScannedKind = kind;
                 Diagnostics.ScannedRange = range;
                 Diagnostics.FindingSelection = selection;
+                Diagnostics.HeadroomApplied = false;
                 Diagnostics.Findings = [.. findings];
                 // The HashSet drops duplicate ids. Every finding starts out selected after a scan.
                 Guid[] retained = new HashSet<Guid>(findings.Select(f => f.Id)).ToArray();
@@ -257,8 +258,17 @@ public sealed partial class StudioController : ObservableObject, IDisposable
                 Session = session.UpdateTrack(id, t => t.ReplaceAudio(result));
                 Selection = null;
                 bool deletedSilence = kind == DiagnosticKind.Silence && settings.SilenceDelete;
+                // Deleting silence shifts every later frame, so all remaining findings become
+                // invalid. Other repairs drop only the findings they fixed.
+                if (deletedSilence) Diagnostics.Findings = [];
+                else Diagnostics.Findings = [.. Diagnostics.Findings.Except(targets)];
+                Diagnostics.Selected = [];
+                // The stored revision is advanced to the repaired audio, so the findings still
+                // listed count as current for it.
+                Diagnostics.Revision = session.TrackWithId(id)!.Revision;
+                if (kind == DiagnosticKind.Clipping && settings.DeclipHeadroomDB < 0) Diagnostics.HeadroomApplied = true;
                 Status = deletedSilence
-                    ? Loc.L("Удалено: {0} участков", targets.Count)
+                    ? Loc.L("Удалено: {0} участков", AudioDiagnostics.SilenceCuts(region.Count, targets, settings.SilenceKeepPause).Count)
                     : kind == DiagnosticKind.Silence
                         ? Loc.L("Заглушено {0} участков тишины", targets.Count)
                         : Loc.L("Исправлено: {0} из {1}", targets.Count, targets.Count);

@@ -77,7 +77,7 @@ public sealed class DiagnosticsPanel : ControllerView
         {
             SelectionMode = SelectionMode.Multiple,
             MinHeight = 120,
-            ItemTemplate = new FuncDataTemplate<FindingItem>((item, _) => FindingRow(item))
+            ItemTemplate = new FuncDataTemplate<FindingItem>((item, _) => item is null ? null : FindingRow(item))
         };
         // The rows wrap instead of widening the panel: a long clip name or a severity bar wider than the clip card would
         // otherwise push the horizontal scroller and hide its scrollbar (spec 032 §5).
