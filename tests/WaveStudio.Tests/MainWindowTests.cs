@@ -1,9 +1,11 @@
 using Avalonia.Controls;
+using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using WaveStudio.App;
+using WaveStudio.App.Controls;
 using WaveStudio.App.Dialogs;
 using WaveStudio.App.Services;
 using WaveStudio.App.Timeline;
@@ -129,6 +131,45 @@ public sealed class MainWindowTests
         var next = App.App.CreateMainWindow(new NullAudioPlatform(), new StudioPaths(folder), autosave: false);
         WindowPlacement.Restore(next);
         Assert.Equal(1111, next.Width);
+    }
+
+    [AvaloniaFact]
+    public void ANumberConfirmedWithEnterIsTheOneShownAndUsed()
+    {
+        var window = Window(Directory.CreateTempSubdirectory("wavestudio-main").FullName);
+        var c = window.Controller;
+        c.Session = new Session().AppendOnNewLane(new Track("Clip", StudioHarness.Tone(2), 0, 0));
+        c.SelectClip(c.Session.Tracks[0].Id);
+        c.Selection = new ClosedRange(0.1, 1);
+        c.InspectorTab = 1;
+        Dispatcher.UIThread.RunJobs();
+        NumberField Field(Func<NumberField, bool> which) => window.GetVisualDescendants().OfType<NumberField>().First(which);
+        void Type(NumberField field, string text)
+        {
+            field.Focus();
+            field.SelectAll();
+            window.KeyTextInput(text);
+            window.KeyPress(Key.Enter, RawInputModifiers.None, PhysicalKey.Enter, null);
+            Dispatcher.UIThread.RunJobs();
+        }
+
+        // The inspector's gain field hands its value to the controller, which refreshes it on a
+        // posted call: the box shows the typed number, and leaving it keeps that number.
+        var gain = Field(f => Avalonia.Automation.AutomationProperties.GetName(f) == EditActionInfo.Title(EditAction.Gain));
+        Type(gain, "-6");
+        Assert.Equal(-6, NumberField.Parse(gain.Text!));
+        Assert.Equal(gain.Text, gain.SelectedText);
+        window.FocusManager!.ClearFocus();
+        Assert.Equal(-6, c.GainAmount);
+
+        // The selection bar's start, then Clear selection: the hidden box brings no selection back.
+        var start = Field(f => f.FindAncestorOfType<SelectionBar>() is not null);
+        Type(start, "0.3");
+        Assert.Equal(new ClosedRange(0.3, 1), c.Selection);
+        c.ClearSelection();
+        Dispatcher.UIThread.RunJobs();
+        window.FocusManager!.ClearFocus();
+        Assert.Null(c.Selection);
     }
 
     /// <summary>Presses the button of the question open over the window.</summary>

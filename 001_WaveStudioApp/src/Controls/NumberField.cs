@@ -46,15 +46,20 @@ public class NumberField : TextBox
     /// <summary>
     /// The shown number. Programmatic sets repaint the box in the canonical form — unless the box
     /// is focused (live edits aren't clobbered); focus loss (<see cref="Submit"/>) reads the same
-    /// value back and settles the box into it.
+    /// value back and settles the box into it. Focused text that still reads as the old number is
+    /// no live edit: it follows a new one, such as a commit that a posted refresh hands back.
     /// </summary>
     public double Value
     {
         get => value;
         set
         {
+            var follow = !IsFocused || value != this.value && Parse(Text) == this.value;
             this.value = value;
-            if (!IsFocused) Text = Format(value);
+            if (!follow) return;
+            Text = Format(value);
+            // A focused box keeps the whole number selected, as Submit leaves it.
+            if (IsFocused) SelectAll();
         }
     }
 
@@ -112,8 +117,8 @@ public class NumberField : TextBox
         // Unparseable text commits nothing and the box reverts to the stored value below.
         if (Parse(Text) is { } parsed && parsed != value)
             Committed?.Invoke(parsed);
-        // Shows the stored value, not the parsed one: a handler that updated Value already
-        // repainted it, and one that refused leaves the old number.
+        // Shows the stored value, not the parsed one: a handler that updates Value, at once or on a
+        // posted refresh, repaints it, and one that refused leaves the old number.
         Text = Format(value);
         // Selecting everything lets the next keystroke replace the number when Enter keeps focus
         // in the box.
