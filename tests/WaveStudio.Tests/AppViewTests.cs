@@ -107,6 +107,46 @@ public sealed class AppViewTests
         }
     }
 
+    [AvaloniaFact]
+    public async Task EssentialDuckingFollowsTheDialogueRole()
+    {
+        // The re-derived ducking is posted to the UI thread, as in the program.
+        var c = Controller();
+        var voice = new AudioData(new float[96000], new float[96000]);
+        StudioHarness.Noise(0.5, 0.5).Left.CopyTo(voice.Left, 48000);
+        StudioHarness.Noise(0.5, 0.5).Right.CopyTo(voice.Right, 48000);
+        Track[] tracks = [new("Music", StudioHarness.Tone(2, 220, 0.3), 0, 0), new("Voice", voice, 0, 1), new("Room", new(new float[96000], new float[96000]), 0, 2)];
+        c.Session = tracks.Aggregate(new Session(), (session, track) => session.AppendOnNewLane(track));
+        System.Collections.Immutable.ImmutableArray<AutomationPoint> Duck() => c.Session.TrackWithId(tracks[0].Id)!.VolumeEnvelope;
+        async Task Idle(Task step)
+        {
+            await step;
+            for (var waited = 0; c.HasPendingWork || c.Busy; waited += 10)
+            {
+                Assert.True(waited < 20000);
+                Dispatcher.UIThread.RunJobs();
+                await Task.Delay(10);
+            }
+        }
+        async Task Mark(int track, SoundType? type)
+        {
+            c.SelectClip(tracks[track].Id);
+            await Idle(type is { } t ? c.SetEssentialType(t) : c.ResetEssentialSound());
+        }
+        await Mark(0, SoundType.Music);
+        await Idle(c.SetEssentialDucking(true));
+        Assert.Equal("Приглушение: отметьте дорожку с речью как «Диалог»", c.Status);
+
+        // The music ducks once a voice is marked Dialogue, and no longer once it isn't.
+        await Mark(1, SoundType.Dialogue);
+        Assert.Contains(Duck(), p => p.Value == -15 && p.Time is > 0.9 and < 1.1);
+        await Mark(1, null);
+        Assert.Empty(Duck());
+        await Mark(2, SoundType.Dialogue);
+        Assert.Equal("Речь под дорожками не найдена", c.Status);
+        Assert.Empty(Duck());
+    }
+
     sealed class UiThread : IUiDispatcher
     {
         public bool CheckAccess() => Dispatcher.UIThread.CheckAccess();

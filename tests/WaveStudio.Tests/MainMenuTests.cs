@@ -102,7 +102,12 @@ public sealed class MainMenuTests
     {
         using var h = new StudioHarness();
         var (window, _) = Host(h);
-        h.Load(StudioHarness.Tone(1));
+        var lanes = h.Load(StudioHarness.Tone(1), StudioHarness.Tone(1)).Select(t => t.LaneId).ToArray();
+        // Ctrl+Alt+↓ / ↑ move the selected lane, as its grip's tooltip says.
+        window.KeyPress(Key.Down, RawInputModifiers.Control | RawInputModifiers.Alt, PhysicalKey.ArrowDown, null);
+        Assert.Equal(lanes.Reverse(), h.C.Session.Lanes.Select(l => (Guid?)l.Id));
+        window.KeyPress(Key.Up, RawInputModifiers.Control | RawInputModifiers.Alt, PhysicalKey.ArrowUp, null);
+        Assert.Equal(lanes, h.C.Session.Lanes.Select(l => (Guid?)l.Id));
         window.KeyPress(Key.M, RawInputModifiers.None, PhysicalKey.M, "m");
         Assert.Single(h.C.Session.Markers);
         window.KeyPress(Key.R, RawInputModifiers.None, PhysicalKey.R, "r");

@@ -36,6 +36,10 @@ public class StudioControllerTests
         Assert.Equal(24000, h.C.Session.Tracks[0].Audio.Count);
         Assert.Equal("a", h.C.SelectedTrack?.Name);
         Assert.False(h.C.Busy);
+        // An import is a change: it marks the project and undoes.
+        Assert.True(h.C.Dirty);
+        h.C.Undo();
+        Assert.Empty(h.C.Session.Tracks);
     }
 
     [Fact]
@@ -52,7 +56,10 @@ public class StudioControllerTests
     public async Task StartupOpensTheDemoOrTheGivenFiles()
     {
         using var h = new StudioHarness();
+        h.C.UpdateSettings(s => s with { OutputDevice = NullAudioPlatform.OutputId });
         await h.C.Startup([], demo: true);
+        // The saved device is listed from the start, not only after the list is refreshed.
+        Assert.False(h.C.SavedOutputMissing);
         Assert.Equal(3, h.C.Session.Tracks.Length);
         Assert.Equal(3, h.C.Session.Lanes.Length);
 
@@ -310,6 +317,9 @@ public class StudioControllerTests
         var left = h.C.SelectedTrack!.Audio.Left;
         Assert.True(Magnitude(left, 40000, 16000, 6000) < 0.03);
         Assert.Equal(0.3, Magnitude(left, 40000, 16000, 1000), 1);
+        // Clear mask drops the band too: no rectangle is left to act on.
+        h.C.ClearSpectralMask();
+        Assert.False(h.C.HasSpectralSelection);
     }
 
     [Fact]
@@ -320,11 +330,13 @@ public class StudioControllerTests
         h.C.SpectralView = true;
         h.C.TimelineTool = TimelineTool.Select;
         h.C.SpectralTool = SpectralTool.Brush;
+        h.C.FreqSelection = new ClosedRange(5000, 7000);
         foreach (var time in new[] { 0.9, 1.0, 1.1 })
             h.C.ClipDragChanged(new ClipPointer(clip.Id, 0.9, time, (time - 0.9) * 100, 0, 134, null,
                 6000, 6000, false, 0.01, 0.01, false));
         h.C.ClipDragEnded();
         Assert.True(h.C.SpectralMaskActive);
+        Assert.Null(h.C.FreqSelection);
         Assert.True(h.C.Selection is { Lower: < 0.9, Upper: > 1.1 });
 
         await h.C.RepairArea(heal: true);
@@ -527,10 +539,12 @@ public class StudioControllerTests
         h.Load(Tone(0.5));
         foreach (var (format, name) in new[] { (ExportFormat.Aiff24, "mix.aiff"), (ExportFormat.Flac, "mix.flac") })
         {
-            h.C.ExportFormat = format;
+            // Chosen in Settings, the format reaches the export and stays the stored one after it.
+            h.C.UpdateSettings(s => s.WithExportOptions(s.ExportOptions with { Format = format }));
             h.Dialogs.SaveName = name;
             await h.C.Export();
             Assert.Null(h.C.Error);
+            Assert.Equal(format, h.C.Settings.ExportOptions.Format);
             Assert.Equal(24000, AudioIO.Read(h.File(name)).Count);
         }
     }
@@ -595,7 +609,8 @@ public class StudioControllerTests
         h.Load(Tone(0.3));
         await h.C.PlayPause();
         Assert.True(h.C.Transport.Playing);
-        await Task.Delay(150);
+        // The playhead moves on a ticker that a busy thread pool may hold back.
+        for (var waited = 0; h.C.Playhead == 0 && waited < 3000; waited += 20) await Task.Delay(20);
         Assert.True(h.C.Playhead > 0);
         // The end arrives on a timer thread: wait for its last step, the status line.
         for (var waited = 0; h.C.Status != "Воспроизведение завершено" && waited < 3000; waited += 20) await Task.Delay(20);

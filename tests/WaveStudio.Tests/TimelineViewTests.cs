@@ -85,4 +85,13 @@ public sealed class TimelineViewTests
         Assert.Equal(ruler.TranslatePoint(default, view)!.Value.X, lanes.TranslatePoint(default, view)!.Value.X);
         Assert.True(lanes.TranslatePoint(default, view)!.Value.X < 194);
     }
+
+    [Fact]
+    public void LaneColoursStandInTheOrderOfTheirNames()
+    {
+        var names = WaveStudio.Core.Studio.StudioController.LaneColorNames.ToList();
+        Assert.Equal(Avalonia.Media.Color.Parse("#FF9F0A"), WaveStudio.App.Theme.Palette.Track(names.IndexOf("Оранжевый")));
+        Assert.Equal(Avalonia.Media.Color.Parse("#FF375F"), WaveStudio.App.Theme.Palette.Track(names.IndexOf("Красный")));
+        Assert.Equal(Avalonia.Media.Color.Parse("#BF5AF2"), WaveStudio.App.Theme.Palette.Track(names.IndexOf("Лавандовый")));
+    }
 }

@@ -20,15 +20,16 @@ public static class Palette
     public static readonly Color Accent = Color.FromRgb(0x66, 0xDB, 0x9E);
 
     /// <summary>
-    /// The eight lane colours, in the order Lane.Color counts them; the first is the accent.
+    /// The eight lane colours, in the order Lane.Color counts them and StudioController.LaneColorNames
+    /// names them; the first is the accent.
     /// </summary>
     private static readonly Color[] tracks =
     [
         Accent,
         Color.FromRgb(0x0A, 0x84, 0xFF),
-        Color.FromRgb(0xBF, 0x5A, 0xF2),
         Color.FromRgb(0xFF, 0x9F, 0x0A),
         Color.FromRgb(0xFF, 0x37, 0x5F),
+        Color.FromRgb(0xBF, 0x5A, 0xF2),
         Color.FromRgb(0xFF, 0xD6, 0x0A),
         Color.FromRgb(0x64, 0xD2, 0xFF),
         Color.FromRgb(0x5E, 0x5C, 0xE6),

@@ -26,6 +26,8 @@ public sealed partial class StudioController : ObservableObject, IDisposable
 		// TimeFormat is derived from the settings, so it is notified separately, and only when the
 		// format actually changed.
 		if (previous.TimeFormatValue != next.TimeFormatValue) OnPropertyChanged(nameof(TimeFormat));
+		// The export sheet starts from the stored export settings, so a change there reaches it.
+		if (previous.ExportOptions != next.ExportOptions) LoadExportDefaults();
 		try
 		{
 			next.Save(Paths.Settings);
@@ -209,6 +211,7 @@ public sealed partial class StudioController : ObservableObject, IDisposable
 				Error = FormatSkipped(skipped);
 				return;
 			}
+			Checkpoint(Loc.L("Добавить аудио"));
 			SelectedId = tracks[0].Id;
 			Session = tracks.Aggregate(session, (next, track) => next.AppendOnNewLane(track));
 			Status = Loc.L("Добавлено дорожек: {0}", tracks.Count);

@@ -570,7 +570,8 @@ namespace WaveStudio.Core.Studio
         /// <summary>
         /// Stores an Essential Sound result: the derived rack and settings, the given gain, the panorama
         /// as the track pan (a new result carries one, a leaving panorama resets it), and — when ducking
-        /// changed — a clearing of the track's volume automation and a re-derivation of the ducking.
+        /// changed — a clearing of the track's volume automation and a re-derivation of the ducking;
+        /// a gained or lost Dialogue role does the same for every ducked track.
         /// </summary>
         private void StoreEssential(Guid id,
                                     (ImmutableArray<EffectSlot> Rack, EssentialSound Settings) result,
@@ -592,9 +593,13 @@ namespace WaveStudio.Core.Studio
                 if (ducking.On || ducking.Off) { track = track with { VolumeEnvelope = ImmutableArray<AutomationPoint>.Empty }; }
                 return track;
             });
+            // A track that gains or loses the Dialogue role changes what every ducked track ducks
+            // under, so their ducks are dropped and all of them derived again.
+            bool voice = (previous?.Type == SoundType.Dialogue) != (result.Settings?.Type == SoundType.Dialogue);
+            if (voice) { Session = EssentialDuckingPlan.Ducked.Aggregate(session, (next, ducked) => next.UpdateTrack(ducked, t => t with { VolumeEnvelope = ImmutableArray<AutomationPoint>.Empty })); }
             // Ducking is re-derived later through Defer, tagged with the edit counter current at
             // this store.
-            if (ducking.On || ducking.Off) { EssentialDuckingChanged(new[] { id }, editCounter); }
+            if (ducking.On || ducking.Off || voice) { EssentialDuckingChanged(voice ? null : new[] { id }, editCounter); }
         }
 
         /// <summary>
@@ -649,6 +654,7 @@ namespace WaveStudio.Core.Studio
                     var changes = await Background(() => targets
                         .Select(target => (target.Id, Envelope: WaveStudio.Core.Model.AutoDuck.Keyframes(regions, target.Start, target.Duration, settings)))
                         .Where(change => !change.Envelope.IsEmpty).ToList());
+                    if (changes.Count == 0) { Status = Loc.L("Речь под дорожками не найдена"); return; }
                     // The edits are applied to the session as it stands after both awaits. A null
                     // result from TryUpdateSession means nothing was stored, so the success status
                     // is skipped. With a step number, the undo label names the step.

@@ -139,6 +139,8 @@ public sealed partial class StudioController
             SpectralMaskTrackId = trackId;
             paintBase = spectralMask;
             paintPoints = paintBase.Regions.Length < SpectralMask.MaxRegions ? [] : null;
+            // A stroke is a target of its own: the rectangle's band does not outlive it.
+            FreqSelection = null;
         }
         if (paintPoints is null || paintPoints.Count >= SpectralMask.MaxPoints) return;
         paintPoints.Add(new SpectralPoint(Math.Clamp(time, 0, track.Audio.Duration), frequency));
@@ -244,10 +246,11 @@ public sealed partial class StudioController
 
     // --- The members the window calls ---
 
-    /// <summary>The first work of a started window: the copy a crash left behind is offered first; unless it
-    /// is restored, the files given to the program open, or the demo with <paramref name="demo"/>.</summary>
+    /// <summary>The first work of a started window: the device lists are read, the copy a crash left behind is
+    /// offered; unless it is restored, the files given to the program open, or the demo with <paramref name="demo"/>.</summary>
     public async Task Startup(IReadOnlyList<string> paths, bool demo)
     {
+        ReloadDevices();
         if (HasRecovery && await OfferRecovery()) return;
         if (paths.Count > 0) await Open(paths);
         else if (demo) await LoadDemo();
@@ -357,6 +360,7 @@ public sealed partial class StudioController
     public void ClearSpectralMask()
     {
         SpectralMask = new SpectralMask();
+        FreqSelection = null;
         SpectralMaskTrackId = null;
     }
 
