@@ -154,8 +154,10 @@ public sealed class MainWindowTests
         }
 
         // The inspector's gain field hands its value to the controller, which refreshes it on a
-        // posted call: the box shows the typed number, and leaving it keeps that number.
+        // posted call: the box shows the typed number, and leaving it keeps that number, also
+        // after an old value with more decimals than the box shows.
         var gain = Field(f => Avalonia.Automation.AutomationProperties.GetName(f) == EditActionInfo.Title(EditAction.Gain));
+        Type(gain, "1.25");
         Type(gain, "-6");
         Assert.Equal(-6, NumberField.Parse(gain.Text!));
         Assert.Equal(gain.Text, gain.SelectedText);

@@ -389,6 +389,26 @@ public class StudioControllerTests
     }
 
     [Fact]
+    public async Task AClippingFixWithHeadroomLeavesTheRestFixable()
+    {
+        using var h = new StudioHarness();
+        var audio = Tone(4);
+        var (from, to) = (2 * AudioData.SampleRate, 3 * AudioData.SampleRate);
+        for (var i = from; i < to; i++) audio.Left[i] = audio.Right[i] = Math.Clamp(audio.Left[i] * 3, -0.999f, 0.999f);
+        h.Load(audio);
+        h.C.Diagnostics.Kind = DiagnosticKind.Clipping;
+        h.C.Diagnostics.DeclipHeadroomDB = -6;
+        await h.C.ScanDiagnostics();
+        // The first fix lowers the range; the second finds the other runs where they now sit.
+        h.C.SelectFindings([h.C.Diagnostics.Findings[0].Id]);
+        await h.C.FixDiagnostics(all: false);
+        await h.C.FixDiagnostics(all: true);
+        Assert.Null(h.C.Error);
+        var left = h.C.SelectedTrack!.Audio.Left;
+        Assert.DoesNotContain(Enumerable.Range(from, to - from), i => left[i] == left[i + 1] && Math.Abs(left[i]) > 0.4);
+    }
+
+    [Fact]
     public async Task SwapsChannelsAndGeneratesToneAndNoiseTracks()
     {
         using var h = new StudioHarness();

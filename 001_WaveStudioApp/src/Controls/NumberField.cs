@@ -54,7 +54,7 @@ public class NumberField : TextBox
         get => value;
         set
         {
-            var follow = !IsFocused || value != this.value && Parse(Text) == this.value;
+            var follow = !IsFocused || value != this.value && Text == Format(this.value);
             this.value = value;
             if (!follow) return;
             Text = Format(value);

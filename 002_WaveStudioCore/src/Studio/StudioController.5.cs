@@ -224,8 +224,9 @@ public sealed partial class StudioController : ObservableObject, IDisposable
         }
         DiagnosticKind kind = Diagnostics.ScannedKind;
         DiagnosticSettings settings = Diagnostics.Settings;
-        // Once headroom has been applied, the fix runs with zero declip headroom.
-        if (Diagnostics.HeadroomApplied) settings = settings with { DeclipHeadroomDB = 0 };
+        // Once headroom has been applied, the fix runs with zero declip headroom, and looks for the
+        // clipped runs at the level that headroom lowered them to.
+        if (Diagnostics.HeadroomApplied) settings = settings with { ClipThresholdDB = settings.ClipThresholdDB + settings.DeclipHeadroomDB, DeclipHeadroomDB = 0 };
         (int, int)? headroom = Diagnostics.ScannedRange is { } applied
             ? (applied.Lower, applied.Upper) : null;
         string name, active;
