@@ -23,13 +23,14 @@ public class EditableText : TextBox
 
     public event Action<string>? Committed;
 
-    /// <summary>Sets the displayed value — only while the box is unfocused, so a poll can't clobber an edit.</summary>
+    /// <summary>Sets the displayed value — while focused, only if the text is untouched, so a poll can't clobber an edit.</summary>
     public void Show(string value)
     {
+        var untouched = (Text ?? "") == original;
         original = value;
         // The stored original updates even while focused, so Escape and the next commit compare
         // against the latest shared value.
-        if (!IsFocused) Text = value;
+        if (!IsFocused || untouched) Text = value;
     }
 
     protected override void OnKeyDown(KeyEventArgs e)

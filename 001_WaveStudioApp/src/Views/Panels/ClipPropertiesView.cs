@@ -76,11 +76,13 @@ public sealed class ClipPropertiesView : UserControl
     /// <param name="track">The track.</param>
     public void Show(Track track)
     {
+        // Focused text that still shows the old name is no edit in progress: it follows the new one.
+        var untouched = name.Text == this.track?.Name;
         this.track = track;
         bar.Background = PanelBrushes.Track(track.Color);
         // Skipping the refresh while focused keeps a half-typed name from being replaced by the
         // stored one.
-        if (!name.IsFocused) name.Text = track.Name;    // don't overwrite text being typed
+        if (!name.IsFocused || untouched) name.Text = track.Name;    // don't overwrite text being typed
         summary.Text = c.ClipSummary(track);
         start.Value = track.Start;
         gain.Value = track.GainDB;

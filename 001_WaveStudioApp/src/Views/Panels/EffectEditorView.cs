@@ -275,6 +275,8 @@ public sealed class EffectParameterRow : UserControl
     /// Строка может ещё не видеть контроллер — значения отдаёт владелец.
     public void Show(double value)
     {
+        // Focused text that still shows the old value is no edit in progress: it follows the new one.
+        var untouched = field?.Text == Format(this.value);
         this.value = value;
         if (toggle is not null)
         {
@@ -289,7 +291,7 @@ public sealed class EffectParameterRow : UserControl
         slider!.Show(parameter.Position(value));
         // A focused field or a dragging slider keeps its text, so a refresh does not overwrite
         // what the user is typing or dragging.
-        if (!field!.IsFocused && !slider.Dragging) field.Text = Format(value);
+        if ((!field!.IsFocused || untouched) && !slider.Dragging) field.Text = Format(value);
     }
 
     private void CommitTyped()
