@@ -164,8 +164,15 @@ public sealed class MainWindowTests
         window.FocusManager!.ClearFocus();
         Assert.Equal(-6, c.GainAmount);
 
-        // The selection bar's start, then Clear selection: the hidden box brings no selection back.
+        // Focus passing through a box that shows fewer decimals than its value has changes nothing.
+        c.Selection = new ClosedRange(0.12345, 1);
+        Dispatcher.UIThread.RunJobs();
         var start = Field(f => f.FindAncestorOfType<SelectionBar>() is not null);
+        start.Focus();
+        window.FocusManager!.ClearFocus();
+        Assert.Equal(new ClosedRange(0.12345, 1), c.Selection);
+
+        // The selection bar's start, then Clear selection: the hidden box brings no selection back.
         Type(start, "0.3");
         Assert.Equal(new ClosedRange(0.3, 1), c.Selection);
         c.ClearSelection();

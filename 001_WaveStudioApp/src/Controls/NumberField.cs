@@ -115,7 +115,7 @@ public class NumberField : TextBox
     private void Submit()
     {
         // Unparseable text commits nothing and the box reverts to the stored value below.
-        if (Parse(Text) is { } parsed && parsed != value)
+        if (Text != Format(value) && Parse(Text) is { } parsed && parsed != value)
             Committed?.Invoke(parsed);
         // Shows the stored value, not the parsed one: a handler that updates Value, at once or on a
         // posted refresh, repaints it, and one that refused leaves the old number.

@@ -296,7 +296,8 @@ public sealed class EffectParameterRow : UserControl
 
     private void CommitTyped()
     {
-        if (field is null) return;
+        // Text that still shows the value, rounded to two decimals, is no edit and commits nothing.
+        if (field is null || field.Text == Format(value)) return;
         // Бессмыслица откатывает отображение на прежнее значение, а не
         // ставит дефолт.
         if (PanelText.ParseField(field.Text) is not { } parsed) { field.Text = Format(value); return; }
