@@ -144,11 +144,11 @@ public static class SheetPresenter
                         if (open.TryGetValue(key, out var w) && ReferenceEquals(w, window))
                             open.Remove(key);
                     };
-                    // Окно диалоговое, поверх владельца.
+                    // Окно немодальное, поверх владельца.
                     SheetWindow.FitToScreen(window, owner);
-                    // Not awaited: Sync goes on and may open several dialogs in one pass, all
-                    // owned by the same window.
-                    window.ShowDialog(owner);
+                    // Sync goes on and may open several windows in one pass, all owned by the
+                    // same window.
+                    window.Show(owner);
                 }
         }
     }
