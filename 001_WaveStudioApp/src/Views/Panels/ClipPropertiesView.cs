@@ -19,7 +19,7 @@ public sealed class ClipPropertiesView : UserControl
     private readonly StudioController c;
     private readonly Border bar = new() { Width = 3, CornerRadius = new CornerRadius(2) };
     private readonly TextBox name;
-    private readonly TextBlock summary = Ui.Hint();
+    private readonly TextBlock summary = Ui.Hint("");
     private readonly NumberField start = new(3, 82);
     private readonly ValueSlider gain;
     private readonly ValueSlider pan;

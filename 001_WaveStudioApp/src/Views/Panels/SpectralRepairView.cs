@@ -19,7 +19,7 @@ public sealed class SpectralRepairView : UserControl
     private readonly Button attenuate;
     private readonly Button clearMask;
     private readonly TextBlock attenuateTitle;
-    private readonly TextBlock hint = Ui.Hint();
+    private readonly TextBlock hint = Ui.Hint("");
     public SpectralRepairView()
     {
         // The amount ranges from 3 to 60 dB and is shown rounded to whole decibels.

@@ -28,7 +28,7 @@ public static class Ui
     public static TextBlock Subhead(string text) =>
         new() { Text = text, Classes = { "subhead" }, TextWrapping = TextWrapping.Wrap };
 
-    public static TextBlock Hint(string text = "", double size = 10) =>
+    public static TextBlock Hint(string text, double size = 10) =>
         new() { Text = text, FontSize = size, Classes = { "hint" } };
 
     public static Border Divider(double vertical = 0) => new()
