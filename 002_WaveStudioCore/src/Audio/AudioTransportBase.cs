@@ -94,6 +94,7 @@ public abstract class AudioTransportBase : ObservableObject, IAudioTransport
         Position = start;
         Playing = true;
         ResetMeters();
+        timer?.Dispose();
         timer = new UiTicker(Dispatcher, TimeSpan.FromSeconds(1.0 / 30), () => PlayTick(audio, start, loop));
     }
 
@@ -194,6 +195,7 @@ public abstract class AudioTransportBase : ObservableObject, IAudioTransport
 
     private async Task Record(Task? previous, RecordingSetup setup, CancellationToken cancellation)
     {
+        if (Recording || capture is not null) throw new StudioException(Loc.L("Запись уже идёт."));
         // Playback is stopped before waiting, so the previous take cannot overlap this one's
         // output.
         Stop();
