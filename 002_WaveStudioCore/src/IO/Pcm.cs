@@ -160,7 +160,7 @@ internal static class Pcm
         // For 16-bit, 0.5 scales to 16384 and 1.0 scales to 32768. The upper bound clips the
         // latter to 32767, while -1.0 stays at -32768.
         double v = Math.Round(sample * scale, MidpointRounding.AwayFromZero);
-        double max = scale - 1f; // clip at the largest positive value
+        double max = scale - 1.0; // clip at the largest positive value
         return (int)Math.Max(-scale, Math.Min(max, v));
     }
 
