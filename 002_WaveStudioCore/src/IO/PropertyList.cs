@@ -206,7 +206,7 @@ public static partial class PropertyList
         int i = 0;
         while (i < span.Length && span[i] is 9 or 10 or 13 or 32 or 0xEF or 0xBB or 0xBF) i++;
         if (i < span.Length && span[i] == '<')
-            return ReadXml(Encoding.UTF8.GetString(span));
+            return ReadXml(Encoding.UTF8.GetString(span[i..]));
         throw new FormatException("Not a property list.");
     }
 
