@@ -122,6 +122,10 @@ public static class Loc
     public static FrozenDictionary<string, string> Parse(ReadOnlySpan<byte> json)
     {
         var map = new Dictionary<string, string>(StringComparer.Ordinal);
+        if (json.StartsWith(Encoding.UTF8.Preamble))
+        {
+            json = json[Encoding.UTF8.Preamble.Length..];
+        }
         // The table files may hold comments and trailing commas; JsonDocument.ParseValue honours
         // these reader options.
         var reader = new Utf8JsonReader(json, new JsonReaderOptions

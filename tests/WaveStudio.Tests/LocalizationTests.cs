@@ -21,6 +21,8 @@ public class LocalizationTests
     {
         var table = Loc.LoadTable(Loc.English);
         Assert.NotNull(table);
+        // A table saved with a byte-order mark, as many editors save it, reads the same.
+        Assert.Equal("Track {0}", Loc.Parse(Encoding.UTF8.GetBytes("\uFEFF{\"Дорожка {0}\": \"Track {0}\"}"))["Дорожка {0}"]);
         var missing = new List<string>();
         var wrong = new List<string>();
         foreach (var (key, plural, file) in SourceKeys())
