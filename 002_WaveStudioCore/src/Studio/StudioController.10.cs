@@ -132,7 +132,7 @@ public sealed partial class StudioController : ObservableObject, IDisposable
         Guid id = track.Id, revision = track.Revision;
         AudioData audio = track.Audio;
         SpectralDisplay display = spectralDisplay;
-        _ = Task.Run(async () => {
+        _ = ((Func<Task>)(async () => {
             var image = await Background(() => SpectralAnalysis.Spectrogram(audio, 224, 2200, display));
             // The job mark is cleared before the result is checked, so the EnsureSpectrogram call
             // below can start a fresh job for this track.
@@ -146,7 +146,7 @@ public sealed partial class StudioController : ObservableObject, IDisposable
                     EnsureSpectrogram(current);
                 }
             }
-        });
+        }))();
     }
 
     // ═══ Spectral display ═══════════════════════════════════════════════════════════════════════════
