@@ -75,6 +75,13 @@ public sealed class MainWindowTests
         c.ShowAnalysis = true;
         await Until(() => spectrum.Values.Length > 0);
         Assert.True(spectrum.IsEffectivelyVisible);
+        // A clip removed while its analysis runs leaves nothing calculating.
+        c.Session = new Session().AppendOnNewLane(new Track("Long", StudioHarness.Tone(120), 0, 0));
+        c.SelectClip(c.Session.Tracks[0].Id);
+        await Until(() => c.AnalysisCalculating);
+        c.RemoveClip();
+        await Until(() => !c.HasPendingWork);
+        Assert.False(c.AnalysisCalculating);
     }
 
     [AvaloniaFact]

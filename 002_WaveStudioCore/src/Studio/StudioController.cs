@@ -132,10 +132,11 @@ public sealed partial class StudioController:ObservableObject,IDisposable{
         Launch(async()=>{
             try{await dispatcher.Delay(TimeSpan.FromMilliseconds(180),cancellation.Token);}
             catch(OperationCanceledException){return;}
-            // A missing track or an empty frame range clears the report and leaves the calculating
-            // flag untouched.
+            // A missing track or an empty frame range clears the report and the calculating
+            // flag.
             if(track is null||range is not {IsEmpty:false} frames){
                 AnalysisReport=null;
+                AnalysisCalculating=false;
                 return;
             }
             AnalysisCalculating=true;
