@@ -75,7 +75,7 @@ public class LocalizationTests
             root = root.Parent ?? throw new DirectoryNotFoundException("WaveStudio.sln not found above the test folder.");
         }
         var seen = new HashSet<string>(StringComparer.Ordinal);
-        foreach (var project in new[] { "001_WaveStudioApp", "002_WaveStudioCore", "003_WaveStudioPlatformWindows" })
+        foreach (var project in new[] { "WaveStudio.App", "WaveStudio.Core", "WaveStudio.Platform.Windows" })
         {
             foreach (var path in Directory.EnumerateFiles(Path.Combine(root.FullName, project), "*.cs", SearchOption.AllDirectories))
             {
