@@ -19,12 +19,12 @@ public static class Icons
     /// </summary>
     private static readonly Dictionary<string, IconShape> cache = new();
     /// <summary>
-    /// Tuple order is (Fill, Stroke, StrokeWidth, Cutout), but the first string is drawn as outline
-    /// by the view and the second as solid fill. Entries whose only geometry is solid pass 0 as
+    /// Tuple order is (Stroke, Fill, StrokeWidth, Cutout): the first string is drawn as outline by
+    /// the view and the second as solid fill. Entries whose only geometry is solid pass 0 as
     /// width since no pen uses it. A leading "F0" in path data selects even-odd filling, so an
     /// inner subpath punches a hole, as in stop.circle.fill.
     /// </summary>
-    private static readonly Dictionary<string, (string? Fill, string? Stroke, double StrokeWidth, string? Cutout)> paths = new()
+    private static readonly Dictionary<string, (string? Stroke, string? Fill, double StrokeWidth, string? Cutout)> paths = new()
     {
         ["waveform"] = ("M1.5 6.5V9.5 M4 4V12 M6.5 1.5V14.5 M9 3.5V12.5 M11.5 5.5V10.5 M14 7V9", null, 1.6, null),
         ["waveform.path"] = ("M0.8 8C2.2 8 2.4 3 3.8 3S5.4 13 6.8 13S8.4 5 9.8 5S11.4 11 12.8 11S14.2 8 15.2 8", null, 1.2, null),
@@ -101,11 +101,9 @@ public static class Icons
         if (!paths.TryGetValue(name, out var d))
             return null;
 
-        // The tuple's first string goes into the shape's Fill slot; IconView strokes that slot as
-        // well, so each path ends up in the role the table comment describes.
         var shape = new IconShape(
-            d.Fill == null ? null : Geometry.Parse(d.Fill),
             d.Stroke == null ? null : Geometry.Parse(d.Stroke),
+            d.Fill == null ? null : Geometry.Parse(d.Fill),
             d.StrokeWidth,
             d.Cutout == null ? null : Geometry.Parse(d.Cutout));
         // Writes to a plain Dictionary with no lock, so Get is meant for the UI thread that

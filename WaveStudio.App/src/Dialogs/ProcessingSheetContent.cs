@@ -63,7 +63,7 @@ public sealed class ProcessingSheetContent : SheetContent
                 });
                 // Without this, the segmented choice would stay on its first value after
                 // Diagnostics changes somewhere else.
-                updates.Add(a => mode.Value = d.Center.Mode);
+                updates.Add(_ => mode.Value = d.Center.Mode);
                 stack.Children.Add(mode);
                 NumberField low = new(0, 70), high = new(0, 70);
                 low.Committed += v => { var settings = d.Center; settings = settings with { LowHz = v }; d.Center = settings; };

@@ -175,12 +175,12 @@ public sealed partial class LanesCanvas : Control
         {
             var selected = clip.Id == controller.SelectedId;
             // The detailed view always draws its clip at full strength, whatever the solo state.
-            var visibility = detailed || session.IsAudible(clip, solo);
-            DrawClip(context, clip, row, selected, visibility, spectral, selected ? overlay : null);
+            var audible = detailed || session.IsAudible(clip, solo);
+            DrawClip(context, clip, row, selected, audible, spectral, selected ? overlay : null);
         }
 
-        if (controller.TrimDrag is { } td && placed.FirstOrDefault(p => p.Clip.Id == td.Id) is { Clip: { } tClip } tt)
-            DrawTrimPreview(context, td, Palette.Track(tClip.Color), tt.Row);
+        if (controller.TrimDrag is { } trimDrag && placed.FirstOrDefault(p => p.Clip.Id == trimDrag.Id) is { Clip: { } trimmedClip } placement)
+            DrawTrimPreview(context, trimDrag, Palette.Track(trimmedClip.Color), placement.Row);
         if (!detailed && session.AutoCrossfade) DrawCrossfades(context, session);
         if (!detailed && controller.LaneDragOrigin is (var origin, _) && session.LaneIndex(origin) is { } originRow)
             context.DrawRectangle(laneDragFill, laneDragPen, new Rect(1, originRow * rh + 1, w - 2, rh - 2));
@@ -338,9 +338,9 @@ public sealed partial class LanesCanvas : Control
         var rh = rowHeight;
         // The spectral band uses the same 9 px insets as the clip body, so frequency-to-Y mapping
         // matches the spectrogram image.
-        var scroll = row * rh + 9;
+        var bandTop = row * rh + 9;
         var bottom = (row + 1) * rh - 9;
-        var scale2 = controller.SpectralDisplay.Scale;
+        var frequencyScale = controller.SpectralDisplay.Scale;
         var rowClip = new Rect(TimelineMath.ClipX(clip, this.scale), row * rh, TimelineMath.ClipWidth(clip, this.scale), rh);
         // Clipping to the clip's own row keeps a mask or band that spans beyond the clip from
         // being drawn over neighbouring clips.
@@ -348,7 +348,7 @@ public sealed partial class LanesCanvas : Control
         if (overlay.Mask is { } mask)
         {
             var (region, extent) = SpectralMaskGeometry.Build(mask, t => scale.X(clip.Start + t), scale.PixelsPerSecond,
-                scroll, bottom, scale2);
+                bandTop, bottom, frequencyScale);
             if (region is not null) context.DrawGeometry(SpectralMaskGeometry.Fill, null, region);
             if (extent is { } bounds) context.DrawRectangle(null, SpectralMaskGeometry.ExtentPen, bounds);
         }
@@ -356,8 +356,8 @@ public sealed partial class LanesCanvas : Control
         {
             var left = scale.X(overlay.Time.Lower);
             var width = scale.X(overlay.Time.Upper) - left;
-            var top = SpectralScaleInfo.Y(scale2, freq.Upper, scroll, bottom);
-            var bottomEdge = SpectralScaleInfo.Y(scale2, freq.Lower, scroll, bottom);
+            var top = SpectralScaleInfo.Y(frequencyScale, freq.Upper, bandTop, bottom);
+            var bottomEdge = SpectralScaleInfo.Y(frequencyScale, freq.Lower, bandTop, bottom);
             // Width is floored at 0 and height at 1, so a reversed time range draws nothing and a
             // single-frequency band still shows as a line.
             var band = new Rect(left, top, Math.Max(0, width), Math.Max(1, bottomEdge - top));
@@ -368,7 +368,7 @@ public sealed partial class LanesCanvas : Control
     private void DrawAutomation(DrawingContext context, Track clip, double x0, double y0, double w, double pps)
     {
         var rh = rowHeight;
-        using var headline = context.PushTransform(Matrix.CreateTranslation(x0, y0));
+        using var translation = context.PushTransform(Matrix.CreateTranslation(x0, y0));
         var frames = clip.FadeFrames;
         foreach (var rising in new[] { true, false })
         {
@@ -416,9 +416,9 @@ public sealed partial class LanesCanvas : Control
 
         // Both fade handles are drawn even when the fade length is zero, so a fade can always be
         // grabbed and dragged out.
-        foreach (var fin in new[] { true, false })
+        foreach (var fadeIn in new[] { true, false })
         {
-            var (hx, cy) = TimelineMath.FadeHandleCenter(clip, fin, pps);
+            var (hx, cy) = TimelineMath.FadeHandleCenter(clip, fadeIn, pps);
             context.DrawRectangle(handleFill, handlePen, new Rect(hx - 4.5, cy - 4.5, 9, 9), 1.5, 1.5);
         }
     }
@@ -485,17 +485,17 @@ public sealed partial class LanesCanvas : Control
             // Crossfade coordinates are absolute session time multiplied by pixels per second,
             // with no clip transform involved.
             context.FillRectangle(crossfadeBand, new Rect(zone.Seconds.Lower * pps, top, Math.Max(1, zone.Duration * pps), bottom - top));
-            foreach (var (clip, senior) in new[] { (outgoing, false), (incoming, true) })
+            foreach (var (clip, fadeIn) in new[] { (outgoing, false), (incoming, true) })
             {
                 // Each clip's curve includes the fades generated automatically for the overlap,
                 // not only its stored fades.
-                var pair = clip.WithAutomaticFades(automaticFades.GetValueOrDefault(clip.Id));
-                var width = (senior ? pair.FadeFrames.Item1 : pair.FadeFrames.Item2) / 48000.0 * pps;
+                var withFades = clip.WithAutomaticFades(automaticFades.GetValueOrDefault(clip.Id));
+                var width = (fadeIn ? withFades.FadeFrames.Item1 : withFades.FadeFrames.Item2) / 48000.0 * pps;
                 if (width <= 0.5) continue;
                 // The incoming clip's fade-in starts at its start; the outgoing clip's fade-out is
                 // anchored at its end.
-                var left = (senior ? clip.Start : clip.End) * pps;
-                var curve = TimelineMath.FadeCurve(senior ? pair.FadeInCurve : pair.FadeOutCurve, senior, left, width, top, bottom);
+                var left = (fadeIn ? clip.Start : clip.End) * pps;
+                var curve = TimelineMath.FadeCurve(fadeIn ? withFades.FadeInCurve : withFades.FadeOutCurve, fadeIn, left, width, top, bottom);
                 context.DrawGeometry(null, new Pen(Paint.Track(clip.Color), 1.5), Polyline(curve));
             }
         }

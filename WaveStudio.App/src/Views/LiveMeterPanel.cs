@@ -19,9 +19,9 @@ public sealed class LiveMeterPanel : Panel
     {
         Width = 170;
         VerticalAlignment = VerticalAlignment.Center;
-        var meter = Readout("M");
+        var momentary = Readout("M");
         var shortTerm = Readout("S");
-        var loudness = UI.Tip(UI.Column(3, meter.Row, shortTerm.Row),
+        var loudness = UI.Tip(UI.Column(3, momentary.Row, shortTerm.Row),
             Loc.L("Громкость LUFS (BS.1770): M — мгновенная, окно 400 мс; S — краткосрочная, окно 3 с"));
         loudness.HorizontalAlignment = HorizontalAlignment.Right;
         var correlation = new CorrelationMeter { Width = 84, VerticalAlignment = VerticalAlignment.Center };
@@ -46,7 +46,7 @@ public sealed class LiveMeterPanel : Panel
         }, nameof(IAudioTransport.Recording));
         watch.On(() => recCaption.Text = transport.Overdubbing ? Loc.L("ВХОД · ПОВЕРХ") : Loc.L("ВХОД"), nameof(IAudioTransport.Overdubbing));
         watch.On(() => monCaption.Text = transport.Monitoring ? Loc.L("мониторинг вкл.") : Loc.L("мониторинг выкл."), nameof(IAudioTransport.Monitoring));
-        watch.On(() => meter.Show(transport.MomentaryLufs), nameof(IAudioTransport.MomentaryLufs));
+        watch.On(() => momentary.Show(transport.MomentaryLufs), nameof(IAudioTransport.MomentaryLufs));
         watch.On(() => shortTerm.Show(transport.ShortTermLufs), nameof(IAudioTransport.ShortTermLufs));
         watch.On(() => correlation.Value = transport.PhaseCorrelation, nameof(IAudioTransport.PhaseCorrelation));
     }

@@ -51,8 +51,8 @@ public sealed class MixerStrip : Border
 
         Width = 135;
 
-        // Despite its name, this button only selects the lane when its title is clicked.
-        Button remove = UI.Flat(
+        // This button only selects the lane when its title is clicked.
+        Button titleButton = UI.Flat(
         name,
         () =>
             {
@@ -65,9 +65,9 @@ public sealed class MixerStrip : Border
         name.MaxLines = 2;
         name.TextAlignment = TextAlignment.Center;
         name.HorizontalAlignment = HorizontalAlignment.Center;
-        remove.Height = 28;
-        remove.HorizontalAlignment = HorizontalAlignment.Stretch;
-        remove.HorizontalContentAlignment = HorizontalAlignment.Center;
+        titleButton.Height = 28;
+        titleButton.HorizontalAlignment = HorizontalAlignment.Stretch;
+        titleButton.HorizontalContentAlignment = HorizontalAlignment.Center;
 
         mute = UI.Tool(
             "speaker.slash.fill",
@@ -155,7 +155,7 @@ public sealed class MixerStrip : Border
 
         StackPanel content = UI.Column(
             14,
-            remove,
+            titleButton,
             flags,
             panText,
             pan,

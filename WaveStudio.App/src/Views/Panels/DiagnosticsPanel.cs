@@ -148,7 +148,7 @@ public sealed class DiagnosticsPanel : ControllerView
 
         // The parameter block is rebuilt only on a kind or silence-action change; otherwise values are only displayed, so
         // a slider whose value is arriving is not interrupted mid-drag.
-        if (builtParameters is not (var bk, var bd) || bk != d.Kind || bd != d.SilenceDelete) BuildParameters(controller, d);
+        if (builtParameters is not (var builtKind, var builtDelete) || builtKind != d.Kind || builtDelete != d.SilenceDelete) BuildParameters(controller, d);
         var settings = d.Settings;
         if (sensitivity is not null) sensitivity.Value = settings.ClickSensitivity;
         if (threshold is not null) threshold.Value = settings.ClipThresholdDB;

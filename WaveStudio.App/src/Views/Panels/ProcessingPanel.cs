@@ -75,7 +75,7 @@ public sealed class ProcessingPanel : ControllerView
         peak = Ui.Text("", 11, PanelBrushes.Accent, FontWeight.Normal, true);
         scope = Ui.Hint("", 10);
         gain = new NumberField(1, 70);
-        gain.Committed += onGainSlider;
+        gain.Committed += onGainCommitted;
         Ui.AutomationHelp(gain, EditActionInfo.Title(EditAction.Gain));
         var gainRow = Ui.Row(Ui.Text(Loc.L("Усиление, дБ"), 11), gain,
             Ui.Button(Loc.L("Применить"), applyNumericGain, small: true));
@@ -237,7 +237,7 @@ public sealed class ProcessingPanel : ControllerView
         master.Value = controller.Session.MasterDB;
     }
 
-    private void onGainSlider(double value) { if (c is not null) c.GainAmount = value; }
+    private void onGainCommitted(double value) { if (c is not null) c.GainAmount = value; }
 
     private void applyNumericGain()
     {
