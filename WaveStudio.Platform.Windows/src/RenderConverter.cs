@@ -16,7 +16,7 @@ internal sealed class RenderConverter
     private readonly double step;
     private SampleFormat target;
     private RenderSource source;
-    private bool circular;
+    private bool endless;
     private float[] left, right;
     private float[] outLeft, outRight;
     private int count;
@@ -27,7 +27,7 @@ internal sealed class RenderConverter
     {
         this.target = target;
         this.source = source;
-        circular = endless;
+        this.endless = endless;
         // Source frames consumed per output frame. For example, 48000 Hz to 44100 Hz gives about
         // 1.088.
         step = (double)sourceRate / this.target.Rate;
@@ -75,11 +75,11 @@ internal sealed class RenderConverter
             int fetched = source(left.AsSpan(count, needed), right.AsSpan(count, needed));
             ProgrammeFrames += fetched;
             count += fetched;
-            if (fetched < needed && !circular)
+            if (fetched < needed && !endless)
                 sourceEnded = true;
             // In endless mode a short read is padded with silence, so sourceEnded never becomes
             // true.
-            if (fetched < needed && circular)
+            if (fetched < needed && endless)
             {
                 left.AsSpan(count, needed - fetched).Clear();
                 right.AsSpan(count, needed - fetched).Clear();

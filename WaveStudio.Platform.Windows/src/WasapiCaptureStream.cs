@@ -135,7 +135,7 @@ internal sealed partial class WasapiCaptureStream : ICaptureStream
         MMDeviceEnumerator? enumerator = null;
         MMDevice? device = null;
         AudioClient? client = null;
-        using var guard = new AutoResetEvent(false);
+        using var deviceReady = new AutoResetEvent(false);
         try
         {
             SampleFormat format;
@@ -147,8 +147,8 @@ internal sealed partial class WasapiCaptureStream : ICaptureStream
                 device = WasapiDevices.Open(enumerator, DataFlow.Capture, request.InputDevice);
                 (client, format) = Initialize(device);
                 rate = format.Rate;
-                // In event mode the device signals guard each time a packet is ready.
-                client.SetEventHandle(guard.SafeWaitHandle.DangerousGetHandle());
+                // In event mode the device signals deviceReady each time a packet is ready.
+                client.SetEventHandle(deviceReady.SafeWaitHandle.DangerousGetHandle());
                 // The larger of stream latency and device period, converted from 100 ns units to
                 // seconds.
                 Latency = Math.Max(client.StreamLatency, client.DefaultDevicePeriod) / 10_000_000.0;
@@ -198,7 +198,7 @@ internal sealed partial class WasapiCaptureStream : ICaptureStream
 
             float[] left = new float[rate];
             float[] right = new float[rate];
-            var wait = new[] { guard, wake };
+            var wait = new[] { deviceReady, wake };
             while (!stopping)
             {
                 // The timeout wakes the loop even if no event arrives, so stopping is still

@@ -106,7 +106,7 @@ internal sealed partial class WasapiRenderer : IPlaybackStream
         MMDeviceEnumerator? enumerator = null;
         MMDevice? device = null;
         AudioClient? client = null;
-        using var guard = new AutoResetEvent(false);
+        using var deviceReady = new AutoResetEvent(false);
         try
         {
             SampleFormat format;
@@ -116,7 +116,7 @@ internal sealed partial class WasapiRenderer : IPlaybackStream
                 enumerator = new MMDeviceEnumerator();
                 device = WasapiDevices.Open(enumerator, DataFlow.Render, deviceId);
                 (client, format, converter) = Initialize(device);
-                client.SetEventHandle(guard.SafeWaitHandle.DangerousGetHandle());
+                client.SetEventHandle(deviceReady.SafeWaitHandle.DangerousGetHandle());
                 latency = Math.Max(client.StreamLatency, client.DefaultDevicePeriod) / 10_000_000.0;
                 Description += Loc.L("; задержка потока {0} мс, период {1} мс",
                     (client.StreamLatency / 10_000.0).ToString("F1"),
@@ -209,7 +209,7 @@ internal sealed partial class WasapiRenderer : IPlaybackStream
             }
             started.Set();
 
-            var wait = new[] { guard, wake };
+            var wait = new[] { deviceReady, wake };
             bool endNotified = false;
             while (!stopping)
             {

@@ -48,7 +48,7 @@ public class FileFormatTests
             BeatsPerBar = 3,
             AutoCrossfade = false,
         };
-        var path = Temp("project.wsproj");
+        var path = Temp("project.wavestudio");
 
         ProjectIO.Save(session, path);
         var loaded = ProjectIO.Load(path);
@@ -72,7 +72,7 @@ public class FileFormatTests
     [Fact]
     public void DamagedProjectIsRefused()
     {
-        var path = Temp("project.wsproj");
+        var path = Temp("project.wavestudio");
         ProjectIO.Save(new Session { Tracks = [new Track("A", new AudioData(Tone(480, 440, 0), Tone(480, 440, 0)))] }, path);
         var bytes = File.ReadAllBytes(path);
 

@@ -159,8 +159,8 @@ public sealed partial class StudioController : ObservableObject, IDisposable
         // otherwise the first one.
         int? keep = session.Clips(lane.Id).Select((c, i) => (c, i)).Where(p => p.c.Id == selectedId).Select(p => (int?)p.i).FirstOrDefault();
         Session = next;
-        var track = session.Clips(newId);
-        SelectedId = keep is int k ? track[k].Id : track.FirstOrDefault()?.Id;
+        var copies = session.Clips(newId);
+        SelectedId = keep is int k ? copies[k].Id : copies.FirstOrDefault()?.Id;
         SelectedLaneId = newId;
         Status = Loc.L("Дорожка скопирована");
     }

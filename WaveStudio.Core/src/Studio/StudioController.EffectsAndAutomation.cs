@@ -92,10 +92,10 @@ public sealed partial class StudioController : ObservableObject, IDisposable
 		// The early return compares the untrimmed-length name, before the 120-element cap below. A
 		// long name that is cut back to the stored name still goes through a save.
 		if (trimmed.Length == 0 || index < 0 || favorites[index].Name == trimmed) return;
-		var limit = new System.Globalization.StringInfo(trimmed);
+		var textElements = new System.Globalization.StringInfo(trimmed);
 		// The cap counts text elements, not chars, so a combining sequence or emoji is never
 		// split. A 130-element name keeps its first 120 elements.
-		if (limit.LengthInTextElements > 120) trimmed = limit.SubstringByTextElements(0, 120);
+		if (textElements.LengthInTextElements > 120) trimmed = textElements.SubstringByTextElements(0, 120);
 		StoreFavorites(list =>
 		{
 			// The index is looked up again inside the delegate because the list may come from a

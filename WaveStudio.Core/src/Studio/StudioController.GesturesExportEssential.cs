@@ -60,8 +60,8 @@ namespace WaveStudio.Core.Studio
                 : null;
             // Rubber-band selection over track space focuses the clip under the band, so per-clip edits
             // have something to act on; the band itself still only marks the time range.
-            if (laneId is { } track && Selection is { } range &&
-                session.Clip(track, range)?.Id is var clip && SelectedId != clip)
+            if (laneId is { } lane && Selection is { } range &&
+                session.Clip(lane, range)?.Id is var clip && SelectedId != clip)
             {
                 SelectedId = clip;
             }
@@ -158,10 +158,10 @@ namespace WaveStudio.Core.Studio
                 // The press point and the current point are clamped to the session and snapped. A
                 // range appears only after more than 3 of horizontal travel, so a plain press
                 // leaves just the cursor.
-                var e = Snapped(Math.Max(0, Math.Min(session.Duration, p.StartTime)));
-                var l = Snapped(Math.Max(0, Math.Min(session.Duration, p.Time)));
-                Cursor = e;
-                Selection = Math.Abs(p.TranslationX) > 3 ? new ClosedRange(Math.Min(e, l), Math.Max(e, l)) : null;
+                var pressed = Snapped(Math.Max(0, Math.Min(session.Duration, p.StartTime)));
+                var current = Snapped(Math.Max(0, Math.Min(session.Duration, p.Time)));
+                Cursor = pressed;
+                Selection = Math.Abs(p.TranslationX) > 3 ? new ClosedRange(Math.Min(pressed, current), Math.Max(pressed, current)) : null;
                 // A frequency range is set only in spectral view and only together with a time
                 // range.
                 if (spectralView && Selection is not null)

@@ -355,7 +355,7 @@ public sealed partial class StudioController : ObservableObject, IDisposable
 		countdown.Cancel();
 		countdown = null;
 		Busy = false;
-		recordingTask = false;
+		recordArmed = false;
 		Status = Loc.L("Запись отменена");
 		RaiseDerived();
 		return true;
@@ -379,7 +379,7 @@ public sealed partial class StudioController : ObservableObject, IDisposable
 			return Task.CompletedTask;
 		}
 		if (CancelCountdown()) return Task.CompletedTask;
-		if (busy || recordingTask) return Task.CompletedTask;
+		if (busy || recordArmed) return Task.CompletedTask;
 		Stop();
 		var preferences = RecordingPreferences.Load(settings);
 		// A punch with a selected clip targets that clip. Otherwise it targets whichever clip on
@@ -414,7 +414,7 @@ public sealed partial class StudioController : ObservableObject, IDisposable
 			return Task.CompletedTask;
 		}
 		recordPlan = plan;
-		recordingTask = true;
+		recordArmed = true;
 		Busy = true;
 		var snapshot = session;
 		BeatGrid? clicks = metronome ? session.Grid : null;
@@ -472,7 +472,7 @@ public sealed partial class StudioController : ObservableObject, IDisposable
 			// The reset happens only if no newer countdown has replaced this one in the meantime.
 			if (countdown == cancellation) countdown = null;
 			Busy = false;
-			recordingTask = false;
+			recordArmed = false;
 			RaiseDerived();
 		});
 	}
@@ -564,7 +564,7 @@ public sealed partial class StudioController : ObservableObject, IDisposable
 				return;
 			}
 			// A deletion leaves no new frames: the range it changed is empty at its start.
-			Apply(tracks => edited, action == EditAction.Delete ? new FrameRange(range.Lower, range.Lower) : operationRange,
+			Apply(_ => edited, action == EditAction.Delete ? new FrameRange(range.Lower, range.Lower) : operationRange,
 				Texts.EditName(action));
 		});
 	}
@@ -603,7 +603,7 @@ public sealed partial class StudioController : ObservableObject, IDisposable
 			// Effects may change the slice length, so the spliced range starts at range.Lower and
 			// spans the processed length. It is kept at least one frame long, so a processed
 			// result of length zero still gives a non-empty range.
-			Apply(tracks => Splice(tracks, range, processed),
+			Apply(audio => Splice(audio, range, processed),
 				new FrameRange(range.Lower,
 					Math.Max(range.Lower + 1, range.Lower + processed.Count)),
 				EffectPresetInfo.Title(effect));
@@ -674,7 +674,7 @@ public sealed partial class StudioController : ObservableObject, IDisposable
 		return Launch(async () =>
 		{
 			var cleaned = await Background(() => NoiseReduction.Apply(profile, track.Audio, range.Lower, range.Upper, strength));
-			Apply(tracks => cleaned, range, Loc.L("Шумоподавление"));
+			Apply(_ => cleaned, range, Loc.L("Шумоподавление"));
 		});
 	}
 
@@ -723,7 +723,7 @@ public sealed partial class StudioController : ObservableObject, IDisposable
 		{
 			var slice = track.Audio.Slice(range.Lower, range.Upper);
 			var processed = await Background(() => AudioEffects.TimePitch(slice, rate, semitones));
-			Apply(tracks => Splice(tracks, range, processed),
+			Apply(audio => Splice(audio, range, processed),
 				new FrameRange(range.Lower,
 					Math.Max(range.Lower + 1, range.Lower + processed.Count)),
 				Loc.L("Скорость и тон"));

@@ -18,7 +18,7 @@ namespace WaveStudio.Core.Studio;
 /// The document controller behind the window: session, selection, transport, service and
 /// history state, periodic housekeeping, and every document command the view invokes.
 ///
-/// Long work runs off the UI thread and reports through <see cref="UiDispatcher"/>.
+/// Long work runs off the UI thread and reports through <see cref="IUiDispatcher"/>.
 /// </summary>
 public sealed partial class StudioController : ObservableObject, IDisposable
 {
@@ -293,7 +293,7 @@ public sealed partial class StudioController : ObservableObject, IDisposable
     public ImmutableArray<string> RecentDocuments { get => recentDocuments; private set { recentDocuments = value; OnPropertyChanged(nameof(RecentDocuments)); } }
 
     public bool Locked => busy || Transport.Recording;  // while a command runs or input is captured, requests are rejected
-    public bool RecordArmed => recordingTask;
+    public bool RecordArmed => recordArmed;
 
     public int? SelectedIndex => session.TrackIndex(selectedId);
     public Track? SelectedTrack => session.TrackWithId(selectedId);

@@ -66,7 +66,7 @@ public sealed partial class StudioController:ObservableObject,IDisposable{
     private double zoom=1;
     bool busy,dirty;string status=Loc.L("Готово#ready"),error,projectPath;
     private Guid recoveryGeneration=Guid.NewGuid();
-    bool recordingTask;
+    bool recordArmed;
     CancellationTokenSource countdown;
     private ImmutableArray<string> undoNames=ImmutableArray<string>.Empty,redoNames=ImmutableArray<string>.Empty;
     private double gainAmount=3;
@@ -77,7 +77,7 @@ public sealed partial class StudioController:ObservableObject,IDisposable{
     /// </summary>
     private readonly List<(WaveStudio.Core.Model.Session Before,string Name)> undoStack=[],redoStack=[];
     private PunchPlan recordPlan=new(0,null,null);
-    private (Guid Id,double Start,Guid? LaneId,int EditCounter)? dragOrigin;
+    private (Guid Id,double Start,Guid? LaneId,int Color)? dragOrigin;
     private int editCounter,autosavedCounter;
     private bool autosaveInFlight;
     private int pendingWork;
@@ -234,9 +234,9 @@ public sealed partial class StudioController:ObservableObject,IDisposable{
     /// Stop and Record stay enabled during a recording even while busy, so the recording can always
     /// be ended.
     /// </summary>
-    public bool CanStop=>!busy || recordingTask;
+    public bool CanStop=>!busy || recordArmed;
     public bool CanPlay=>!Locked && HasClips;
-    public bool CanRecord=>!busy || recordingTask;
+    public bool CanRecord=>!busy || recordArmed;
     public bool CanToggleLoop=>!Locked;
     public string PlayButtonTitle=>Transport.Playing?Loc.L("Пауза"):Loc.L("Воспроизвести");
     public string RecordButtonTitle=>Transport.Recording?Loc.L("Завершить запись"):selection is null?Loc.L("Записать с микрофона"):Loc.L("Панч-ин: записать в выделенный диапазон");
