@@ -57,17 +57,15 @@ public sealed class ProcessingSheetContent : SheetContent
                 {
                     // Center is read, changed and written back as a whole; this assumes the setter
                     // must be called so the change is stored.
-                    var settings = d.Center;
-                    settings = settings with { Mode = m };
-                    d.Center = settings;
+                    d.Center = d.Center with { Mode = m };
                 });
                 // Without this, the segmented choice would stay on its first value after
                 // Diagnostics changes somewhere else.
                 updates.Add(_ => mode.Value = d.Center.Mode);
                 stack.Children.Add(mode);
                 NumberField low = new(0, 70), high = new(0, 70);
-                low.Committed += v => { var settings = d.Center; settings = settings with { LowHz = v }; d.Center = settings; };
-                high.Committed += v => { var settings = d.Center; settings = settings with { HighHz = v }; d.Center = settings; };
+                low.Committed += v => { d.Center = d.Center with { LowHz = v }; };
+                high.Committed += v => { d.Center = d.Center with { HighHz = v }; };
                 updates.Add(_ => { low.Value = d.Center.LowHz; high.Value = d.Center.HighHz; });
                 Ui.AutomationHelp(low, Loc.L("от"));
                 Ui.AutomationHelp(high, Loc.L("до"));

@@ -53,8 +53,7 @@ public static class EssentialLayout
     {
         // Panorama is signed so that zero sits at the slider's centre. Every other amount runs
         // from 0 to 10.
-        var (low, high) = option == EssentialOption.Panorama ? (-10, 10) : (0, 10);
-        return (low, high);
+        return option == EssentialOption.Panorama ? (-10, 10) : (0, 10);
     }
 
     /// <summary>Live readout: one decimal, or the stereo side for panorama.</summary>

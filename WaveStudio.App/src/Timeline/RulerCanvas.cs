@@ -87,8 +87,7 @@ public sealed class RulerCanvas : Control
         }
         var tickArea = new Rect(0, TimeTop, width, 29);
         context.FillRectangle(WaveStudio.App.Theme.Paint.Panel, tickArea);
-        var session = controller.Session;
-        var (majors, minors) = TimelineMath.RulerTicks(scale.Duration, width, controller.TimeFormat, session.Grid);
+        var (majors, minors) = TimelineMath.RulerTicks(scale.Duration, width, controller.TimeFormat, controller.Session.Grid);
         foreach (var minor in minors)
         {
             // Rounding and then adding 0.5 puts a 1 px line on a pixel center so it draws sharp.

@@ -112,11 +112,9 @@ public sealed class MixerView : ScrollViewer, IWorkspace
                 strips.Children.Insert(Math.Min(strips.Children.Count, 2 * i), pair.divider);
                 strips.Children.Insert(Math.Min(strips.Children.Count, 2 * i), pair.strip);
             }
-            var strip = pair.strip;
-            var clips = session.Clips(lane.Id);
             var selected = c.SelectedLaneId == lane.Id;
             var editable = !c.Locked;
-            strip.Update(lane, clips.Length, selected, editable);
+            pair.strip.Update(lane, session.Clips(lane.Id).Length, selected, editable);
         }
     }
 }

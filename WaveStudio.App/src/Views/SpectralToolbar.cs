@@ -108,7 +108,7 @@ public sealed class SpectralToolbar : StackPanel
         {
             // The display is read, changed and assigned back whole, so the controller sees a new
             // setting.
-            var display = c.SpectralDisplay; display = display with { Scale = SpectralScaleInfo.All[index] }; c.SpectralDisplay = display;
+            c.SpectralDisplay = c.SpectralDisplay with { Scale = SpectralScaleInfo.All[index] };
         };
         // scale now refers to the wrapped control. The refresh action below captures this variable
         // and uses that control.
@@ -121,7 +121,7 @@ public sealed class SpectralToolbar : StackPanel
         // just the label.
         range.PropertyChanged += (_, e) => { if (e.Property == MiniSlider.ValueProperty) rangeText.Text = Loc.L("{0} дБ", (int)range.Value); };
         rangeText.Text = Loc.L("{0} дБ", (int)range.Value);
-        range.Committed += value => { var display = c.SpectralDisplay; display = display with { DynamicRange = value }; c.SpectralDisplay = display; };
+        range.Committed += value => { c.SpectralDisplay = c.SpectralDisplay with { DynamicRange = value }; };
 
         var rangeHeader = new DockPanel();
         rangeHeader.Children.Add(UI.Dock(rangeText, Avalonia.Controls.Dock.Right));

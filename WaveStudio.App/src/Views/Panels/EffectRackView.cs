@@ -80,7 +80,7 @@ public sealed class RackSlotView : StackPanel
 
         var footer = Ui.Row(Ui.Text("DRY / WET", 8, PanelBrushes.Tertiary), Ui.HStack(4, up, down, remove));
 
-        plate = new Border { Padding = new Thickness(11), Child = (Control)Ui.VStack(7, top, wet, footer) };
+        plate = new Border { Padding = new Thickness(11), Child = Ui.VStack(7, top, wet, footer) };
         Children.Add(plate);
         Children.Add(Ui.Divider());
     }
