@@ -167,9 +167,8 @@ public sealed partial class StudioController : ObservableObject, IDisposable
                 Diagnostics.FindingSelection = selection;
                 Diagnostics.HeadroomApplied = false;
                 Diagnostics.Findings = [.. findings];
-                // The HashSet drops duplicate ids. Every finding starts out selected after a scan.
-                Guid[] retained = new HashSet<Guid>(findings.Select(f => f.Id)).ToArray();
-                Diagnostics.Selected = [.. retained];
+                // The set drops duplicate ids. Every finding starts out selected after a scan.
+                Diagnostics.Selected = [.. findings.Select(f => f.Id)];
                 Cursor = Math.Clamp(Cursor, range.Lower / 48_000.0, range.Upper / 48_000.0);
                 Status = Loc.L("{0} находок", findings.Count);
             }

@@ -281,9 +281,8 @@ public sealed partial class StudioController : ObservableObject, IDisposable
 		if (Session.TrackWithId(id) is not { } track) return;
 		// Clamping to the range and duration is left to Automation.Move, which receives both.
 		var point = new AutomationPoint(time, value);
-		var duration = track.Audio.Duration;
 		var points = pan ? track.PanEnvelope : track.VolumeEnvelope;
-		Automation.Move(index, point, ref points, pan ? Automation.PanRange : Automation.VolumeRange, duration);
+		Automation.Move(index, point, ref points, pan ? Automation.PanRange : Automation.VolumeRange, track.Audio.Duration);
 		Session = Session.UpdateTrack(id, t => pan ? t with { PanEnvelope = points } : t with { VolumeEnvelope = points });
 	}
 

@@ -457,8 +457,7 @@ namespace WaveStudio.Core.Studio
         public Task SetEssentialEnabled(EssentialOption option, bool enabled)
         {
             if (SelectedTrack?.EssentialSound is not { } settings) { return Task.CompletedTask; }
-            var amount = EssentialValue(option, settings);
-            var value = amount with { Enabled = enabled };
+            var value = EssentialValue(option, settings) with { Enabled = enabled };
             return UpdateEssential(EssentialOptionTitle(option, settings), s => WithValue(s, option, value));
         }
 
@@ -467,10 +466,9 @@ namespace WaveStudio.Core.Studio
         {
             // A non-finite amount such as NaN or infinity is ignored without any change.
             if (SelectedTrack?.EssentialSound is not { } settings || !double.IsFinite(amount)) { return Task.CompletedTask; }
-            var current = EssentialValue(option, settings);
             // Worked example: an amount of 0.347 becomes 3.47 × 10, rounds to 3, and is stored as
             // 0.3.
-            var value = current with { Amount = Num.Rounded(amount * 10) / 10 };
+            var value = EssentialValue(option, settings) with { Amount = Num.Rounded(amount * 10) / 10 };
             return UpdateEssential(EssentialOptionTitle(option, settings), s => WithValue(s, option, value));
         }
 

@@ -444,7 +444,6 @@ public sealed partial class StudioController : ObservableObject, IDisposable
 					// background work would otherwise still start recording.
 					token.ThrowIfCancellationRequested();
 				}
-				var transport = Transport;
 				// The recorder's frame cap comes from the same budget at 48000 frames per second,
 				// so 100 seconds of headroom caps the take at 4800000 frames.
 				var setup = new RecordingSetup(plan, (int)(remaining * 48000))
@@ -453,7 +452,7 @@ public sealed partial class StudioController : ObservableObject, IDisposable
 					MonitorLevel = preferences.MonitorInput ? preferences.MonitorLevel : null,
 					ManualLatencyMilliseconds = preferences.LatencyMilliseconds
 				};
-				await transport.Record(setup, token);
+				await Transport.Record(setup, token);
 				// The code returns to the UI thread before reading the transport state to build
 				// the status text.
 				await dispatcher.Ui();
