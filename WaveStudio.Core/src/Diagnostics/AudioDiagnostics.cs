@@ -256,7 +256,7 @@ public static class AudioDiagnostics
 
             var taps = Lpc(x.AsSpan(chunkStart, chunkN), order);
 
-            var peak = 0f;
+            var meanResidual = 0f;
             for (var i = 0; i < n; i++)
             {
                 // t is always at least validStart (16 or more) and below validEnd (Count - 16 or
@@ -273,12 +273,12 @@ public static class AudioDiagnostics
 
                 fwd[i] = Math.Abs(x[t] - p);
                 bwd[i] = Math.Abs(x[t] - s);
-                // peak here first holds the sum of forward residuals and becomes their mean after
-                // the division below.
-                peak += fwd[i];
+                // meanResidual here first holds the sum of forward residuals and becomes their mean
+                // after the division below.
+                meanResidual += fwd[i];
             }
 
-            peak /= n;
+            meanResidual /= n;
 
             var sum = 0f;
             var count = 0;
@@ -286,14 +286,14 @@ public static class AudioDiagnostics
             {
                 // Residuals at or above four times the mean are left out, so the clicks being
                 // looked for do not inflate the noise estimate that sets the threshold.
-                if (fwd[i] < 4 * peak)
+                if (fwd[i] < 4 * meanResidual)
                 {
                     sum += fwd[i];
                     count++;
                 }
             }
 
-            var threshold = Math.Max(floor, factor * (count > 0 ? sum / count : peak));
+            var threshold = Math.Max(floor, factor * (count > 0 ? sum / count : meanResidual));
             var open = -1;
             float amount = 0;
 
@@ -394,7 +394,7 @@ public static class AudioDiagnostics
         var lBwd = Lpc(x.AsSpan(end, rightLen), order);
 
         // Прямое предсказание
-        var left = new float[length];
+        var forward = new float[length];
         var bufL = new float[order + length];
         Array.Copy(x, start - order, bufL, 0, order);
 
@@ -408,12 +408,12 @@ public static class AudioDiagnostics
                 p += lFwd[k] * bufL[pos - k];
             }
 
-            left[i] = p;
+            forward[i] = p;
             bufL[order + i] = p;
         }
 
         // Обратное предсказание
-        var right = new float[length];
+        var backward = new float[length];
         var bufR = new float[order + length];
 
         for (var k = 0; k < order; k++)
@@ -433,7 +433,7 @@ public static class AudioDiagnostics
                 p += lBwd[k] * bufR[pos - 1 - k];
             }
 
-            right[i] = p;
+            backward[i] = p;
             bufR[pos] = p;
         }
 
@@ -442,7 +442,7 @@ public static class AudioDiagnostics
             // The crossfade weight moves from the forward to the backward prediction across the
             // gap. For length 3 the weights t are 0.25, 0.5 and 0.75.
             var t = (i + 1) / (float)(length + 1);
-            x[start + i] = left[i] * (1f - t) + right[i] * t;
+            x[start + i] = forward[i] * (1f - t) + backward[i] * t;
         }
     }
 

@@ -115,8 +115,8 @@ public static class ChannelOps
                     // Frames at the edges are only partly filled, so the rest must be zero.
                     Array.Clear(l);
                     Array.Clear(r);
-                    var count0 = copyEnd - copyStart;
-                    for (var i = 0; i < count0; i++) {
+                    var copyCount = copyEnd - copyStart;
+                    for (var i = 0; i < copyCount; i++) {
                         l[o + i] = left[start + copyStart + i] * window[o + i];
                         r[o + i] = right[start + copyStart + i] * window[o + i];
                     }
@@ -133,12 +133,12 @@ public static class ChannelOps
                         var mask = coherence * coherence;
                         mask = mask * mask;
                         mask = mask * mask;
-                        var centerLeftReal = mask * .5f * (re0[bin] + re1[bin]);
-                        var centerLeftImaginary = mask * .5f * (im0[bin] + im1[bin]);
+                        var centerReal = mask * .5f * (re0[bin] + re1[bin]);
+                        var centerImaginary = mask * .5f * (im0[bin] + im1[bin]);
                         if (keep) {
-                            re0[bin] = centerLeftReal; im0[bin] = centerLeftImaginary;
-                            re1[bin] = centerLeftReal; im1[bin] = centerLeftImaginary;
-                        } else { re0[bin] -= centerLeftReal; im0[bin] -= centerLeftImaginary; re1[bin] -= centerLeftReal; im1[bin] -= centerLeftImaginary; }
+                            re0[bin] = centerReal; im0[bin] = centerImaginary;
+                            re1[bin] = centerReal; im1[bin] = centerImaginary;
+                        } else { re0[bin] -= centerReal; im0[bin] -= centerImaginary; re1[bin] -= centerReal; im1[bin] -= centerImaginary; }
                     }
                     fft.Inverse(re0, im0, l);
                     fft.Inverse(re1, im1, r);
@@ -157,9 +157,9 @@ public static class ChannelOps
                     var outputIndex = copyStart + n;
                     // Synthesis window over the per-phase sum; indexing by outputIndex works
                     // because each window starts on a multiple of hop.
-                    var sample = window[sampleIndex] / normalization[outputIndex % hop];
-                    outLeft[outputIndex] += l[sampleIndex] * sample;
-                    outRight[outputIndex] += r[sampleIndex] * sample;
+                    var weight = window[sampleIndex] / normalization[outputIndex % hop];
+                    outLeft[outputIndex] += l[sampleIndex] * weight;
+                    outRight[outputIndex] += r[sampleIndex] * weight;
                 }
             }
         }

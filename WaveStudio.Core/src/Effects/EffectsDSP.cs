@@ -38,15 +38,15 @@ public static class EffectsDSP
         var rate = Get("rate");
         var mix = (float)(Get("mix") / 100.0);
         var feedback = (float)(Get("feedback") / 100.0);
-        const double milliseconds = 0.018;
+        const double baseDelay = 0.018;
 
         var left = Array.Empty<float>();
         var right = Array.Empty<float>();
         // Each lambda writes only its own local, so the two channels share no state; Invoke
         // returns only after both finish.
         Parallel.Invoke(
-            () => left = ModulatedDelay(audio.Left, milliseconds, depth, rate, 0.0, mix, feedback),
-            () => right = ModulatedDelay(audio.Right, milliseconds, depth, rate, Math.PI / 2.0, mix, feedback));
+            () => left = ModulatedDelay(audio.Left, baseDelay, depth, rate, 0.0, mix, feedback),
+            () => right = ModulatedDelay(audio.Right, baseDelay, depth, rate, Math.PI / 2.0, mix, feedback));
         return new AudioData(left, right);
     }
 
@@ -60,13 +60,13 @@ public static class EffectsDSP
         var rate = Get("rate");
         var mix = (float)(Get("mix") / 100.0);
         var feedback = (float)(Get("feedback") / 100.0);
-        const double milliseconds = 0.0015;
+        const double baseDelay = 0.0015;
 
         var left = Array.Empty<float>();
         var right = Array.Empty<float>();
         Parallel.Invoke(
-            () => left = ModulatedDelay(audio.Left, milliseconds, depth, rate, 0.0, mix, feedback),
-            () => right = ModulatedDelay(audio.Right, milliseconds, depth, rate, 0.0, mix, feedback));
+            () => left = ModulatedDelay(audio.Left, baseDelay, depth, rate, 0.0, mix, feedback),
+            () => right = ModulatedDelay(audio.Right, baseDelay, depth, rate, 0.0, mix, feedback));
         return new AudioData(left, right);
     }
 
@@ -157,7 +157,7 @@ public static class EffectsDSP
         }
         var outL = new float[count];
         var outR = new float[count];
-        double leftSum = 0, rightSum = 0;
+        double trailingSum = 0, leadingSum = 0;
         int firstIndex = 0, nextIndex = 0;
         double gain = 1;
         const double attack = 0.0020;   // fast duck toward target
@@ -171,10 +171,10 @@ public static class EffectsDSP
             // Both cursors only move forward, so each sample's energy is added once to each
             // running sum; their difference is the window's energy.
             while (nextIndex < endOpen)
-                rightSum += Energy(nextIndex++);
+                leadingSum += Energy(nextIndex++);
             while (firstIndex < firstClosed)
-                leftSum += Energy(firstIndex++);
-            var rms = Math.Sqrt((rightSum - leftSum) / (endOpen - firstClosed));
+                trailingSum += Energy(firstIndex++);
+            var rms = Math.Sqrt((leadingSum - trailingSum) / (endOpen - firstClosed));
             // Below an RMS of 0.001 the gain is held, so silence and room noise are not boosted up
             // to maxGain.
             var desired = rms < 1e-3

@@ -32,7 +32,7 @@ internal static class TimeStretch
     public static AudioData Stretch(AudioData audio, double tempo, int outputLength)
     {
         int n = audio.Count;
-        var frame = FFT.Hann(Frame);
+        var window = FFT.Hann(Frame);
         // Room for a Margin-sample lead-in and lead-out, the furthest read of a grain at the given
         // tempo and two spare frames, so coarse and refine windows stay in bounds.
         int monoLength = n + 2 * Margin + (int)(Frame * System.Math.Max(1.0, tempo)) + 2 * Frame;
@@ -86,7 +86,7 @@ internal static class TimeStretch
             bool inside = start + rangeStart >= 0 && start + rangeEnd <= n;
             for (int i = rangeStart; i < rangeEnd; i++)
             {
-                float w = frame[i];
+                float w = window[i];
                 int s = inside ? start + i : Mirror(start + i, n);
                 left[outputStart + i] += w * audio.Left[s];
                 right[outputStart + i] += w * audio.Right[s];

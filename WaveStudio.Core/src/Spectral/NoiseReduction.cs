@@ -84,12 +84,12 @@ public static class NoiseReduction
 		var real = new float[Frame / 2];
 		var imag = new float[Frame / 2];
 		var frame = new float[Frame];
-		var revision = new float[Frame];
+		var resynthesized = new float[Frame];
 		var magnitudes = new float[FrequencyCount];
-		var rawGain = new float[FrequencyCount];
+		var previousGain = new float[FrequencyCount];
 		// The smoother starts from unity gain, so the first frame moves only 70% of the way toward
 		// its target.
-		Array.Fill(rawGain, 1f);
+		Array.Fill(previousGain, 1f);
 		var smoothed = new float[FrequencyCount];
 		var spectralGain = new float[FrequencyCount];
 		for (int start = 0; start + Frame <= output.Length; start += Hop)
@@ -102,9 +102,9 @@ public static class NoiseReduction
 				// The divisor has a lower bound so that silent bins do not divide by zero; such
 				// bins fall to the gain floor.
 				float target = Math.Max(floor, 1f - factor * noise[bin] / Math.Max(magnitudes[bin], 1e-9f));
-				smoothed[bin] = alpha * rawGain[bin] + (1f - alpha) * target;
+				smoothed[bin] = alpha * previousGain[bin] + (1f - alpha) * target;
 			}
-			Array.Copy(smoothed, rawGain, smoothed.Length);
+			Array.Copy(smoothed, previousGain, smoothed.Length);
 			// Anti-isolated-peak pass: smooth the gain itself across frequency with a 3-tap moving
 			// average. A signal spread across neighbouring bins is left nearly unchanged, while the
 			// reduction of isolated bins is softened.
@@ -122,8 +122,8 @@ public static class NoiseReduction
 				real[bin] *= spectralGain[bin];
 				imag[bin] *= spectralGain[bin];
 			}
-			fft.Inverse(real, imag, revision);
-			Stft.OverlapAdd(output.AsSpan(start, Frame), revision, window);
+			fft.Inverse(real, imag, resynthesized);
+			Stft.OverlapAdd(output.AsSpan(start, Frame), resynthesized, window);
 		}
 		return Stft.Finish(output, count, Frame);
 	}

@@ -48,7 +48,7 @@ public static class SpectralAnalysis
 		Parallel.For(
 			0, columns,
 			() => (Real: new float[HalfSize], Imag: new float[HalfSize], Windowed: new float[FftSize],
-				Magnitudes: new float[FrequencyCount], Worker: -160f),
+				Magnitudes: new float[FrequencyCount], MaxLevel: -160f),
 			(column, _, state) =>
 			{
 				Stft.Multiply(samples.AsSpan(column * hop, FftSize), Stft.Window(FftSize), state.Windowed);
@@ -63,33 +63,33 @@ public static class SpectralAnalysis
 					// The 1e-8 offset keeps Log10 finite; a silent band shows as -160 dB.
 					float dB = 20 * MathF.Log10(peak + 1e-8f);
 					levels[row * columns + column] = dB;
-					state.Worker = Math.Max(state.Worker, dB);
+					state.MaxLevel = Math.Max(state.MaxLevel, dB);
 				}
 				return state;
 			}, state =>
 			{
 				// Each worker's running maximum is merged under the lock once, when that worker
 				// finishes.
-				lock (gate) maxLevel = Math.Max(maxLevel, state.Worker);
+				lock (gate) maxLevel = Math.Max(maxLevel, state.MaxLevel);
 			});
 		float dynamicRange = (float)Math.Max(20, Math.Min(160, double.IsFinite(settings.DynamicRange) ? settings.DynamicRange : 66));
 		// When everything is near silence, 0 dB is used as the white level so that the silence
 		// renders dark rather than stretching noise to full brightness.
 		float whiteLevel = maxLevel <= -150 ? 0 : maxLevel;
-		var bgra = new byte[columns * height * 4];
+		var rgba = new byte[columns * height * 4];
 		for (int i = 0; i < columns * height; i++)
 		{
 			float normalized = Math.Max(0, Math.Min(1, (levels[i] - (whiteLevel - dynamicRange)) / dynamicRange));
 			// The normalized value lies between 0 and 1, so the index runs from 0 to 255 and stays
 			// inside the 256-entry table.
 			var (r, g, b) = Lut[(int)(normalized * 255)];
-			// The bytes are written in r, g, b order into a buffer named BGRA.
-			bgra[i * 4] = r;
-			bgra[i * 4 + 1] = g;
-			bgra[i * 4 + 2] = b;
-			bgra[i * 4 + 3] = 255;
+			// The bytes are written in r, g, b, a order.
+			rgba[i * 4] = r;
+			rgba[i * 4 + 1] = g;
+			rgba[i * 4 + 2] = b;
+			rgba[i * 4 + 3] = 255;
 		}
-		return new SpectrogramImage(columns, height, bgra);
+		return new SpectrogramImage(columns, height, rgba);
 	}
 
 	private static (byte R, byte G, byte B)[] ColorTable()

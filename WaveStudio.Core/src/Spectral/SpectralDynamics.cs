@@ -30,7 +30,7 @@ public static class SpectralDynamics
 		var window = Stft.Window(FftSize);
 		int outputLength = count + FftSize * 2, frames = outputLength < FftSize ? 0 : (outputLength - FftSize) / Hop + 1;
 		var real = new float[HalfSize]; var imag = new float[HalfSize];
-		var input = new float[FftSize]; var revision = new float[FftSize];
+		var input = new float[FftSize]; var resynthesized = new float[FftSize];
 		var magnitudes = new float[FrequencyCount];
 		var bandEnergy = new float[frames];
 		float meanEnergy = 0;
@@ -70,8 +70,8 @@ public static class SpectralDynamics
 					float local = 1 - edgeAmount * (1 - gain);
 					real[bin] *= local; imag[bin] *= local;
 				}
-			fft.Inverse(real, imag, revision);
-			Stft.OverlapAdd(output.AsSpan(start, FftSize), revision, window);
+			fft.Inverse(real, imag, resynthesized);
+			Stft.OverlapAdd(output.AsSpan(start, FftSize), resynthesized, window);
 		}
 		return Stft.Finish(output, count, FftSize);
 	}

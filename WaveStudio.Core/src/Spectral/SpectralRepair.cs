@@ -60,8 +60,8 @@ public static class SpectralRepair
         var windowed = new float[Frame]; var output = new float[Frame];
         var magnitudes = new float[Frame / 2 + 1];
         // Offsets into the padded buffer, which carries one frame of leading padding.
-        var a = affectedStart + Frame; var b = affectedEnd + Frame;
-        var left = new float[Frame / 2 + 1]; var right = new float[Frame / 2 + 1];
+        var paddedStart = affectedStart + Frame; var paddedEnd = affectedEnd + Frame;
+        var before = new float[Frame / 2 + 1]; var after = new float[Frame / 2 + 1];
 
         float[] ReferenceMagnitudes(ReadOnlySpan<float> source, int frameStart)
         {
@@ -77,11 +77,11 @@ public static class SpectralRepair
         {
             // Each side reference averages two frames taken just outside the span, before it and
             // after it, to smooth out single-frame fluctuations.
-            var la0 = ReferenceMagnitudes(samples, a - Frame / 2 - Frame);
-            var la1 = ReferenceMagnitudes(samples, a - Frame / 2 - Frame - Frame / 2);
-            var lb0 = ReferenceMagnitudes(samples, b - Frame / 2 + Frame / 2);
-            var lb1 = ReferenceMagnitudes(samples, b - Frame / 2 + Frame);
-            for (var i = 0; i <= Frame / 2; ++i) { left[i] = (la0[i] + la1[i]) / 2; right[i] = (lb0[i] + lb1[i]) / 2; }
+            var la0 = ReferenceMagnitudes(samples, paddedStart - Frame / 2 - Frame);
+            var la1 = ReferenceMagnitudes(samples, paddedStart - Frame / 2 - Frame - Frame / 2);
+            var lb0 = ReferenceMagnitudes(samples, paddedEnd - Frame / 2 + Frame / 2);
+            var lb1 = ReferenceMagnitudes(samples, paddedEnd - Frame / 2 + Frame);
+            for (var i = 0; i <= Frame / 2; ++i) { before[i] = (la0[i] + la1[i]) / 2; after[i] = (lb0[i] + lb1[i]) / 2; }
         }
         for (var p = 0; p + Frame <= paddedCount; p += Hop)
         {
@@ -90,17 +90,17 @@ public static class SpectralRepair
             var center = p + Frame / 2;
             // Frames whose centre lies within one hop of the span are also touched, so the edit
             // fades in and out rather than switching abruptly.
-            if (center >= a - Hop && center < b + Hop)
+            if (center >= paddedStart - Hop && center < paddedEnd + Hop)
             {
                 // Strength ramps linearly over 1024 samples from the span's widened edges. A
                 // centre 512 samples inside the widened edge gets strength 0.5.
-                var distance = (double)Math.Min(center - (a - Hop), b + Hop - center) / 1024;
+                var distance = (double)Math.Min(center - (paddedStart - Hop), paddedEnd + Hop - center) / 1024;
                 var strength = (float)Math.Clamp(distance, 0, 1);
                 fft.Magnitudes(real, imag, magnitudes);
-                var interiorLength = Math.Max(1, b - a);
-                // Sets how much the reference leans toward the right side: 0 at the span start, 1
-                // at the end. This crossfades from the left reference to the right one.
-                var heightFactor = (float)Math.Clamp((center - a) / (double)interiorLength, 0, 1);
+                var interiorLength = Math.Max(1, paddedEnd - paddedStart);
+                // Sets how much the reference leans toward the one after the span: 0 at the span
+                // start, 1 at the end. This crossfades from the before reference to the after one.
+                var afterWeight = (float)Math.Clamp((center - paddedStart) / (double)interiorLength, 0, 1);
                 for (var bin = low; bin <= high; ++bin)
                 {
                     var edge = Math.Min(bin - low, high - bin);
@@ -111,7 +111,7 @@ public static class SpectralRepair
                     float factor;
                     if (heal)
                     {
-                        var reference = left[bin] * (1 - heightFactor) + right[bin] * heightFactor;
+                        var reference = before[bin] * (1 - afterWeight) + after[bin] * afterWeight;
                         // Rescales the bin toward the reference magnitude while keeping its phase.
                         // The 1e-9 floor prevents division by zero on silent bins.
                         factor = 1 - blend + blend * (reference / Math.Max(magnitudes[bin], 1e-9f));
@@ -305,7 +305,7 @@ public static class SpectralRepair
                 fft.Forward(windowed, real, imag);
                 for (var bin = 0; bin < bins; ++bin)
                 {
-                    magnitudes[frame * bins + bin] = Magnitude(grid.B0 + bin);
+                    magnitudes[frame * bins + bin] = Magnitude(grid.FirstBin + bin);
                 }
             }
             targets = HealTargets(magnitudes, grid, frames);
@@ -343,7 +343,7 @@ public static class SpectralRepair
                     {
                         factor = 1 - weight * (1 - floor);
                     }
-                    ScaleBin(real, imag, grid.B0 + bin, factor);
+                    ScaleBin(real, imag, grid.FirstBin + bin, factor);
                 }
             }
             fft.Inverse(real, imag, output);
@@ -434,5 +434,5 @@ public static class SpectralRepair
         return targets;
     }
 
-    private sealed record Grid(int Frames, int B0, int Bins, float[] Weights, bool[] Active, int ValidStart, int ValidEnd);
+    private sealed record Grid(int Frames, int FirstBin, int Bins, float[] Weights, bool[] Active, int ValidStart, int ValidEnd);
 }
