@@ -231,7 +231,7 @@ public abstract class AudioTransportBase : ObservableObject, IAudioTransport
         }
         // Any playback started during device negotiation is stopped before the overdub opens.
         Stop();
-        double output = 0;
+        double outputLatency = 0;
         if (setup.Playback is { Count: > 0 } playback)
         {
             var playbackGeneration = Guid.NewGuid();
@@ -262,14 +262,14 @@ public abstract class AudioTransportBase : ObservableObject, IAudioTransport
             generation = playbackGeneration;
             player = overdub;
             Overdubbing = true;
-            output = overdub.Latency;
+            outputLatency = overdub.Latency;
         }
         else
         {
             // With no overdub there is nothing to wait for, so the gate opens at once.
             opened.OpenGate(long.MinValue);
         }
-        RecordingLatency = WaveStudio.Core.Recording.RecordingLatency.Total(opened.Latency, output, setup.ManualLatencyMilliseconds);
+        RecordingLatency = WaveStudio.Core.Recording.RecordingLatency.Total(opened.Latency, outputLatency, setup.ManualLatencyMilliseconds);
         // A hard stop ends the take at that frame plus the measured latency and
         // never beyond the request limit, so later live frames cannot append and
         // finalise until an indefinite UI timer fires.

@@ -56,7 +56,7 @@ public static class Loudness
         return taps.Select(t => (float)(t / sum)).ToArray();
     }).ToArray();
 
-    private static (double[] Blocks, double Tail) WeightedEnergy(AudioData audio, int hop)
+    private static (double[] Blocks, double Total) WeightedEnergy(AudioData audio, int hop)
     {
         // Only whole hops become blocks; leftover samples after the last full hop go into the tail
         // energy.

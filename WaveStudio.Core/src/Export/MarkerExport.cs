@@ -56,9 +56,9 @@ public static class MarkerExport
         if (name.Length == 0) name = Loc.L("Маркер");
         // Counting text elements keeps the cut from splitting a grapheme. The result can therefore
         // be longer than 120 chars.
-        var runes = new StringInfo(name);
-        if (runes.LengthInTextElements > 120)
-            name = runes.SubstringByTextElements(0, 120);
+        var textElements = new StringInfo(name);
+        if (textElements.LengthInTextElements > 120)
+            name = textElements.SubstringByTextElements(0, 120);
         // The number is zero-padded to two digits: 7 gives "07", and 123 stays "123".
         return $"{item.Number:00} {name}.{fileExtension}";
     }
@@ -119,11 +119,11 @@ public static class MarkerExport
     /// культуре (по умолчанию инвариантной).</summary>
     public static string Csv(IEnumerable<SessionMarker> markers, CultureInfo? culture = null)
     {
-        var culture0 = culture ?? CultureInfo.InvariantCulture;
-        var decimalSeparator = culture0.NumberFormat.NumberDecimalSeparator;
+        var effectiveCulture = culture ?? CultureInfo.InvariantCulture;
+        var decimalSeparator = effectiveCulture.NumberFormat.NumberDecimalSeparator;
         // Разделитель полей — разделитель списков культуры. Если он пуст, совпадает с
         // десятичным или содержит кавычку — «;» при десятичной запятой, иначе «,».
-        var separator = culture0.TextInfo.ListSeparator.Trim();
+        var separator = effectiveCulture.TextInfo.ListSeparator.Trim();
         // The lambda captures the variable separator, which is reassigned below before Field is
         // first called, so quoting uses the final separator.
         string Field(string text) =>

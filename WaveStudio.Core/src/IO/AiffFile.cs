@@ -3,7 +3,7 @@ using System.Buffers.Binary;
 namespace WaveStudio.Core.IO;
 
 /// <summary>
-/// AIFF/AIFC <see cref="AudioFile"/> импорт: целочисленный PCM, float,
+/// AIFF/AIFC <see cref="AudioIO"/> импорт: целочисленный PCM, float,
 /// A-law/μ-law и Apple IMA4.
 /// </summary>
 public static class AiffFile

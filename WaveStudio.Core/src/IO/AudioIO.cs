@@ -237,8 +237,8 @@ public static class AudioIO
                     case ExportFormat.Aiff24: AiffFile.Write(temporary, channels, rate, 24); break;
                     case ExportFormat.Flac: FlacFile.Write(temporary, channels, rate, 24); break;
                     default:
-                        var compressed = AudioCodecs.Current;
-                        if (compressed == null || !compressed.CanEncode(format))
+                        var codecs = AudioCodecs.Current;
+                        if (codecs == null || !codecs.CanEncode(format))
                             throw new StudioException(Loc.L("Экспорт в {0} недоступен: в системе нет нужного кодировщика.", ExportFormatInfo.Title(format)));
                         // Some encoders accept only certain rates, so the buffer is resampled to
                         // the nearest rate the format allows.
@@ -248,7 +248,7 @@ public static class AudioIO
                             : Resampler.Resample(audio.Left, audio.Right, sampleRate, target);
                         // Encoders get samples clamped to [-1, 1]; the caller's buffers are
                         // copied, not changed.
-                        try { compressed.Encode(Clipped(left), Clipped(right), (int)target, temporary, format); }
+                        try { codecs.Encode(Clipped(left), Clipped(right), (int)target, temporary, format); }
                         catch (StudioException) { throw; }
                         catch (Exception ex) when (ex is not OutOfMemoryException)
                         { throw new StudioException(Loc.L("Не удалось записать {0}: {1}", ExportFormatInfo.Title(format), ex.Message)); }

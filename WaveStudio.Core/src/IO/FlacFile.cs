@@ -96,7 +96,7 @@ public static partial class FlacFile
 
    public static DecodedAudio Read(string path, long maxFrames = 0)
    {
-      byte[] stream;
+      byte[] bytes;
       StreamInfo info;
       long frameOffset;
       using (var file = File.OpenRead(path))
@@ -104,11 +104,11 @@ public static partial class FlacFile
          (info, frameOffset) = ReadMetadata(file);
          // Padding lets Load read eight bytes at the last data byte. The length passed to the
          // decoder excludes it.
-         stream = new byte[file.Length + 16]; // запас: побитовый Load читает по 8 байт за раз
+         bytes = new byte[file.Length + 16]; // запас: побитовый Load читает по 8 байт за раз
          file.Position = 0;
-         file.ReadExactly(stream, 0, (int)file.Length);
+         file.ReadExactly(bytes, 0, (int)file.Length);
       }
-      try { return new Decoder(stream, stream.Length - 16, info, maxFrames).Decode((int)frameOffset); }
+      try { return new Decoder(bytes, bytes.Length - 16, info, maxFrames).Decode((int)frameOffset); }
       catch (StudioException) { throw; }
       catch (Exception ex) when (ex is IndexOutOfRangeException or ArgumentOutOfRangeException or OverflowException) { throw damaged; }
    }
@@ -449,35 +449,35 @@ public static partial class FlacFile
          errorByOrder[order + 1] = error;
          lpcByOrder[order + 1] = prev.Take(order + 1).Select(v => -v).ToArray();
       }
-      var precisionEstimate = bps <= 16 ? 12 : 15;
+      var precision = bps <= 16 ? 12 : 15;
       double bestBits = double.MaxValue; var chosenOrder = 1;
       for (var order = 1; order <= maxOrder; order++)
       {
          if (lpcByOrder[order] is null) continue;
          // Estimated bits: a per-residual cost from the prediction error, plus warm-up and
          // coefficient cost.
-         var bits = Math.Max(0, 0.5 * Math.Log2(Math.Max(errorByOrder[order], 1e-9) / n * 2 * Math.Log(2))) * (n - order) + order * (precisionEstimate + bps);
+         var bits = Math.Max(0, 0.5 * Math.Log2(Math.Max(errorByOrder[order], 1e-9) / n * 2 * Math.Log(2))) * (n - order) + order * (precision + bps);
          if (bits < bestBits) { bestBits = bits; chosenOrder = order; }
       }
       var lpc = lpcByOrder[chosenOrder];
       var maxAbs = lpc.Max(Math.Abs);
       if (!(maxAbs > 0) || !double.IsFinite(maxAbs)) return default;
-      // Picks the shift so the largest coefficient fits in a signed field of precisionEstimate
+      // Picks the shift so the largest coefficient fits in a signed field of precision
       // bits. With 16-bit input and a maximum of 1.8: intBits 1, shift 10, and 1.8·1024 ≈ 1843
       // fits below 2047.
       var intBits = (int)Math.Floor(Math.Log2(maxAbs)) + 1;
-      var precision = precisionEstimate - 1 - intBits;
-      if (precision > 15) precision = 15;
-      if (precision < 0) return default;
-      var maxValue = (1 << (precisionEstimate - 1)) - 1;
-      var minValue = -(1 << (precisionEstimate - 1));
+      var shift = precision - 1 - intBits;
+      if (shift > 15) shift = 15;
+      if (shift < 0) return default;
+      var maxValue = (1 << (precision - 1)) - 1;
+      var minValue = -(1 << (precision - 1));
       var coefficients = new int[chosenOrder];
       // Error feedback: each coefficient's rounding error is carried into the next one, so the
       // quantised filter stays close to the real one overall.
       double carry = 0;
       for (var i = 0; i < chosenOrder; i++)
       {
-         carry += lpc[i] * (1 << precision);
+         carry += lpc[i] * (1 << shift);
          var rounded = Math.Clamp((long)Math.Round(carry, MidpointRounding.AwayFromZero), minValue, maxValue);
          carry -= rounded;
          coefficients[i] = (int)rounded;
@@ -487,15 +487,15 @@ public static partial class FlacFile
       {
          long prediction = 0;
          for (var j = 0; j < chosenOrder; j++) prediction += coefficients[j] * x[i - j - 1];
-         var value = x[i] - (prediction >> precision);
+         var value = x[i] - (prediction >> shift);
          // Residuals must fit in the signed 32-bit range without its minimum value. Otherwise the
          // LPC plan is dropped and fixed or verbatim coding is used.
          if (value is > int.MaxValue or < -int.MaxValue) return default;
          residual[i] = value;
       }
       // Precision carries the coefficient width written in the header, and Shift carries the
-      // quantisation shift. The names in the tuple are swapped relative to the local variables.
-      return (chosenOrder, coefficients, precisionEstimate, precision, residual);
+      // quantisation shift.
+      return (chosenOrder, coefficients, precision, shift, residual);
    }
 
    static RicePlan PlanRice(long[] residual, int order, int n)

@@ -36,16 +36,16 @@ public static class ProjectIO
             ["sampleRate"] = (long)48000,
             ["masterDB"] = session.MasterDB,
         };
-        var canExportV2 = LegacyTracks(session);
+        var foldedTracks = LegacyTracks(session);
         List<object> legacyTracks;
-        if (canExportV2 is not null)
+        if (foldedTracks is not null)
         {
-            legacyTracks = [.. canExportV2];
+            legacyTracks = [.. foldedTracks];
             // Version 3 is required by any field that version 2 lacks, and also by a non-default
             // tempo or meter (120 BPM, 4 beats). Those defaults are what the loader assumes when
             // the keys are read from older files.
             if (
-                canExportV2.Any(NeedsVersion3)
+                foldedTracks.Any(NeedsVersion3)
                 || session.Tempo != 120
                 || session.BeatsPerBar != 4
             )

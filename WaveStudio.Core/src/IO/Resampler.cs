@@ -99,7 +99,7 @@ public static class Resampler
 
             double cutoff = 0.5 * factor * Cutoff;
             const double beta = 10.06126;    // Kaiser window for 100 dB
-            double windowOrder = BesselI0(beta);
+            double windowNormalizer = BesselI0(beta);
             table = new float[phases * stride];
 
             var scratch = new double[taps];
@@ -120,7 +120,7 @@ public static class Resampler
                         double sinc = 2 * cutoff * position == 0 ? 1
                             : Math.Sin(Math.PI * 2 * cutoff * position) / (Math.PI * 2 * cutoff * position);
                         value = 2 * cutoff * sinc
-                            * BesselI0(beta * Math.Sqrt(1 - scaled * scaled)) / windowOrder;
+                            * BesselI0(beta * Math.Sqrt(1 - scaled * scaled)) / windowNormalizer;
                     }
                     scratch[index] = value;
                     total += value;

@@ -3,7 +3,7 @@ using System.Buffers.Binary;
 namespace WaveStudio.Core.IO;
 
 /// <summary>
-/// RIFF/WAVE (RF64) <see cref="AudioFile"/> импорт и экспорт: PCM 8–32 бит,
+/// RIFF/WAVE (RF64) <see cref="AudioIO"/> импорт и экспорт: PCM 8–32 бит,
 /// IEEE float, A-law/μ-law, MS-ADPCM и IMA-ADPCM. Странности, с которыми
 /// живёт звукопроизводство: поля <c>fmt</c> врут про ширину конверторов,
 /// RIFF обрезают на 4 ГБ, data-чанки пишут с нулевыми размерами.
@@ -58,7 +58,7 @@ public static class WavFile
         long dataOffset = -1,
             dataLength = 0,
             factFrames = -1;
-        Span<byte> tag = stackalloc byte[8], sample = stackalloc byte[16];
+        Span<byte> tag = stackalloc byte[8], field = stackalloc byte[16];
         // The loop stops when fewer than eight bytes remain, so a trailing partial chunk header is
         // ignored rather than read past the end.
         while (stream.Position + 8 <= fileLength)
@@ -69,10 +69,10 @@ public static class WavFile
             long chunkStart = stream.Position;
             if (id == "ds64" && size >= 16)
             {
-                stream.ReadExactly(sample);
+                stream.ReadExactly(field);
                 // Bytes 8 to 15 of ds64 hold the 64-bit data size; the RIFF size in bytes 0 to 7
                 // is not used.
-                ds64Data = (long)BinaryPrimitives.ReadUInt64LittleEndian(sample[8..16]);
+                ds64Data = (long)BinaryPrimitives.ReadUInt64LittleEndian(field[8..16]);
             }
             else if (id == "fmt " && size >= 16)
             {
@@ -106,8 +106,8 @@ public static class WavFile
             }
             else if (id == "fact" && size >= 4)
             {
-                stream.ReadExactly(sample[..4]);
-                factFrames = BinaryPrimitives.ReadUInt32LittleEndian(sample);
+                stream.ReadExactly(field[..4]);
+                factFrames = BinaryPrimitives.ReadUInt32LittleEndian(field);
             }
             else if (id == "data")
             {
@@ -130,8 +130,8 @@ public static class WavFile
         }
         if (dataOffset < 0 || channels <= 0 || sampleRate <= 0)
             throw new StudioException(Loc.L("Повреждённый WAV-файл."));
-        bool msAdpcm = format is 2 or 17;
-        if (msAdpcm)
+        bool isAdpcm = format is 2 or 17;
+        if (isAdpcm)
         {
             // ADPCM декодируется в 16-битный PCM
             int overhead = format == 17 ? 4 * channels : 7 * channels;

@@ -60,16 +60,16 @@ public static class AutoDuck
         // Regions from different voices arrive interleaved, and the merge below only works on them
         // sorted by start.
         raw.Sort((a, b) => a.Lower.CompareTo(b.Lower));
-        var out_ = new List<ClosedRange>();
+        var merged = new List<ClosedRange>();
         foreach (ClosedRange r in raw)
         {
             // The Max is needed because one voice's region can end after a later-starting region
             // from another voice ends.
-            if (out_.Count > 0 && r.Lower - out_[^1].Upper < hold)
-                out_[^1] = new ClosedRange(out_[^1].Lower, Math.Max(out_[^1].Upper, r.Upper));
-            else out_.Add(r);
+            if (merged.Count > 0 && r.Lower - merged[^1].Upper < hold)
+                merged[^1] = new ClosedRange(merged[^1].Lower, Math.Max(merged[^1].Upper, r.Upper));
+            else merged.Add(r);
         }
-        return out_;
+        return merged;
     }
 
     /// <summary>Sum of squared samples, accumulated in double and returned as a float.</summary>

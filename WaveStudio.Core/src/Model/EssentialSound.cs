@@ -86,10 +86,10 @@ public sealed record EssentialSound
     /// in chain order.
     /// </summary>
     public IReadOnlyList<string> ChainSignature =>
-        Chain.Select(c => $"{EssentialSoundInfo.RawName(c.Role)}:{Effects.EffectPresetInfo.RawName(c.Preset)}:{SwiftDouble(c.Wet)}").ToList();
+        Chain.Select(c => $"{EssentialSoundInfo.RawName(c.Role)}:{Effects.EffectPresetInfo.RawName(c.Preset)}:{RoundTripText(c.Wet)}").ToList();
 
     /// <summary>Shortest round-trippable text; always carries a dot or exponent.</summary>
-    private static string SwiftDouble(double value)
+    private static string RoundTripText(double value)
     {
         // Invariant culture keeps the decimal separator a dot whatever the locale.
         var s = value.ToString("R", System.Globalization.CultureInfo.InvariantCulture);

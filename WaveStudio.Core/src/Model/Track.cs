@@ -296,8 +296,8 @@ public sealed record Track
 
         Automation.Fill(VolumeEnvelope.AsSpan(), from, to, scalar: true, left);
         // -6 dB of combined gain gives a factor of about 0.501.
-        var unity = (float)Math.Pow(10, (GainDB + masterDB) / 20);
-        Scale(left, unity, left);
+        var gain = (float)Math.Pow(10, (GainDB + masterDB) / 20);
+        Scale(left, gain, left);
         var (fadeIn, fadeOut) = FadeFrames;
         Automation.ApplyFades(from, to, Audio.Count, fadeIn, fadeOut, FadeInCurve, FadeOutCurve, left);
 

@@ -126,14 +126,14 @@ namespace WaveStudio.Core.Recording
             AudioData result = AudioData.Empty;
             if (project)
             {
-                Session project2 = session;
+                Session playbackSession = session;
                 if (plan.Window is { } window)
                 {
                     // The punch window is silenced in a copy used only for playback, so the
                     // caller's session keeps its audio.
-                    project2 = project2.PunchOut(window, plan.Target);
+                    playbackSession = playbackSession.PunchOut(window, plan.Target);
                 }
-                result = project2.Mixed(new ClosedRange(plan.Origin, session.Duration));
+                result = playbackSession.Mixed(new ClosedRange(plan.Origin, session.Duration));
             }
             if (clicks is { } grid)
             {
