@@ -105,8 +105,7 @@ public static class AiffFile
     public static AudioFileInfo Info(string path)
     {
         using var stream = File.OpenRead(path);
-        var layout = ReadLayout(stream);
-        return layout.Info;
+        return ReadLayout(stream).Info;
     }
 
     public static DecodedAudio Read(string path)

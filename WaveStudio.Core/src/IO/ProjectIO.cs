@@ -689,7 +689,7 @@ public static class ProjectIO
     static StoredTrack DecodeTrack(object value)
     {
         var d = Dict(value);
-        var track = new StoredTrack
+        return new StoredTrack
         {
             Id = Uuid(Required(d, "id")),
             Name = Str(Required(d, "name")),
@@ -729,7 +729,6 @@ public static class ProjectIO
             HandleVolume = OptionalField<System.Collections.Immutable.ImmutableArray<AutomationPoint>>("handleVolume", Points),
             HandlePan = OptionalField<System.Collections.Immutable.ImmutableArray<AutomationPoint>>("handlePan", Points),
         };
-        return track;
 
         // Absent keys become null so that Unpack can tell "not stored" apart from a stored zero or
         // false.

@@ -470,15 +470,14 @@ public sealed record Session
             Color = (Lanes[index].Color + 1) % 8,
         };
         copyId = copy.Id;
-        var newLane = copy;
         return this with
         {
             Lanes = Lanes.Insert(index + 1, copy),
             Tracks = Tracks.AddRange(clips.Select(c => c with
             {
                 Id = Guid.NewGuid(),
-                LaneId = newLane.Id,
-                Color = newLane.Color,
+                LaneId = copy.Id,
+                Color = copy.Color,
             })),
         };
     }

@@ -323,7 +323,7 @@ public sealed record Track
 
         // Lane balance is applied after clip pan and skipped at centre.
         if (lane != null && lane.Pan != 0)
-        { Scale(left, (float)lane.LeftPan, left); Scale(right, (float)lane.RightPan, right); }
+        { Scale(left, lane.LeftPan, left); Scale(right, lane.RightPan, right); }
     }
 
     /// <summary>

@@ -61,7 +61,6 @@ public readonly record struct PunchPlan(double Origin, ClosedRange? Window = nul
         count = Math.Max(first, count);
         // Removes the latency shift again: 3 + 96000 / 48000 puts the item at 5 s.
         double position = Math.Max(0, Origin + (first - latencyFrames) / sampleRate);
-        (FrameRange Window, double Start) take = (new FrameRange(first, count), position);
-        return take;
+        return (new FrameRange(first, count), position);
     }
 }

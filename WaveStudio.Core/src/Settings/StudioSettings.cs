@@ -135,7 +135,7 @@ public sealed record StudioSettings
         // discards the rest.
         var current = new StudioSettings();
         
-        var current2 = current with
+        return current with
         {
             InputDevice = Text("input.device.uid") ?? current.InputDevice,
             OutputDevice = Text("output.device.uid") ?? current.OutputDevice,
@@ -155,7 +155,6 @@ public sealed record StudioSettings
             TimeFormat = Text("timeFormat") ?? current.TimeFormat,
             Language = Text("app.language") ?? current.Language
         };
-        return current2;
     }
 
     /// <summary>The persisted shape in canonical order (the optional export default last).</summary>

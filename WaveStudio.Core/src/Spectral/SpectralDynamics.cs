@@ -42,7 +42,7 @@ public static class SpectralDynamics
 			float energy = 0;
 			// The band level is the root of the summed squared magnitudes over bins low..high
 			// inclusive.
-			for (int bin = low; bin <= high; bin++) energy += (float)magnitudes[bin] * magnitudes[bin];
+			for (int bin = low; bin <= high; bin++) energy += magnitudes[bin] * magnitudes[bin];
 			bandEnergy[frame] = MathF.Sqrt(energy);
 			meanEnergy += bandEnergy[frame];
 		}
