@@ -90,7 +90,7 @@ public sealed class SheetWindow : Window
             // Before the platform reports a frame, the client bounds plus 40 units approximate the
             // title bar; at 1.5 scaling a 300-unit frame becomes 450 pixels.
             var frame = window.FrameSize
-                        ?? new Size(window.Bounds.Width, window.Bounds.Height + 40);
+                        ?? new Size(window.Bounds.Width, window.Bounds.Height + DialogFit.TitleBar);
             var area = screen.WorkingArea;
             var (x, y) = DialogFit.Clamp(
                 window.Position.X, window.Position.Y,

@@ -31,7 +31,7 @@ public static class EqCurveGeometry
     /// Gain is clamped to ±Range, giving 36 dB top to bottom: +18 maps to 0, 0 to half height and
     /// -18 to the full height.
     /// </summary>
-    public static double Y(double gain, double height) => (Range - Math.Min(Range, Math.Max(-18, gain))) / 36 * height;
+    public static double Y(double gain, double height) => (Range - Math.Min(Range, Math.Max(-Range, gain))) / (2 * Range) * height;
     public static string FrequencyLabel(double frequency) => frequency >= 1000 ? $"{(int)(frequency / 1000)}k" : $"{(int)frequency}";
     /// <summary>
     /// Draws about one sample every two pixels, but never fewer than 64 samples on a narrow plot.

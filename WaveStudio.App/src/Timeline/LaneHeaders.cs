@@ -351,7 +351,7 @@ public sealed class LaneHeaderView : Border
         ToolTip.SetTip(colorMenu, Loc.L("Цвет дорожки и всех её клипов"));
         // Exactly eight swatches are offered, so LaneColorNames must have at least eight entries.
         // The current colour gets a check mark.
-        for (var color = 0; color < 8; color++)
+        for (var color = 0; color < Lane.ColorCount; color++)
         {
             var swatch = color;
             var titleText = StudioController.LaneColorNames[color];

@@ -250,7 +250,7 @@ public sealed partial class LanesCanvas : Control
         // The clip body leaves a 9 px margin above and below inside the row. Fades, handles,
         // overlays and crossfades all use this same 9 px band. For example, with rowHeight 134 the
         // body is 116 px tall.
-        var rect = new Rect(x, rowTop + 9, width, rh - 18);
+        var rect = new Rect(x, rowTop + TimelineMath.Inset, width, rh - 2 * TimelineMath.Inset);
         // Fill alpha is graded: 0.035 for a clip that is not audible, 0.13 for the selected clip,
         // and 0.09 otherwise.
         context.DrawRectangle(Paint.Brush(tint, hidden ? 0.035 : selected ? 0.13 : 0.09), new Pen(Paint.Brush(tint, selected ? 0.75 : 0.25), selected ? 1.5 : 1), rect.Deflate(selected ? 0.75 : 0.5), 4, 4);
@@ -338,8 +338,8 @@ public sealed partial class LanesCanvas : Control
         var rh = rowHeight;
         // The spectral band uses the same 9 px insets as the clip body, so frequency-to-Y mapping
         // matches the spectrogram image.
-        var bandTop = row * rh + 9;
-        var bottom = (row + 1) * rh - 9;
+        var bandTop = row * rh + TimelineMath.Inset;
+        var bottom = (row + 1) * rh - TimelineMath.Inset;
         var frequencyScale = controller.SpectralDisplay.Scale;
         var rowClip = new Rect(TimelineMath.ClipX(clip, this.scale), row * rh, TimelineMath.ClipWidth(clip, this.scale), rh);
         // Clipping to the clip's own row keeps a mask or band that spans beyond the clip from
@@ -374,21 +374,21 @@ public sealed partial class LanesCanvas : Control
         {
             // Fade lengths are stored in frames at 48000 per second. For example, 24000 frames at
             // 100 px/s gives a 50 px fade.
-            var fadeWidth = (rising ? frames.Item1 : frames.Item2) / 48000.0 * pps;
+            var fadeWidth = (rising ? frames.Item1 : frames.Item2) / (double)SampleRate.Mix * pps;
             // Fades narrower than half a pixel are skipped entirely, including their shading.
             if (fadeWidth <= 0.5) continue;
             var curve = TimelineMath.FadeCurve(rising ? clip.FadeInCurve : clip.FadeOutCurve, rising,
-                rising ? 0 : w, fadeWidth, 9, rh - 9);
+                rising ? 0 : w, fadeWidth, TimelineMath.Inset, rh - TimelineMath.Inset);
 
             var shade = new StreamGeometry();
             using (var builder = shade.Open())
             {
                 // The shade is closed back to the top edge (y = 9), so the darkened area lies
                 // above the fade curve.
-                builder.BeginFigure(new Point(curve[0].Item1, 9), isFilled: true);
+                builder.BeginFigure(new Point(curve[0].Item1, TimelineMath.Inset), isFilled: true);
                 foreach (var point in curve)
                     builder.LineTo(new Point(point.Item1, point.Item2));
-                builder.LineTo(new Point(curve[^1].Item1, 9));
+                builder.LineTo(new Point(curve[^1].Item1, TimelineMath.Inset));
                 builder.EndFigure(isClosed: true);
             }
             context.DrawGeometry(fadeShade, null, shade);
@@ -440,8 +440,8 @@ public sealed partial class LanesCanvas : Control
     private void DrawTrimPreview(DrawingContext context, TrimDrag drag, Color tint, int row)
     {
         var rh = rowHeight;
-        var rowBand = row * rh + 9;
-        var bandHeight = rh - 18;
+        var rowBand = row * rh + TimelineMath.Inset;
+        var bandHeight = rh - 2 * TimelineMath.Inset;
         var neutral = drag.Edge == ClipEdge.Start ? drag.Span.Lower : drag.Span.Upper;
         var original = drag.Edge == ClipEdge.Start ? drag.Original.Lower : drag.Original.Upper;
         // Moving the start edge right, or the end edge left, shortens the clip. The removed part
@@ -480,8 +480,8 @@ public sealed partial class LanesCanvas : Control
             // A zone whose lane or either clip can no longer be found is skipped rather than drawn
             // at a wrong row.
             if (session.LaneIndex(zone.Lane) is not { } row || !index.TryGetValue(zone.Outgoing, out var outgoing) || !index.TryGetValue(zone.Incoming, out var incoming)) continue;
-            var top = row * rh + 9;
-            var bottom = (row + 1) * rh - 9;
+            var top = row * rh + TimelineMath.Inset;
+            var bottom = (row + 1) * rh - TimelineMath.Inset;
             // Crossfade coordinates are absolute session time multiplied by pixels per second,
             // with no clip transform involved.
             context.FillRectangle(crossfadeBand, new Rect(zone.Seconds.Lower * pps, top, Math.Max(1, zone.Duration * pps), bottom - top));
@@ -490,7 +490,7 @@ public sealed partial class LanesCanvas : Control
                 // Each clip's curve includes the fades generated automatically for the overlap,
                 // not only its stored fades.
                 var withFades = clip.WithAutomaticFades(automaticFades.GetValueOrDefault(clip.Id));
-                var width = (fadeIn ? withFades.FadeFrames.Item1 : withFades.FadeFrames.Item2) / 48000.0 * pps;
+                var width = (fadeIn ? withFades.FadeFrames.Item1 : withFades.FadeFrames.Item2) / (double)SampleRate.Mix * pps;
                 if (width <= 0.5) continue;
                 // The incoming clip's fade-in starts at its start; the outgoing clip's fade-out is
                 // anchored at its end.
@@ -506,14 +506,14 @@ public sealed partial class LanesCanvas : Control
         var track = controller.Session.TrackWithId(hit.Clip.Id) ?? hit.Clip;
         var rowTop = hit.Row * rowHeight;
         var layout = controller.SpectralDisplay.Scale;
-        double top = 9, bottom = rowHeight - 9;
+        double top = TimelineMath.Inset, bottom = rowHeight - TimelineMath.Inset;
         // Both times are absolute session times at the press point and at the current point. The
         // frequencies are measured inside the 9 px–inset band of the pressed row.
         return new ClipPointer(track.Id, scale.Time(start.X), scale.Time(current.X),
             current.X - start.X, current.Y - start.Y, rowHeight, hit.Edge,
             SpectralScaleInfo.FrequencyAtY(layout, start.Y - rowTop, top, bottom),
             SpectralScaleInfo.FrequencyAtY(layout, current.Y - rowTop, top, bottom),
-            alt, scale.SecondsPerPixel, 1.0 / (rowHeight - 18), detailed);
+            alt, scale.SecondsPerPixel, 1.0 / (rowHeight - 2 * TimelineMath.Inset), detailed);
     }
 
     protected override void OnPointerPressed(PointerPressedEventArgs e)
@@ -635,7 +635,7 @@ public sealed partial class LanesCanvas : Control
                 var sec = (fadeIn ? tracked?.FadeIn : tracked?.FadeOut) ?? 0;
                 var liveInSeconds = sec.ToString("F2", System.Globalization.CultureInfo.InvariantCulture);
                 // The label is placed 22 px below the top of the clip body, at the pointer's X.
-                label = (fadeIn ? Loc.L("Нарастание {0} с", liveInSeconds) : Loc.L("Затухание {0} с", liveInSeconds), new Point(position.X, hit.Row * rowHeight + 9 + 22));
+                label = (fadeIn ? Loc.L("Нарастание {0} с", liveInSeconds) : Loc.L("Затухание {0} с", liveInSeconds), new Point(position.X, hit.Row * rowHeight + TimelineMath.Inset + 22));
                 InvalidateVisual();
                 break;
             }

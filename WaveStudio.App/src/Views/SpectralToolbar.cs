@@ -115,7 +115,7 @@ public sealed class SpectralToolbar : StackPanel
         scale = UI.Tip(scale, Loc.L("Логарифмическая шкала растягивает низкие частоты, линейная — высокие"));
 
         var rangeText = UI.Label("", 11, Paint.Secondary);
-        var range = UI.Tip(new MiniSlider { Minimum = 40, Maximum = 120, Step = 2, ThumbSize = 12, Value = c.SpectralDisplay.DynamicRange },
+        var range = UI.Tip(new MiniSlider { Minimum = SpectralDisplay.MinRange, Maximum = SpectralDisplay.MaxRange, Step = 2, ThumbSize = 12, Value = c.SpectralDisplay.DynamicRange },
             Loc.L("Меньший диапазон скрывает тихие составляющие, больший показывает шум и хвосты"));
         // Unlike the brush, the range reaches the controller only on Committed. A drag updates
         // just the label.

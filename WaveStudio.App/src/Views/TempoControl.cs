@@ -48,7 +48,7 @@ public sealed class TempoControl : StackPanel
         stepper.VerticalAlignment = VerticalAlignment.Center;
         var tempoLine = UI.Row(4, tempoField, stepper);
         var meterBox = new ComboBox { Width = 90, FontSize = 12 };
-        for (var n = 1; n <= 16; n++) meterBox.Items.Add(n + "/4");
+        for (var n = BeatGrid.MinBeatsPerBar; n <= BeatGrid.MaxBeatsPerBar; n++) meterBox.Items.Add(n + "/4");
         // An unparsable field falls back to the session tempo, and a parsed value is clamped into
         // BeatGrid.TempoRange, so Apply never sends an out-of-range tempo.
         double TempoValue() => NumberField.Parse(tempoField.Text) is { } parsed

@@ -201,7 +201,7 @@ public sealed class EqCurveControl : Control
                 context.DrawLine(gain == 0 ? ZeroPen : GridPen, new Point(0, y), new Point(width, y));
                 // Only gains with magnitude under 18 get a number, which leaves the outermost grid
                 // lines unlabelled.
-                if (Math.Abs(gain) < 18)
+                if (Math.Abs(gain) < EqCurveGeometry.Range)
                 {
                     var label = Label(((int)gain).ToString(System.Globalization.CultureInfo.InvariantCulture), LabelBrush);
                     context.DrawText(label, new Point(12 - label.Width / 2, y - 6 - label.Height / 2));

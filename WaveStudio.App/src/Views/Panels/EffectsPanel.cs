@@ -233,7 +233,7 @@ public sealed class EffectsPanel : ControllerView
 
         // Empty rows fill the rack up to eight slots; a rack of eight or more gets none, and a
         // longer rack still shows every slot view above.
-        for (var i = track.Rack.Length; i < 8; i++)
+        for (var i = track.Rack.Length; i < StudioController.RackLimit; i++)
         {
             // Empty rows are created lazily by index and kept for the panel's lifetime, so row i
             // always shows slot number i and is reused across tracks.

@@ -32,7 +32,7 @@ public static class PanelBrushes
     /// <summary>Tertiary disabled text.</summary>
     public static readonly IBrush Tertiary   = new ImmutableSolidColorBrush(Color.FromRgb(0x62, 0x66, 0x6C));
     /// <summary>Warning / safety.</summary>
-    public static readonly IBrush Orange     = new ImmutableSolidColorBrush(Color.FromRgb(0xFF, 0x9F, 0x0A));
+    public static readonly IBrush Orange     = new ImmutableSolidColorBrush(Paint.OrangeColor);
     /// <summary>Armed / record.</summary>
     public static readonly IBrush Red        = new ImmutableSolidColorBrush(Color.FromRgb(0xFF, 0x45, 0x3A));
     /// <summary>Disabled accent.</summary>

@@ -3,6 +3,7 @@ using Avalonia.Controls;
 using Avalonia.Media;
 using WaveStudio.App.Logic;
 using WaveStudio.Core;
+using WaveStudio.Core.Spectral;
 using WaveStudio.Core.Studio;
 
 namespace WaveStudio.App.Views.Panels;
@@ -23,8 +24,8 @@ public sealed class SpectralRepairView : UserControl
     public SpectralRepairView()
     {
         // The amount ranges from 3 to 60 dB and is shown rounded to whole decibels.
-        attenuation = new ValueSlider(Loc.L("Ослабление"), 3,
-            60, v => Loc.L("{0} дБ", PanelText.F(v, 0)), false);
+        attenuation = new ValueSlider(Loc.L("Ослабление"), SpectralRepairMode.MinAttenuation,
+            SpectralRepairMode.MaxAttenuation, v => Loc.L("{0} дБ", PanelText.F(v, 0)), false);
         attenuation.Committed += value => c?.SetSpectralAttenuation(value);
         ToolTip.SetTip(attenuation, Loc.L("Насколько приглушить выделенную область: 40 дБ и больше — практически тишина"));
         heal = Ui.Button(Loc.L("Восстановить#heal"), () => c?.RepairArea(true),

@@ -2,13 +2,14 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Media;
 using Avalonia.Layout;
+using WaveStudio.App.Theme;
 
 namespace WaveStudio.App.Views.Panels;
 
 /// <summary>Primitives shared by the panel views.</summary>
 public static class Ui
 {
-    public static readonly FontFamily Mono = new("Cascadia Mono, Consolas, Menlo, Courier New");
+    public static readonly FontFamily Mono = Paint.Mono;
 
     public static TextBlock Text(string text, double size = 11, IBrush? brush = null, FontWeight weight = FontWeight.Normal,
         bool mono = false, bool wrap = false, bool trim = false, bool italic = false)
