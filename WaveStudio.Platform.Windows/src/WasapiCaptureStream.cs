@@ -41,7 +41,7 @@ internal sealed partial class WasapiCaptureStream : ICaptureStream
     /// <summary>
     /// This is the device rate. Frames and Finish convert from it to Constants.SampleRate.
     /// </summary>
-    private int rate = 48000;
+    private int rate = Constants.SampleRate;
     private bool finished;
 
     public string Description { get; private set; } = "";

@@ -44,7 +44,7 @@ public sealed partial class StudioController : ObservableObject, IDisposable
     public void Paste()
     {
         if (Locked || clipboard is not AudioData pasted) return;
-        if (session.Bytes + pasted.Bytes > 402653184L) { Error = Loc.L("Недостаточно памяти проекта."); return; }
+        if (session.Bytes + pasted.Bytes > Session.MemoryLimit) { Error = Loc.L("Недостаточно памяти проекта."); return; }
         Stop();
         try
         {
@@ -54,11 +54,11 @@ public sealed partial class StudioController : ObservableObject, IDisposable
                 // second and clamped to 0..Count, so a cursor before the clip pastes at its head
                 // and one past its end appends. Example: cursor 2.5 s, clip start 2.0 s gives
                 // frame 24000.
-                int frame = Math.Max(0, Math.Min(track.Audio.Count, Num.RoundToInt((cursor - track.Start) * 48000.0)));
+                int frame = Math.Max(0, Math.Min(track.Audio.Count, Num.RoundToInt((cursor - track.Start) * AudioData.SampleRate)));
                 var data = AudioEdits.Paste(pasted, track.Audio, frame);
                 // The 480 s (8 minute) limit is checked against the clip's new end before
                 // Checkpoint, so a rejected paste leaves no undo entry.
-                if (track.Start + data.Duration > 480.0) throw new StudioException(Loc.L("Длина проекта ограничена 8 минутами."));
+                if (track.Start + data.Duration > AudioMath.MaximumSeconds) throw new StudioException(Loc.L("Длина проекта ограничена 8 минутами."));
                 Checkpoint(Loc.L("Вставка"));
                 // Automation is shifted at the insert point by the pasted frame count, so points
                 // after the paste stay over the same audio.
@@ -82,8 +82,8 @@ public sealed partial class StudioController : ObservableObject, IDisposable
     public void Split()
     {
         if (Locked || SelectedTrack is not Track track) return;
-        if (!session.CanAddClip) { Error = Loc.L("В проекте может быть до {0} клипов.", 256); return; }
-        int frame = Num.RoundToInt((cursor - track.Start) * 48000.0);
+        if (!session.CanAddClip) { Error = Loc.L("В проекте может быть до {0} клипов.", Session.MaxClips); return; }
+        int frame = Num.RoundToInt((cursor - track.Start) * AudioData.SampleRate);
         // A split needs at least one frame on each side, so frame 0 and the last frame are
         // refused.
         if (frame <= 0 || frame >= track.Audio.Count) { Error = Loc.L("Поставьте курсор внутри клипа."); return; }
@@ -131,8 +131,8 @@ public sealed partial class StudioController : ObservableObject, IDisposable
     public void DuplicateClip()
     {
         if (Locked || SelectedTrack is not Track track) return;
-        if (!session.CanAddClip) { Error = Loc.L("В проекте может быть до {0} клипов.", 256); return; }
-        if (session.Bytes + track.Bytes > 402653184L) { Error = Loc.L("Недостаточно памяти проекта."); return; }
+        if (!session.CanAddClip) { Error = Loc.L("В проекте может быть до {0} клипов.", Session.MaxClips); return; }
+        if (session.Bytes + track.Bytes > Session.MemoryLimit) { Error = Loc.L("Недостаточно памяти проекта."); return; }
         Stop();
         Checkpoint(Loc.L("Копия клипа"));
         var next = session.DuplicateClip(track.Id, out var copied);
@@ -147,9 +147,9 @@ public sealed partial class StudioController : ObservableObject, IDisposable
         var clips = session.Tracks.Where(t => t.LaneId == lane.Id).ToList();
         // Both limits are checked before the copy: the lane count, and the clip total after adding
         // every clip of this lane (256 at most).
-        if (!session.CanAddLane || session.Tracks.Length + clips.Count > 256)
-        { Error = Loc.L("Достигнут предел проекта: {0} дорожек и {1} клипов.", 32, 256); return; }
-        if (session.Bytes + clips.Sum(c => c.Bytes) > 402653184L) { Error = Loc.L("Недостаточно памяти проекта."); return; }
+        if (!session.CanAddLane || session.Tracks.Length + clips.Count > Session.MaxClips)
+        { Error = Loc.L("Достигнут предел проекта: {0} дорожек и {1} клипов.", Session.MaxLanes, Session.MaxClips); return; }
+        if (session.Bytes + clips.Sum(c => c.Bytes) > Session.MemoryLimit) { Error = Loc.L("Недостаточно памяти проекта."); return; }
         Stop();
         Checkpoint(Loc.L("Копия дорожки"));
         var next = session.DuplicateLane(lane.Id, out var id);
@@ -168,7 +168,7 @@ public sealed partial class StudioController : ObservableObject, IDisposable
     public void NewLane()
     {
         if (Locked) return;
-        if (!session.CanAddLane) { Error = Loc.L("Можно добавить до {0} дорожек.", 32); return; }
+        if (!session.CanAddLane) { Error = Loc.L("Можно добавить до {0} дорожек.", Session.MaxLanes); return; }
         Stop();
         Checkpoint(Loc.L("Новая дорожка"));
         Session = session.AddLane(out var id, null, null, session.LaneIndex(selectedLaneId) is int i ? i + 1 : null);
@@ -220,7 +220,7 @@ public sealed partial class StudioController : ObservableObject, IDisposable
             var changed = mutation(t);
             // Start is clamped so the clip ends by 480 s; a clip longer than 480 s ends up at
             // start 0.
-            return changed with { Start = Math.Max(0, Math.Min(changed.Start, 480.0 - changed.Audio.Duration)) };
+            return changed with { Start = Math.Max(0, Math.Min(changed.Start, AudioMath.MaximumSeconds - changed.Audio.Duration)) };
         });
     }
 
@@ -256,7 +256,7 @@ public sealed partial class StudioController : ObservableObject, IDisposable
     private static List<Track> DemoTracks()
     {
         // Twelve seconds at 48000 frames per second: 576000 frames per channel.
-        const int frameCount = 48000 * 12;
+        const int frameCount = AudioData.SampleRate * 12;
         var melodyL = new float[frameCount]; var melodyR = new float[frameCount];
         var bassL = new float[frameCount]; var bassR = new float[frameCount];
         var drumL = new float[frameCount]; var drumR = new float[frameCount];
@@ -264,7 +264,7 @@ public sealed partial class StudioController : ObservableObject, IDisposable
         for (int i = 0; i < frameCount; i++)
         {
             // Each note lasts 0.375 s and the 8-note scale repeats every 3 s.
-            double time = i / 48000.0, phrase = time % 0.375, frequency = scale[(int)(time / 0.375) % scale.Length];
+            double time = i / (double)AudioData.SampleRate, phrase = time % 0.375, frequency = scale[(int)(time / 0.375) % scale.Length];
             // A linear attack of 8 ms, then exponential decay within each note.
             double envelope = Math.Min(1, phrase / 0.008) * Math.Exp(-phrase * 9.0);
             float melody = (float)(0.18 * envelope * (Math.Sin(2 * Math.PI * frequency * time) + 0.2 * Math.Sin(4 * Math.PI * frequency * time)));
@@ -304,7 +304,7 @@ public sealed partial class StudioController : ObservableObject, IDisposable
     {
         // The time is first clamped to 0 and rounded to a whole frame; without snapping this is
         // the result.
-        double result = Num.Rounded(Math.Max(0, time) * 48000.0) / 48000.0;
+        double result = Num.Rounded(Math.Max(0, time) * AudioData.SampleRate) / AudioData.SampleRate;
         if (!snapping) return result;
         // The default tolerance is 7 pixels' worth of time on a 900-pixel-wide view at the current
         // zoom. Example: 90 s at zoom 1 gives 0.7 s.
@@ -383,7 +383,7 @@ public sealed partial class StudioController : ObservableObject, IDisposable
 
     public void AddRackEffect(EffectPreset preset)
     {
-        if (SelectedTrack is not Track track || track.Rack.Length >= 8) return;
+        if (SelectedTrack is not Track track || track.Rack.Length >= RackLimit) return;
         ChangeTrack(track.Id, Loc.L("Эффект: {0}", EffectPresetInfo.Title(preset)), t => t with { Rack = t.Rack.Add(new EffectSlot(preset)) });
         Status = Loc.L("Эффект добавлен в цепочку");
     }

@@ -104,12 +104,12 @@ public sealed partial class StudioController : ObservableObject, IDisposable
     /// a clip at 10 s gives 12 s.
     /// </summary>
     public double FindingTime(DiagnosticFinding finding) =>
-        (session.TrackWithId(Diagnostics.TrackId)?.Start ?? 0) + finding.Start / 48_000.0;
+        (session.TrackWithId(Diagnostics.TrackId)?.Start ?? 0) + finding.Start / (double)AudioData.SampleRate;
     public static string FindingLength(DiagnosticFinding finding)
     {
         // Examples: 240 frames is 5 ms and shows as "5.00"; 4,800 frames is 100 ms and shows as
         // "100"; 96,000 frames is 2 s and shows as "2.00".
-        double milliseconds = finding.Count / 48_000.0 * 1000;
+        double milliseconds = finding.Count / (double)AudioData.SampleRate * 1000;
         return milliseconds < 10 ? Loc.L("{0} мс", Fmt.F(milliseconds, 2))
             : milliseconds < 1000 ? Loc.L("{0} мс", Fmt.F(milliseconds, 0))
             : Loc.L("{0} с", Fmt.F(milliseconds / 1000, 2));
@@ -169,7 +169,7 @@ public sealed partial class StudioController : ObservableObject, IDisposable
                 Diagnostics.Findings = [.. findings];
                 // The set drops duplicate ids. Every finding starts out selected after a scan.
                 Diagnostics.Selected = [.. findings.Select(f => f.Id)];
-                Cursor = Math.Clamp(Cursor, range.Lower / 48_000.0, range.Upper / 48_000.0);
+                Cursor = Math.Clamp(Cursor, range.Lower / (double)AudioData.SampleRate, range.Upper / (double)AudioData.SampleRate);
                 Status = Loc.L("{0} находок", findings.Count);
             }
             catch (Exception exception) { Error = Describe(exception); }
@@ -193,8 +193,8 @@ public sealed partial class StudioController : ObservableObject, IDisposable
         // Click findings get 1 ms (48 frames) of context on each side. Both ends are clamped to
         // the clip bounds.
         double pad = finding.Kind == DiagnosticKind.Clicks ? 0.001 : 0;
-        double start = Math.Max(track.Start, track.Start + finding.Start / 48_000.0 - pad);
-        double end = Math.Min(track.End, track.Start + finding.End / 48_000.0 + pad);
+        double start = Math.Max(track.Start, track.Start + finding.Start / (double)AudioData.SampleRate - pad);
+        double end = Math.Min(track.End, track.Start + finding.End / (double)AudioData.SampleRate + pad);
         // Scan and fix must keep using the clip that the diagnostics document is bound to.
         SelectedId = track.Id;
         // Math.Max keeps the selection from inverting when padding and clamping leave end before
@@ -324,7 +324,7 @@ public sealed partial class StudioController : ObservableObject, IDisposable
         // The limits are 32 lanes and 256 clips.
         if (!session.CanAddLane || !session.CanAddClip)
         {
-            Error = Loc.L("Достигнут предел проекта: {0} дорожек и {1} клипов.", 32, 256);
+            Error = Loc.L("Достигнут предел проекта: {0} дорожек и {1} клипов.", Session.MaxLanes, Session.MaxClips);
             return Task.CompletedTask;
         }
         if (!double.IsFinite(duration) || duration <= 0)
@@ -334,15 +334,15 @@ public sealed partial class StudioController : ObservableObject, IDisposable
         }
         // The start is the cursor clamped to 0..480 s. A cursor at 470 s with a 15 s signal ends
         // at 485 s and is rejected.
-        double start = Math.Min(Math.Max(0, cursor), 480);
-        if (start + duration > 480)
+        double start = Math.Min(Math.Max(0, cursor), AudioMath.MaximumSeconds);
+        if (start + duration > AudioMath.MaximumSeconds)
         {
             Error = Loc.L("Сигнал не помещается: длина проекта ограничена 8 минутами.");
             return Task.CompletedTask;
         }
         // Each frame is costed at 8 bytes against a 384 MiB cap (402,653,184 bytes). A 60 s signal
         // is 2,880,000 frames, which adds 23,040,000 bytes to session.Bytes.
-        if (session.Bytes + (long)(duration * 48_000) * 8 > 402_653_184)
+        if (session.Bytes + (long)(duration * AudioData.SampleRate) * 8 > Session.MemoryLimit)
         {
             Error = Loc.L("Недостаточно памяти проекта: лимит 384 МБ декодированного звука.");
             return Task.CompletedTask;
@@ -358,7 +358,7 @@ public sealed partial class StudioController : ObservableObject, IDisposable
                 AudioData audio = await Background(make);
                 Checkpoint(Loc.L("Генерация: {0}", name));
                 // Lane colours cycle through the 8 palette entries by lane count.
-                var track = new Track(name, audio, start, session.Lanes.Length % 8);
+                var track = new Track(name, audio, start, session.Lanes.Length % Lane.ColorCount);
                 Session = session.AppendOnNewLane(track);
                 SelectedId = track.Id; Selection = null;
                 Status = Loc.L("Создана дорожка «{0}»", name);
@@ -404,23 +404,23 @@ public sealed partial class StudioController : ObservableObject, IDisposable
         }
         // The frame may equal Audio.Count, so silence can be appended at the very end of the clip.
         // Anything before the clip start or past its end is rejected.
-        int frame = Num.RoundToInt((cursor - track.Start) * 48_000);
+        int frame = Num.RoundToInt((cursor - track.Start) * AudioData.SampleRate);
         if (frame < 0 || frame > track.Audio.Count)
         {
             Error = Loc.L("Поставьте курсор внутри выбранного клипа.");
             return Task.CompletedTask;
         }
-        int frames = Num.RoundToInt(seconds * 48_000);
+        int frames = Num.RoundToInt(seconds * AudioData.SampleRate);
         // 23,040,000 frames is 480 s at 48 kHz. Both the clip end on the timeline and the clip's
         // own frame count must stay within 8 minutes.
-        if (track.End + seconds > 480 || (long)track.Audio.Count + frames > 23_040_000)
+        if (track.End + seconds > AudioMath.MaximumSeconds || (long)track.Audio.Count + frames > AudioMath.MaximumFrames)
         {
             Error = Loc.L("Длина проекта ограничена 8 минутами.");
             return Task.CompletedTask;
         }
         // The 8L keeps the byte product in long, so a large frame count cannot overflow int before
         // the comparison.
-        if (session.Bytes + frames * 8L > 402_653_184)
+        if (session.Bytes + frames * 8L > Session.MemoryLimit)
         {
             Error = Loc.L("Недостаточно памяти проекта.");
             return Task.CompletedTask;
@@ -440,8 +440,8 @@ public sealed partial class StudioController : ObservableObject, IDisposable
                 var next = track.ReplaceAudio(audio).RebaseAutomation(new FrameRange(frame, frame), frames);
                 Session = session.UpdateTrack(track.Id, _ => next);
                 // The new selection covers exactly the inserted silence.
-                Selection = new ClosedRange(next.Start + frame / 48_000.0,
-                    next.Start + (frame + frames) / 48_000.0);
+                Selection = new ClosedRange(next.Start + frame / (double)AudioData.SampleRate,
+                    next.Start + (frame + frames) / (double)AudioData.SampleRate);
                 Status = Loc.L("Вставлено {0} тишины — клип стал длиннее", Texts.TimeLabel(seconds));
             }
             catch (Exception exception) { Error = Describe(exception); }
@@ -568,7 +568,7 @@ public sealed partial class StudioController : ObservableObject, IDisposable
         if (Locked || session.LaneIndex(id) is not { } index) return;
         // This normalises any int into 0..7, including negatives. For example, -1 becomes 7 and 9
         // becomes 1.
-        color = (color % 8 + 8) % 8;
+        color = (color % Lane.ColorCount + Lane.ColorCount) % Lane.ColorCount;
         // Skip the undo point only when the lane and all of its clips
         // already have this colour.
         if (session.Lanes[index].Color == color

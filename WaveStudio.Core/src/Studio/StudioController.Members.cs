@@ -432,14 +432,14 @@ public sealed partial class StudioController
         if (!CanBounce) return Task.CompletedTask;
         if (!session.CanAddLane || !session.CanAddClip)
         {
-            Error = Loc.L("Достигнут предел проекта: {0} дорожек и {1} клипов.", 32, 256);
+            Error = Loc.L("Достигнут предел проекта: {0} дорожек и {1} клипов.", Session.MaxLanes, Session.MaxClips);
             return Task.CompletedTask;
         }
         Stop();
         var snapshot = session;
         var range = selection;
         var name = Loc.L("Сведение");
-        int color = session.Lanes.Length % 8;
+        int color = session.Lanes.Length % Lane.ColorCount;
         Busy = true;
         Status = Loc.L("Сведение…");
         return Launch(async () =>

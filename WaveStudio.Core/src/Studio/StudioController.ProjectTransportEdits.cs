@@ -174,8 +174,8 @@ public sealed partial class StudioController : ObservableObject, IDisposable
 		var color = session.Lanes.Length;
 		// Files beyond the free lane slots (limit 32) or track slots (limit 256) are not read.
 		// They are listed as skipped by name only.
-		var available = Math.Min(32 - session.Lanes.Length,
-			256 - session.Tracks.Length);
+		var available = Math.Min(Session.MaxLanes - session.Lanes.Length,
+			Session.MaxClips - session.Tracks.Length);
 		return Launch(async () =>
 		{
 			var tracks = new List<Track>(paths.Count);
@@ -187,7 +187,7 @@ public sealed partial class StudioController : ObservableObject, IDisposable
 				{
 					var track = await Background(() =>
 						new Track(Path.GetFileNameWithoutExtension(path), AudioIO.Read(path),
-							0, color % 8));
+							0, color % Lane.ColorCount));
 					// The memory limit is checked after decoding, so an oversized file is still
 					// read in full before it is rejected.
 					if (total + track.Audio.Bytes > Session.MemoryLimit)
@@ -395,11 +395,11 @@ public sealed partial class StudioController : ObservableObject, IDisposable
 		if (!session.CanAddClip || plan.Target == null && !session.CanAddLane)
 		{
 			Error = Loc.L("Достигнут предел проекта: {0} дорожек и {1} клипов.",
-				32, 256);
+				Session.MaxLanes, Session.MaxClips);
 			return Task.CompletedTask;
 		}
-		var remaining = Math.Min(480 - plan.Origin,
-			(402653184L - session.Bytes) / 384000.0);
+		var remaining = Math.Min(AudioMath.MaximumSeconds - plan.Origin,
+			(Session.MemoryLimit - session.Bytes) / 384000.0);
 		// Less than one second of recording room, counting both the 480-second timeline limit from
 		// the punch origin and the bytes left under 402653184, is reported as no space. The byte
 		// headroom is divided by 384000 per second, so 38400000 spare bytes allow 100 seconds.
@@ -446,7 +446,7 @@ public sealed partial class StudioController : ObservableObject, IDisposable
 				}
 				// The recorder's frame cap comes from the same budget at 48000 frames per second,
 				// so 100 seconds of headroom caps the take at 4800000 frames.
-				var setup = new RecordingSetup(plan, (int)(remaining * 48000))
+				var setup = new RecordingSetup(plan, (int)(remaining * AudioData.SampleRate))
 				{
 					Playback = playback,
 					MonitorLevel = preferences.MonitorInput ? preferences.MonitorLevel : null,
@@ -482,7 +482,7 @@ public sealed partial class StudioController : ObservableObject, IDisposable
 		// latency in frames. It returns the frame range to keep and the timeline second where that
 		// audio starts.
 		var (range, timelineStart) = recordPlan.Take(audio.Count,
-			RecordingLatency.Frames(Transport.RecordingLatency, 48000.0), 48000.0);
+			RecordingLatency.Frames(Transport.RecordingLatency, AudioData.SampleRate), AudioData.SampleRate);
 		if (range.Count <= 0)
 		{
 			Error = Loc.L("Запись не попала в выделенный диапазон. Начните запись заново и дождитесь конца выделения.");
@@ -501,7 +501,7 @@ public sealed partial class StudioController : ObservableObject, IDisposable
 		// no empty history step.
 		Checkpoint(recordPlan.Window == null ? Loc.L("Запись") : Loc.L("Панч-ин"));
 		var track = new Track(Loc.L("Запись {0}", session.Tracks.Length + 1), take,
-			timelineStart, session.Lanes.Length % 8);
+			timelineStart, session.Lanes.Length % Lane.ColorCount);
 		var replaced = false;
 		if (recordPlan.Window is { } window)
 		{
@@ -635,7 +635,7 @@ public sealed partial class StudioController : ObservableObject, IDisposable
 		}
 		var range = track.Frames(picked);
 		// The shortest noise slice accepted is 2048 frames.
-		if (range.Count < 2048)
+		if (range.Count < NoiseReduction.Frame)
 		{
 			Error = Loc.L("Выделите фрагмент шума длительностью не менее 0,05 секунды.");
 			return Task.CompletedTask;
@@ -781,7 +781,7 @@ public sealed partial class StudioController : ObservableObject, IDisposable
 		// Moves are always applied relative to the start recorded when the drag began, so deltas
 		// do not accumulate. The start is kept between 0 and the point where the clip ends at 480
 		// seconds.
-		var maximum = 480 - current.Audio.Duration;
+		var maximum = AudioMath.MaximumSeconds - current.Audio.Duration;
 		var moved = current with
 		{
 			Start = Math.Max(0, Math.Min(maximum,

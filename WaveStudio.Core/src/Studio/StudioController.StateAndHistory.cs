@@ -213,7 +213,7 @@ public sealed partial class StudioController : ObservableObject, IDisposable
         {
             // A non-finite value becomes 66 before clamping; for example 200 is stored as 120 and
             // 10 as 40.
-            var clamped = value with { DynamicRange = Math.Clamp(double.IsFinite(value.DynamicRange) ? value.DynamicRange : 66, 40, 120) };
+            var clamped = value with { DynamicRange = Math.Clamp(double.IsFinite(value.DynamicRange) ? value.DynamicRange : 66, SpectralDisplay.MinRange, SpectralDisplay.MaxRange) };
             // Set returns false when the clamped value equals the stored one, so spectrograms are
             // not rebuilt.
             if (!Set(ref spectralDisplay, clamped)) return;

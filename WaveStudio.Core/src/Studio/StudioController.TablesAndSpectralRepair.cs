@@ -115,7 +115,7 @@ public sealed partial class StudioController : ObservableObject, IDisposable
 
     public void SetSpectralAttenuation(double value) =>
         // Принимаются только конечные значения; NaN и ±∞ заменяются на 40 дБ.
-        SpectralAttenuation = Math.Min(60, Math.Max(3, Num.Rounded(double.IsFinite(value) ? value : 40)));
+        SpectralAttenuation = Math.Min(SpectralRepairMode.MaxAttenuation, Math.Max(SpectralRepairMode.MinAttenuation, Num.Rounded(double.IsFinite(value) ? value : 40)));
 
     private MatchLoudnessRow BuildMatchRow(Track track)
     {

@@ -175,7 +175,7 @@ public sealed partial class StudioController:ObservableObject,IDisposable{
     /// <summary>
     /// A session holds at most 32 lanes.
     /// </summary>
-    public bool CanNewLane=>!Locked && session.Lanes.Length<32;
+    public bool CanNewLane=>!Locked && session.Lanes.Length<Session.MaxLanes;
     public bool CanSplit=>!Locked && HasClip;
     public bool CanDuplicateClip=>!Locked && HasClip && session.CanAddClip;
     public bool CanDuplicateLane=>!Locked && selectedLaneId is not null && session.CanAddLane;
