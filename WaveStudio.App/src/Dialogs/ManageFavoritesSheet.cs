@@ -10,7 +10,7 @@ using WaveStudio.Core.Studio;
 namespace WaveStudio.App.Dialogs;
 
 /// <summary>
-/// Библиотека избранных цепочек эффектов (ТЗ 19.2): список с переименованием, удалением и
+/// Библиотека избранных цепочек эффектов: список с переименованием, удалением и
 /// командами «Заменить цепочку клипа» / «Добавить в конец цепочки».
 /// </summary>
 public sealed class ManageFavoritesSheet : SheetContent

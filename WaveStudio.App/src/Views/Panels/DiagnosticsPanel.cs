@@ -17,7 +17,7 @@ using WaveStudio.Core.Studio;
 namespace WaveStudio.App.Views.Panels;
 
 /// <summary>
-/// The diagnostics panel (spec 032): find clicks, clipping or silence in the selected clip / selection, inspect every issue, jump to it, and fix it.
+/// The diagnostics panel: find clicks, clipping or silence in the selected clip / selection, inspect every issue, jump to it, and fix it.
 /// </summary>
 public sealed class DiagnosticsPanel : ControllerView
 {
@@ -46,12 +46,12 @@ public sealed class DiagnosticsPanel : ControllerView
     private readonly Button fixSelected;
     private readonly Button fixAll;
 
-    // The findings list (spec 032 §5).
+    // The findings list.
     private readonly TextBlock findingsTitle;
     private readonly TextBlock findingsClip;
     private readonly ListBox list;
     // The findings the list currently holds, and the track start they were scanned against: when neither changes,
-    // a refresh leaves the list — and its scroll position — alone (spec 032 §5).
+    // a refresh leaves the list — and its scroll position — alone.
     private ImmutableArray<DiagnosticFinding> shownFindings = ImmutableArray<DiagnosticFinding>.Empty;
     /// <summary>
     /// NaN equals nothing, so the first Refresh always builds the rows, even when the findings are
@@ -80,7 +80,7 @@ public sealed class DiagnosticsPanel : ControllerView
             ItemTemplate = new FuncDataTemplate<FindingItem>((item, _) => item is null ? null : FindingRow(item))
         };
         // The rows wrap instead of widening the panel: a long clip name or a severity bar wider than the clip card would
-        // otherwise push the horizontal scroller and hide its scrollbar (spec 032 §5).
+        // otherwise push the horizontal scroller and hide its scrollbar.
         ScrollViewer.SetHorizontalScrollBarVisibility(list, ScrollBarVisibility.Disabled);
         // Only the ids reach the controller. A null SelectedItems sends an empty selection.
         list.SelectionChanged += (_, _) => { if (!syncingSelection && c is not null) c.SelectFindings((list.SelectedItems?.OfType<FindingItem>().Select(i => i.Id)) ?? []); };
@@ -89,8 +89,7 @@ public sealed class DiagnosticsPanel : ControllerView
 
         var head = Ui.VStack(12, Ui.Section(Loc.L("ДИАГНОСТИКА")), kind, parameters, scope, scan, Ui.Divider(0), Ui.Row(findingsTitle, findingsClip));
         head.Margin = new Thickness(0, 0, 0, 12);
-        // The action buttons stay at the bottom; the findings list takes the rest of the panel and scrolls within itself
-        // (spec 032 §5).
+        // The action buttons stay at the bottom; the findings list takes the rest of the panel and scrolls within itself.
         var buttons = Ui.VStack(6, fixSelected, fixAll);
         buttons.Margin = new Thickness(0, 12, 0, 0);
         var listBox = new Border { Child = list, Background = new SolidColorBrush(Color.FromArgb(102, 19, 20, 23)), CornerRadius = new CornerRadius(5), ClipToBounds = true };
@@ -113,7 +112,7 @@ public sealed class DiagnosticsPanel : ControllerView
         var time = Ui.Text(item.Time, 10, null, FontWeight.Normal, true);
         var length = Ui.Text(item.Length, 10, PanelBrushes.Secondary, FontWeight.Normal, true);
         length.Margin = new Thickness(8, 0, 0, 0);
-        // Severity gauge (spec 032 §5): a small bar filled to the finding's severity.
+        // Severity gauge: a small bar filled to the finding's severity.
         var track = new Border { Width = 38, Height = 4, CornerRadius = new CornerRadius(2), Background = new SolidColorBrush(Color.FromArgb(20, 255, 255, 255)), VerticalAlignment = VerticalAlignment.Center };
         var fill = new Border
         {
@@ -166,7 +165,7 @@ public sealed class DiagnosticsPanel : ControllerView
         findingsClip.Text = controller.DiagnosticsFindingsClip ?? "";
 
         // Turn the findings into rows only when they changed (a new scan, a toggle, a fix) or the track moved: a refresh
-        // caused by something else must not reset the list's scroll position (spec 032 §5). The track start is part of the
+        // caused by something else must not reset the list's scroll position. The track start is part of the
         // comparison because the rows carry times relative to it.
         var origin = controller.Session.TrackWithId(d.TrackId)?.Start ?? 0;
         // ImmutableArray's != compares the backing arrays, so a new array with the same contents
@@ -235,7 +234,7 @@ public sealed class DiagnosticsPanel : ControllerView
             case DiagnosticKind.Clipping:
                 threshold = Param(Loc.L("Порог"), -6, 0, v => PanelText.F(v, 1) + " dBFS", v => d.ClipThresholdDB = v);
                 minRun = Ui.Text("", 11);
-                // The detector option's selector: how many samples in a row at the threshold count as clipping (spec 032 §4.1).
+                // The detector option's selector: how many samples in a row at the threshold count as clipping.
                 var down = Ui.IconButton(PanelIcon.ChevronDown, Loc.L("Меньше"), () => d.ClipMinRun--, PanelBrushes.Text, 11);
                 var up = Ui.IconButton(PanelIcon.ChevronUp, Loc.L("Больше"), () => d.ClipMinRun++, PanelBrushes.Text, 11);
                 var selector = new Border { Child = Ui.HStack(0, down, up), Background = new SolidColorBrush(Color.FromRgb(58, 60, 64)), CornerRadius = new CornerRadius(5) };
@@ -248,7 +247,7 @@ public sealed class DiagnosticsPanel : ControllerView
             default:
                 silenceThreshold = Param(Loc.L("Порог"), -90, -20, v => PanelText.F(v, 0) + " dBFS", v => d.SilenceThresholdDB = v);
                 minDuration = Param(Loc.L("Мин. длительность"), 0.1, 5, v => Loc.L("{0} с", PanelText.F(v, 2)), v => d.SilenceMinDuration = v);
-                // The action (delete / mute) as a two-state selector (spec 032 §3.3), with the pause option beneath it.
+                // The action (delete / mute) as a two-state selector, with the pause option beneath it.
                 silenceAction = new Segmented<bool>(
                     [(true, Loc.L("Удалить тишину")), (false, Loc.L("Заглушить"))],
                     delete => d.SilenceDelete = delete, 11);
