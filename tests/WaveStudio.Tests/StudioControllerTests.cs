@@ -18,9 +18,6 @@ namespace WaveStudio.Tests;
 
 /// <summary>
 /// One job of the StudioController a test, driven as the window drives it, on NullAudioPlatform.
-/// Tests marked "scaffold:" reach Core pieces other issues write (Automation, AudioUnits,
-/// EffectPresetParameters, PropertyList.WriteBinary, AiffFile.Write, FLAC subframes) and fail
-/// until those land.
 /// </summary>
 public class StudioControllerTests
 {
@@ -101,7 +98,6 @@ public class StudioControllerTests
     [Fact]
     public async Task TrimKeepsTheSelectedFramesWhereTheySoundAndDeleteCloses()
     {
-        // scaffold: Automation.Cropped / Replacing.
         using var h = new StudioHarness();
         h.Load(Tone(1));
         h.C.SetSelectionBoundary(0.25, 0.5);
@@ -235,7 +231,6 @@ public class StudioControllerTests
     [Fact]
     public void FavoritesAreSavedAppliedRenamedAndDeleted()
     {
-        // scaffold: EffectPresetParameters.Sanitized.
         using var h = new StudioHarness();
         var clips = h.Load(Tone(0.1), Tone(0.1));
         h.C.AddRackEffect(EffectPreset.Invert);
@@ -431,7 +426,6 @@ public class StudioControllerTests
     [Fact]
     public async Task InsertsSilenceAtTheCursor()
     {
-        // scaffold: Automation.Replacing.
         using var h = new StudioHarness();
         h.Load(Tone(1));
         h.C.Seek(0.5);
@@ -445,7 +439,6 @@ public class StudioControllerTests
     [Fact]
     public async Task DoublesTheSpeed()
     {
-        // scaffold: Automation.Replacing.
         using var h = new StudioHarness();
         h.Load(Tone(1));
         h.C.OpenTimePitch();
@@ -474,7 +467,6 @@ public class StudioControllerTests
     [Fact]
     public async Task DucksMusicUnderTheVoice()
     {
-        // scaffold: Automation.Cropped.
         using var h = new StudioHarness();
         var voice = new AudioData(new float[96000], new float[96000]);
         Noise(0.5, 0.5).Left.CopyTo(voice.Left, 48000);
@@ -554,7 +546,6 @@ public class StudioControllerTests
     [Fact]
     public async Task ExportsAiffAndFlac()
     {
-        // scaffold: AiffFile.Write, FlacFile subframe decoding.
         using var h = new StudioHarness();
         h.Load(Tone(0.5));
         foreach (var (format, name) in new[] { (ExportFormat.Aiff24, "mix.aiff"), (ExportFormat.Flac, "mix.flac") })
@@ -572,7 +563,6 @@ public class StudioControllerTests
     [Fact]
     public async Task SavesAProjectAndOpensItAgain()
     {
-        // scaffold: PropertyList.WriteBinary.
         using var h = new StudioHarness();
         h.Load(Tone(0.5), Tone(0.25));
         h.Dialogs.SaveName = "song.wavestudio";
@@ -604,7 +594,6 @@ public class StudioControllerTests
     [Fact]
     public async Task ALaterControllerRestoresTheRecoveryCopy()
     {
-        // scaffold: PropertyList.WriteBinary.
         var folder = Directory.CreateTempSubdirectory("wavestudio-sc").FullName;
         var first = new StudioHarness(folder);
         var clip = first.Load(Tone(0.5))[0];
