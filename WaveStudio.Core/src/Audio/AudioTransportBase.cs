@@ -106,7 +106,7 @@ public abstract class AudioTransportBase : ObservableObject, IAudioTransport
         Position = start + displayed;
         // Frame positions assume 48 kHz audio; 1600 frames is the audio of one 1/30 s tick, so the
         // peak covers only what played since the last tick.
-        var frame = Math.Min(Math.Max(0, audio.Count - 1), (int)(displayed * 48000));
+        var frame = Math.Min(Math.Max(0, audio.Count - 1), (int)(displayed * AudioData.SampleRate));
         var end = Math.Min(audio.Count, frame + 1600);
         LeftLevel = Peak(audio.Left.AsSpan(frame, Math.Max(0, end - frame)));
         RightLevel = Peak(audio.Right.AsSpan(frame, Math.Max(0, end - frame)));
@@ -214,7 +214,7 @@ public abstract class AudioTransportBase : ObservableObject, IAudioTransport
         if (Recording || capture is not null) throw new StudioException(Loc.L("Запись уже идёт."));
         // The request limit adds 48000 frames, one second at 48 kHz, beyond the planned maximum,
         // leaving room for latency compensation.
-        var request = new CaptureRequest(InputDevice, OutputDevice, setup.MaximumFrames + 48000,
+        var request = new CaptureRequest(InputDevice, OutputDevice, setup.MaximumFrames + AudioData.SampleRate,
             setup.MonitorLevel, MonitorRouting.Choose(InputDevice, OutputDevice));
         // Opening probes and negotiates the input off the UI thread, so a
         // slow microphone cannot freeze controls while waiting for audio.
@@ -274,7 +274,7 @@ public abstract class AudioTransportBase : ObservableObject, IAudioTransport
         // never beyond the request limit, so later live frames cannot append and
         // finalise until an indefinite UI timer fires.
         captureStopFrame = setup.Plan.CaptureEndFrame(
-            WaveStudio.Core.Recording.RecordingLatency.Frames(RecordingLatency, 48000), 48000)
+            WaveStudio.Core.Recording.RecordingLatency.Frames(RecordingLatency, AudioData.SampleRate), AudioData.SampleRate)
             ?? int.MaxValue;
         capture = opened;
         captureLimit = request.LimitFrames;
@@ -293,7 +293,7 @@ public abstract class AudioTransportBase : ObservableObject, IAudioTransport
         var active = capture;
         if (active is null || !Recording) return;
         var frames = active.Frames;
-        Position = origin + frames / 48000.0;
+        Position = origin + frames / (double)AudioData.SampleRate;
         var peaks = active.ReadPeaks();
         LeftLevel = peaks.Left;
         RightLevel = peaks.Right;

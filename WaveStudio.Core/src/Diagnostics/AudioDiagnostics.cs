@@ -716,7 +716,7 @@ public static class AudioDiagnostics
         var level = Math.Pow(10, db / 10.0);
         // The conversion to samples assumes 48 kHz. The default of 0.5 s gives 24000 samples, and
         // the result is never shorter than one window.
-        var minimum = Math.Max(SilenceWindow, (int)(Math.Max(0.01, double.IsFinite(minDuration) ? minDuration : 0.5) * 48_000));
+        var minimum = Math.Max(SilenceWindow, (int)(Math.Max(0.01, double.IsFinite(minDuration) ? minDuration : 0.5) * AudioData.SampleRate));
         var window = SilenceWindow;
         var findings = new List<DiagnosticFinding>();
         var runStart = -1;
@@ -778,7 +778,7 @@ public static class AudioDiagnostics
     {
         // keepPause is clamped to [0, 10] s and converted at 48 kHz. For example, 1 s keeps 24000
         // samples at each end of the finding.
-        var half = (int)(Math.Max(0, Math.Min(10.0, double.IsFinite(keepPause) ? keepPause : 0.0)) * 48_000 / 2);
+        var half = (int)(Math.Max(0, Math.Min(10.0, double.IsFinite(keepPause) ? keepPause : 0.0)) * AudioData.SampleRate / 2);
         var cuts = findings
             .Where(f => f.Count > half * 2)
             .Select(f => Clamp(f.Start + half, f.End - half, count))

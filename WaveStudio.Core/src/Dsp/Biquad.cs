@@ -12,7 +12,7 @@ public readonly record struct Biquad(
     double A2 = 0.0
 )
 {
-    public static Biquad Design(EQBandKind kind, double frequency, double gainDB, double q, double sampleRate = 48000.0)
+    public static Biquad Design(EQBandKind kind, double frequency, double gainDB, double q, double sampleRate = AudioData.SampleRate)
     {
         // Keeping the frequency within 1 Hz to 0.49 of the sample rate holds w0 below pi, so
         // sin(w0) never reaches zero.
@@ -63,7 +63,7 @@ public readonly record struct Biquad(
         return new Biquad(b0 / a0, b1 / a0, b2 / a0, a1 / a0, a2 / a0);
     }
 
-    public static double QForBandwidth(double octaves, double frequency, double sampleRate = 48000.0)
+    public static double QForBandwidth(double octaves, double frequency, double sampleRate = AudioData.SampleRate)
     {
         var freq = Math.Min(sampleRate * 0.49, Math.Max(1.0, frequency));
         var w0 = Math.Tau * freq / sampleRate;
@@ -73,7 +73,7 @@ public readonly record struct Biquad(
         return 1.0 / (2.0 * halfInverseQ);
     }
 
-    public double MagnitudeDB(double frequency, double sampleRate = 48000.0)
+    public double MagnitudeDB(double frequency, double sampleRate = AudioData.SampleRate)
     {
         var w = Math.Tau * frequency / sampleRate;
         var c = Math.Cos(w);

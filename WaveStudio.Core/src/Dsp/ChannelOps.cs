@@ -78,8 +78,8 @@ public static class ChannelOps
         var high = Math.Min(24_000.0, Math.Max(low, double.IsFinite(settings.HighHz) ? settings.HighHz : 24_000.0));
         // Bins assume 48 kHz and a 4096 FFT (11.72 Hz per bin); 20 Hz rounds to bin 2, DC is
         // always skipped and 2047 caps the top.
-        var firstBin = Math.Max(1, (int)Math.Round(low / 48_000 * 4096, MidpointRounding.AwayFromZero));
-        var lastBin = Math.Min(2047, (int)Math.Round(high / 48_000 * 4096, MidpointRounding.AwayFromZero));
+        var firstBin = Math.Max(1, (int)Math.Round(low / AudioData.SampleRate * 4096, MidpointRounding.AwayFromZero));
+        var lastBin = Math.Min(2047, (int)Math.Round(high / AudioData.SampleRate * 4096, MidpointRounding.AwayFromZero));
         var fft = FFT.Shared(4096);
         var window = FFT.Hann(4096);
         const int hop = 1024;

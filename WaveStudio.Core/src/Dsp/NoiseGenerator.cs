@@ -29,9 +29,9 @@ public static class SignalGenerator
         if (!double.IsFinite(duration) || duration <= 0)
             throw new StudioException(Loc.L("Укажите длительность больше нуля."));
         // 48 kHz is fixed; 480 seconds, or 23,040,000 frames, is the cap and stays inside int.
-        var frames = Math.Round(duration * 48_000, MidpointRounding.AwayFromZero);
+        var frames = Math.Round(duration * AudioData.SampleRate, MidpointRounding.AwayFromZero);
         if (frames < 1) throw new StudioException(Loc.L("Укажите длительность больше нуля."));
-        if (frames > 480 * 48_000) throw new StudioException(Loc.L("Длительность ограничена 8 минутами."));
+        if (frames > AudioMath.MaximumFrames) throw new StudioException(Loc.L("Длительность ограничена 8 минутами."));
         return (int)frames;
     }
 
@@ -44,7 +44,7 @@ public static class SignalGenerator
         var count = Frames(duration);
         // Levels below -120 dB are clamped there; 0 dBFS gives peak 1.
         var target = Math.Pow(10, Math.Max(-120, levelDB) / 20);
-        var increment = frequency / 48_000;
+        var increment = frequency / AudioData.SampleRate;
         var data = new float[count];
         double phase = 0;
         for (var i = 0; i < count; i++) {

@@ -39,7 +39,7 @@ public static class AudioEffects
         if (preset == EffectPreset.AutoDenoise)
         {
             var strength = V("strength");
-            return strength == 70 ? AdaptiveDenoise.Apply(audio, 0.7) : AdaptiveDenoise.Apply(audio, strength / 100);
+            return strength == 70 ? AdaptiveDenoise.Apply(audio, AdaptiveDenoise.Strength) : AdaptiveDenoise.Apply(audio, strength / 100);
         }
         // Empty audio returns early for all biquad-chain presets.
         if (audio.Count == 0) return audio;
@@ -110,7 +110,7 @@ public static class AudioEffects
         var pitch = Math.Max(-12, Math.Min(12, double.IsFinite(semitones) ? semitones : 0));
         var stretchedLength = Math.Round(audio.Count / tempoRate, MidpointRounding.AwayFromZero);
         // Output longer than eight minutes at 48 kHz (23040000 frames) is rejected.
-        if (stretchedLength <= 0 || stretchedLength > 48000.0 * 60 * 8)
+        if (stretchedLength <= 0 || stretchedLength > AudioMath.MaximumFrames)
             throw new StudioException(Loc.L("Замедление превышает предел длины клипа в 8 минут."));
         var frames = (int)stretchedLength;
         if (pitch == 0 && frames == audio.Count) return audio;

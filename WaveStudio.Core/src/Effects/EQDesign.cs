@@ -58,7 +58,7 @@ public static class EQDesign
                         frequency: preset.Value(band.Key("f"), parameters),
                         gainDB: gain,
                         q: preset.Value(band.Key("q"), parameters),
-                        sampleRate: 48_000));
+                        sampleRate: AudioData.SampleRate));
                 }
                 break;
             // Band i is stored under key "g{i}", matching GraphicFrequencies[i] and
@@ -75,7 +75,7 @@ public static class EQDesign
                         frequency: GraphicFrequencies[i],
                         gainDB: gain,
                         q: GraphicQ,
-                        sampleRate: 48_000));
+                        sampleRate: AudioData.SampleRate));
                 }
                 break;
         }
@@ -102,7 +102,7 @@ public static class EQResponse
             // sections every point is 0 dB.
             double sum = 0;
             foreach (var section in sections)
-                sum += section.MagnitudeDB(frequencies[i], 48_000);
+                sum += section.MagnitudeDB(frequencies[i], AudioData.SampleRate);
             magnitudes[i] = sum;
         }
         return magnitudes;

@@ -89,16 +89,16 @@ public static class EffectsDSP
         if (n == 0) return samples;
         // The ring holds the longest possible delay in samples at 48 kHz plus four spare; chorus
         // at 18 ms with 5 ms depth gives (0.023*48000)+4 = 1108 slots.
-        var maxDelay = (int)((baseDelay + depth) * 48000.0) + 4;
+        var maxDelay = (int)((baseDelay + depth) * AudioData.SampleRate) + 4;
         var buffer = new float[maxDelay];
         var head = 0;
         var output = new float[n];
-        var step = 2.0 * Math.PI * rate / 48000.0;
+        var step = 2.0 * Math.PI * rate / AudioData.SampleRate;
 
         for (var index = 0; index < n; index++)
         {
             var delayed = (baseDelay + depth * Math.Sin(step * index + phase))
-                * 48000.0;
+                * AudioData.SampleRate;
             var whole = (int)delayed;
             var fraction = (float)(delayed - whole);
             // Adding two ring lengths keeps the dividend positive, so % never yields a negative

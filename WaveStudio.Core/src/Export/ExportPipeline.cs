@@ -20,7 +20,7 @@ public static class ExportPipeline
         var rate = options.EffectiveSampleRate.Value();
         var resampled = Resample(adjusted, rate);
         // A zero peak is skipped to avoid dividing by zero.
-        if (options.Loudness == LoudnessTarget.Peak && rate != 48000 && resampled.Peak > 0f)
+        if (options.Loudness == LoudnessTarget.Peak && rate != AudioData.SampleRate && resampled.Peak > 0f)
         {
             // пик-цель: после передискретизации пик приводится к −1 dBFS
             var nudge = (float)Math.Pow(10, -0.05) / resampled.Peak;
@@ -28,7 +28,7 @@ public static class ExportPipeline
             adjusted = Loudness.Scaled(adjusted, nudge);
             resampled = Loudness.Scaled(resampled, nudge);
         }
-        if (LoudnessTargetInfo.Lufs(options.Loudness) is { } target && rate != 48000
+        if (LoudnessTargetInfo.Lufs(options.Loudness) is { } target && rate != AudioData.SampleRate
             && Loudness.TruePeak(resampled) > LoudnessTargetInfo.Ceiling(options.Loudness))
         {
             // LUFS-цель: истинный пик выше потолка после передискретизации ограничивается
@@ -37,7 +37,7 @@ public static class ExportPipeline
         // Loudness is measured on the 48 kHz buffer. At other rates, only the peak fields are
         // replaced from the output buffer.
         var measurement = new LoudnessMeasurement(adjusted);
-        if (rate != 48000)                // при 48 kHz Resample возвращает буфер без изменений
+        if (rate != AudioData.SampleRate)                // при 48 kHz Resample возвращает буфер без изменений
         {
             var post = resampled.Peak;
             measurement = measurement with
@@ -59,8 +59,8 @@ public static class ExportPipeline
     /// При rate = 48 kHz или пустом буфере буфер возвращается как есть.</summary>
     public static AudioData Resample(AudioData audio, double rate)
     {
-        if (rate == 48000 || audio.Count <= 0) return audio;
-        var (left, right) = WaveStudio.Core.IO.Resampler.Resample(audio.Left, audio.Right, 48000, rate);
+        if (rate == AudioData.SampleRate || audio.Count <= 0) return audio;
+        var (left, right) = WaveStudio.Core.IO.Resampler.Resample(audio.Left, audio.Right, AudioData.SampleRate, rate);
         return new AudioData(left, right);
     }
 

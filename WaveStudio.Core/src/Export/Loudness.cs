@@ -39,7 +39,7 @@ public static class Loudness
         // Half of the 64-tap window length, so the Blackman window spans positions −32..32 across
         // all four phases.
         const double half = 32.0;
-        var taps = Enumerable.Range(0, 16).Select(q =>
+        var taps = Enumerable.Range(0, TapsPerPhase).Select(q =>
         {
             // Tap q of this phase sits at position 4·(7 − q) + phase, for example q = 0, phase 1
             // gives 29 and q = 15 gives −31; phase 0 would hit x = 0 and is never built.

@@ -88,6 +88,6 @@ public static class LoudnessMatch
         // The gain is relative to the current lane gain and clamped to the range −60..+12 dB. For
         // example, a target of −14 LUFS, a measurement of −20 LUFS and a lane gain of +2 give 6 −
         // 2 = 4 dB.
-        return Math.Min(12, Math.Max(-60, delta - laneGainDB));
+        return Math.Min(Lane.GainRange.Upper, Math.Max(Lane.GainRange.Lower, delta - laneGainDB));
     }
 }

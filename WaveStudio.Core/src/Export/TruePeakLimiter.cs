@@ -43,7 +43,7 @@ public static class TruePeakLimiter
         if (!needs) return audio;
 
         // Window length in frames, 72 at the default 1.5 ms, taken at 48 kHz and never below 2.
-        var attack = Math.Max(2, (int)(lookahead * 48000));
+        var attack = Math.Max(2, (int)(lookahead * AudioData.SampleRate));
         // Reuses the envelope array for backward block minima, since the envelope is no longer
         // read.
         var future = envelope;
@@ -60,7 +60,7 @@ public static class TruePeakLimiter
                 ? Math.Min(current, future[index - attack + 1]) : current;
         }
         // One-pole release; the sample rate is taken as 48 kHz.
-        var coefficient = (float)(1 - Math.Exp(-1 / (release * 48000)));
+        var coefficient = (float)(1 - Math.Exp(-1 / (release * AudioData.SampleRate)));
         var releasedGain = target[0];
         for (var index = 0; index < count; index++)
         {

@@ -107,7 +107,7 @@ public static class AudioIO
                 Container.Aiff => AiffFile.Read(path),
                 // Eight minutes at the file's own rate, plus some slack; longer audio is cut
                 // down to the engine's limit afterwards.
-                Container.Flac => FlacFile.Read(path, (long)Math.Ceiling(info!.Value.SampleRate / 48000d * 23_040_000d) + 8192),
+                Container.Flac => FlacFile.Read(path, (long)Math.Ceiling(info!.Value.SampleRate / AudioData.SampleRate * AudioMath.MaximumFrames) + 8192),
                 _ => DecodeCompressed(path),
             };
         });
@@ -126,7 +126,7 @@ public static class AudioIO
         double seconds = frames / rate;
         // Written as a negated range test so that NaN or infinite durations also fail. 23,040,000
         // is eight minutes at 48 kHz (480 s × 48,000).
-        if (!(seconds > 0 && seconds * 48000 <= 23_040_000))
+        if (!(seconds > 0 && seconds * AudioData.SampleRate <= AudioMath.MaximumFrames))
             throw new StudioException(Loc.L("Откройте аудиофайл длительностью от одного сэмпла до 8 минут."));
     }
 
@@ -140,11 +140,11 @@ public static class AudioIO
         float[] right = decoded.Channels.Length > 1 ? decoded.Channels[1] : left;
         // left == right compares references and is true only when the mono channel was reused
         // above.
-        if (decoded.SampleRate != 48000)
+        if (decoded.SampleRate != AudioData.SampleRate)
         {
             (left, right) = left != right
-                ? Resampler.Resample(left, right, decoded.SampleRate, 48000)
-                : Duplicate(Resampler.Resample(left, decoded.SampleRate, 48000));
+                ? Resampler.Resample(left, right, decoded.SampleRate, AudioData.SampleRate)
+                : Duplicate(Resampler.Resample(left, decoded.SampleRate, AudioData.SampleRate));
         }
         else if (left == right)
         {
@@ -156,7 +156,7 @@ public static class AudioIO
         // Checked after resampling, because a very short file can resample to zero frames even
         // though it passed Check.
         if (left.Length == 0) throw new StudioException(Loc.L("Аудиофайл не содержит звука."));
-        const int Cap = 23_040_000;
+        const int Cap = AudioMath.MaximumFrames;
         // Check allows exactly eight minutes, but resampling can round the length up by a few
         // frames, so the result is trimmed to the cap.
         if (left.Length > Cap)
@@ -205,7 +205,7 @@ public static class AudioIO
 
     /// <summary>Writes a 48 kHz buffer in the given format.</summary>
     public static void Write(AudioData audio, string path, ExportFormat format = ExportFormat.Wav24)
-        => Write(audio, 48000, path, format);
+        => Write(audio, AudioData.SampleRate, path, format);
 
     /// <summary>
     /// Writes a buffer at the given rate through a temporary file; formats that accept only

@@ -406,7 +406,7 @@ public static partial class FlacFile
    static (int Order, int[]? Coefficients, int Precision, int Shift, long[]? Residual) Lpc(long[] x, int bps)
    {
       var n = x.Length;
-      var maxOrder = Math.Min(8, n - 1);
+      var maxOrder = Math.Min(MaxLpcOrder, n - 1);
       // Tapered window with a raised-cosine slope over the first and last quarter. It is flat in
       // between.
       var w = new double[n];

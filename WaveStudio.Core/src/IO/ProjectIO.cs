@@ -33,7 +33,7 @@ public static class ProjectIO
             // Сохраняем минимально необходимую версию, чтобы проекты без
             // новых полей оставались совместимы со старым форматом.
             ["version"] = (long)2,
-            ["sampleRate"] = (long)48000,
+            ["sampleRate"] = (long)AudioData.SampleRate,
             ["masterDB"] = session.MasterDB,
         };
         var foldedTracks = LegacyTracks(session);
@@ -369,11 +369,11 @@ public static class ProjectIO
         if (
             version < 1
             || version > CurrentVersion
-            || rate != 48000
+            || rate != AudioData.SampleRate
             || !double.IsFinite(masterDB)
             || masterDB < -60
             || masterDB > 12
-            || stored.Count > 256
+            || stored.Count > Session.MaxClips
             || stored.Select(t => t.Id).Distinct().Count() != stored.Count
         )
             throw new StudioException(Loc.L("Неподдерживаемый или повреждённый проект."));
@@ -381,7 +381,7 @@ public static class ProjectIO
         // one lane per track.
         var laneList = lanes ?? [];
         if (
-            laneList.Count > 32
+            laneList.Count > Session.MaxLanes
             || laneList.Select(l => l.Id).Distinct().Count() != laneList.Count
             || !laneList.All(l => l.IsValid)
         )
@@ -393,13 +393,13 @@ public static class ProjectIO
             || !markerList.All(m =>
                 double.IsFinite(m.Start)
                 && m.Start >= 0
-                && m.Start <= 480
+                && m.Start <= AudioMath.MaximumSeconds
                 && (
                     m.End is not { } end
                     || (
                         double.IsFinite(end)
                         && end >= m.Start
-                        && end <= 480
+                        && end <= AudioMath.MaximumSeconds
                     )
                 )
             )
@@ -409,7 +409,7 @@ public static class ProjectIO
         // 3.
         var bpm = tempo ?? 120;
         var beats = beatsPerBar ?? 4;
-        if (!double.IsFinite(bpm) || !BeatGrid.TempoRange.Contains(bpm) || beats is < 1 or > 16)
+        if (!double.IsFinite(bpm) || !BeatGrid.TempoRange.Contains(bpm) || beats is < BeatGrid.MinBeatsPerBar or > BeatGrid.MaxBeatsPerBar)
             throw new StudioException(Loc.L("Повреждены темп или размер проекта."));
         var tracks = stored.Select(Unpack).ToList();
         // Lane IDs are only meaningful alongside a lanes list. Without one they are cleared so
@@ -428,11 +428,11 @@ public static class ProjectIO
         }.NormalizeLanes();
         // Normalization can add lanes for tracks that have none, so the limit of 32 is rechecked
         // on the result.
-        if (session.Lanes.Length > 32)
+        if (session.Lanes.Length > Session.MaxLanes)
             throw new StudioException(Loc.L("Повреждены дорожки проекта."));
         // This is the real memory limit, 384 × 1024 × 1024 = 402653184 bytes. It is checked only
         // after normalization because handles and both channels all count towards it.
-        if (session.Bytes > 402653184L)
+        if (session.Bytes > Session.MemoryLimit)
             throw new StudioException(Loc.L("Проект превышает лимит памяти."));
         return session;
     }
@@ -476,7 +476,7 @@ public static class ProjectIO
         var rack = s.Rack ?? [];
         // At most 8 effect slots per track are allowed, with unique slot IDs.
         if (
-            rack.Count > 8
+            rack.Count > EssentialSoundEngine.RackLimit
             || rack.Select(x => x.Id).Distinct().Count() != rack.Count
             || !rack.All(x => x.IsValid)
         )
@@ -498,10 +498,10 @@ public static class ProjectIO
         if (
             !double.IsFinite(fadeIn)
             || fadeIn < 0
-            || fadeIn > 480
+            || fadeIn > AudioMath.MaximumSeconds
             || !double.IsFinite(fadeOut)
             || fadeOut < 0
-            || fadeOut > 480
+            || fadeOut > AudioMath.MaximumSeconds
             || !Automation.IsValid(volumeEnvelope, Automation.VolumeRange)
             || !Automation.IsValid(panEnvelope, Automation.PanRange)
         )
@@ -534,7 +534,7 @@ public static class ProjectIO
         }
         // The negated comparison also rejects a NaN end, which a plain `> 480` test would let
         // through.
-        if(!(track.End <= 480)) throw new StudioException(Loc.L("Длина проекта ограничена 8 минутами."));
+        if(!(track.End <= AudioMath.MaximumSeconds)) throw new StudioException(Loc.L("Длина проекта ограничена 8 минутами."));
         // 184320000 bytes is two channels of 92160000 bytes each, so one track cannot exceed two
         // full 8-minute channels.
         if(track.Bytes > 184320000L) throw new StudioException(Loc.L("Повреждённая дорожка в проекте."));

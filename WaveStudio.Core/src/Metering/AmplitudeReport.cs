@@ -101,8 +101,8 @@ public sealed record AmplitudeReport(
             double lo = 20 * Math.Pow(1000, i / 220.0), hi = 20 * Math.Pow(1000, (i + 1) / 220.0);
             // Bin = f / 48000 · 8192, so 20 Hz maps to bin 3; clamping skips bin 0, and last stays
             // above first so every band reads at least one bin.
-            int first = Math.Min(4096, Math.Max(1, (int)(lo / 48000.0 * 8192)));
-            int last = Math.Min(4097, Math.Max(first + 1, (int)(hi / 48000.0 * 8192)));
+            int first = Math.Min(FftSize / 2, Math.Max(1, (int)(lo / AudioData.SampleRate * FftSize)));
+            int last = Math.Min(FftSize / 2 + 1, Math.Max(first + 1, (int)(hi / AudioData.SampleRate * FftSize)));
             double magPow = 0;
             for (int j = first; j < last; j++) magPow = Math.Max(magPow, accum[j]);
             spectrum[i] = Math.Max(-110, 10 * Math.Log10(Math.Max(1e-11, magPow)));

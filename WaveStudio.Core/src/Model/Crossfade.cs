@@ -41,11 +41,11 @@ public readonly record struct Crossfade
     /// Frames are converted at a fixed 48000 per second, so frames 24000 to 96000 give 0.5 to 2.0
     /// seconds.
     /// </summary>
-    public ClosedRange Seconds => new ClosedRange(Frames.Lower / 48000.0, Frames.Upper / 48000.0);
+    public ClosedRange Seconds => new ClosedRange(Frames.Lower / (double)AudioData.SampleRate, Frames.Upper / (double)AudioData.SampleRate);
     /// <summary>
     /// Uses Frames.Count, so a count of 4800 frames gives 0.1 seconds.
     /// </summary>
-    public double Duration => Frames.Count / 48000.0;
+    public double Duration => Frames.Count / (double)AudioData.SampleRate;
 
     /// <summary>
     /// Order matches the constructor parameters.

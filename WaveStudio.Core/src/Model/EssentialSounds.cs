@@ -99,7 +99,7 @@ public static class EssentialSoundEngine
         double? integrated = RackRenderer.Render(track).Integrated(); if (!integrated.HasValue) return null;
         // Example: a target of −16 with a measured −23 gives +7 dB, while a measured −40 would
         // give +24, which is capped at +12.
-        return Math.Max(-60d, Math.Min(12d, target - integrated.GetValueOrDefault()));
+        return Math.Max(Lane.GainRange.Lower, Math.Min(Lane.GainRange.Upper, target - integrated.GetValueOrDefault()));
     }
 
     /// <summary>
@@ -149,7 +149,7 @@ public static class EssentialSoundEngine
     /// первых трёх гармоник алгоритмом Гёрцеля. Пустое аудио — 50 Гц.</summary>
     public static int DetectHum(AudioData audio)
     {
-        const int sampleRate = 48000;
+        const int sampleRate = AudioData.SampleRate;
         // Only the first 30 seconds at 48 kHz are analysed, which is 1,440,000 frames, so long
         // files cost no more than that.
         const int limit = sampleRate * 30;

@@ -163,10 +163,10 @@ public sealed record Session
         var upper = Math.Min(duration, range?.Upper ?? duration);
         // The mix always runs at 48000 frames per second. The 8-minute cap below is 8 * 48000 * 60
         // = 23,040,000 frames.
-        var length = Num.Rounded((upper - lower) * 48000);
+        var length = Num.Rounded((upper - lower) * AudioData.SampleRate);
         if (!(length > 0))
             throw new StudioException(Loc.L("Нет звука для воспроизведения."));
-        if (length > 8 * 48000 * 60)
+        if (length > AudioMath.MaximumFrames)
             throw new StudioException(Loc.L("Длина проекта ограничена 8 минутами."));
         var frames = (int)length;
         var outLeft = new float[frames];
@@ -174,7 +174,7 @@ public sealed record Session
         var soloActive = SoloActive;
         // Секунды с нуля проекта переводятся в номер кадра диапазона теми же
         // целыми операциями, что и в клипах.
-        var projectStart = Num.RoundToInt(lower * 48000);
+        var projectStart = Num.RoundToInt(lower * AudioData.SampleRate);
         var automaticFades = AutomaticFades();
         var sources = new List<MixSource>();
         foreach (var track in Tracks)
@@ -187,7 +187,7 @@ public sealed record Session
             if (audible.Muted || lane?.Muted == true || soloActive && !(lane?.Solo ?? audible.Solo))
                 continue;
             var busDB = (lane?.GainDB ?? 0) + MasterDB;
-            var offset = Num.RoundToInt(audible.Start * 48000) - projectStart;
+            var offset = Num.RoundToInt(audible.Start * AudioData.SampleRate) - projectStart;
             // first and last are clip-local frames that land inside the output buffer. If they are
             // empty, the clip lies wholly outside the range and is never rendered.
             var first = Math.Max(0, -offset);
@@ -392,7 +392,7 @@ public sealed record Session
         // The default name is numbered from 1, and the color cycles through 8 values.
         var lane = new Lane(name ?? Loc.L("Дорожка {0}", Lanes.Length + 1))
         {
-            Color = color ?? Lanes.Length % 8,
+            Color = color ?? Lanes.Length % Lane.ColorCount,
         };
         id = lane.Id;
         return this with
@@ -428,7 +428,7 @@ public sealed record Session
         {
             Id = Guid.NewGuid(),
             Name = track.Name + " · 2",
-            Start = track.Start + (double)frame / 48000,
+            Start = track.Start + (double)frame / AudioData.SampleRate,
         }).CropAutomation(new FrameRange(frame, count), count)
             .ReplaceAudio(track.Audio.Slice(frame, count), false);
         var head = track.CropAutomation(new FrameRange(0, frame), count)
@@ -448,7 +448,7 @@ public sealed record Session
         {
             Id = Guid.NewGuid(),
             Name = track.Name + Loc.L(" · копия"),
-            Start = Math.Max(0, Math.Min(track.End, 480 - track.Audio.Duration)),
+            Start = Math.Max(0, Math.Min(track.End, AudioMath.MaximumSeconds - track.Audio.Duration)),
         };
         copyId = copy.Id;
         return this with { Tracks = Tracks.Insert(index + 1, copy) };
@@ -467,7 +467,7 @@ public sealed record Session
         {
             Id = Guid.NewGuid(),
             Name = Lanes[index].Name + Loc.L(" · копия"),
-            Color = (Lanes[index].Color + 1) % 8,
+            Color = (Lanes[index].Color + 1) % Lane.ColorCount,
         };
         copyId = copy.Id;
         return this with
@@ -510,7 +510,7 @@ public sealed record Session
         var where = Math.Max(0, double.IsFinite(time) ? time : 0);
         if (audio.Count <= 0)
             throw new StudioException(Loc.L("Буфер обмена пуст."));
-        if (where + audio.Duration > 480)
+        if (where + audio.Duration > AudioMath.MaximumSeconds)
             throw new StudioException(Loc.L("Длина проекта ограничена 8 минутами."));
         if (Bytes + audio.Bytes > MemoryLimit)
             throw new StudioException(Loc.L("Недостаточно памяти проекта."));
@@ -530,7 +530,7 @@ public sealed record Session
         }
         if (Lanes.Length >= MaxLanes)
             throw new StudioException(Loc.L("Можно добавить до {0} дорожек.", MaxLanes));
-        var newTrack = new Track(name, audio, where, Lanes.Length % 8);
+        var newTrack = new Track(name, audio, where, Lanes.Length % Lane.ColorCount);
         return AppendOnNewLane(newTrack, out id);
     }
     public Session IsolatedForExport(Guid? clip, Guid? lane, bool waveform)

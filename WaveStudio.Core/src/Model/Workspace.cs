@@ -106,7 +106,7 @@ public static class AudioEdits
     {
         // The sum is taken as long so two large counts cannot overflow int. 23,040,000 frames is 8
         // minutes at 48,000 frames per second.
-        if ((long)audio.Count + clip.Count > 23_040_000L)
+        if ((long)audio.Count + clip.Count > AudioMath.MaximumFrames)
             throw new StudioException(Loc.L("Длина клипа ограничена 8 минутами."));
         // A frame outside the audio is clamped, so pasting always lands at the start, the end or
         // between them.

@@ -19,7 +19,7 @@ public readonly record struct BeatGrid
     {
         // A non-finite tempo falls back to 120. Any other tempo is clamped to 20–300 BPM.
         Tempo = double.IsFinite(tempo) ? Math.Min(TempoRange.Upper, Math.Max(TempoRange.Lower, tempo)) : 120;
-        BeatsPerBar = Math.Min(MaxBeatsPerBar, Math.Max(1, beatsPerBar));
+        BeatsPerBar = Math.Min(MaxBeatsPerBar, Math.Max(MinBeatsPerBar, beatsPerBar));
     }
 
     /// <summary>
@@ -31,7 +31,7 @@ public readonly record struct BeatGrid
     }
 
     /// Whether a beats-per-bar value lies within 1 to 16.
-    public static bool MeterContains(int beatsPerBar) => beatsPerBar is >= 1 and <= MaxBeatsPerBar;
+    public static bool MeterContains(int beatsPerBar) => beatsPerBar is >= MinBeatsPerBar and <= MaxBeatsPerBar;
 
     /// <summary>
     /// At 120 BPM a beat is 0.5 s and a 4-beat bar is 2 s.
@@ -43,10 +43,10 @@ public readonly record struct BeatGrid
     public double TimeOfBeat(int beat) => beat * SecondsPerBeat;
 
     /// The sample frame a pulse falls on, at 48 kHz.
-    public int FrameOfBeat(int beat) => Num.RoundToInt(TimeOfBeat(beat) * 48000);
+    public int FrameOfBeat(int beat) => Num.RoundToInt(TimeOfBeat(beat) * AudioData.SampleRate);
 
     /// The time of the pulse nearest to a time, snapped to a 48 kHz frame.
-    public double NearestBeat(double time) => FrameOfBeat((int)Num.Rounded(Math.Max(0, time) / SecondsPerBeat)) / 48000d;
+    public double NearestBeat(double time) => FrameOfBeat((int)Num.Rounded(Math.Max(0, time) / SecondsPerBeat)) / (double)AudioData.SampleRate;
 
     /// The first and last pulse within the range, with a small floating-point tolerance at both
     /// ends; `null` when the range holds no pulse.

@@ -38,7 +38,7 @@ public static class TimeFormatter
             case TimeFormat.Samples:
                 {
                     // Samples are always counted at 48000 Hz here, whatever rate the session uses.
-                    long samples = (long)Num.Rounded(seconds * 48000d);
+                    long samples = (long)Num.Rounded(seconds * AudioData.SampleRate);
                     return samples.ToString(CultureInfo.InvariantCulture);
                 }
             default:

@@ -31,7 +31,7 @@ public readonly record struct PunchPlan(double Origin, ClosedRange? Window = nul
 
     /// When the capture must end: the frame of the band's end counted from the origin, plus
     /// `latencyFrames` (never negative). `null` with no window.
-    public int? CaptureEndFrame(int latencyFrames, double sampleRate = 48000)
+    public int? CaptureEndFrame(int latencyFrames, double sampleRate = AudioData.SampleRate)
         => this is { Window: { } band } ? Num.RoundToInt((band.Upper - Origin) * sampleRate) + Math.Max(0, latencyFrames) : null;
 
     /// <summary>
@@ -43,7 +43,7 @@ public readonly record struct PunchPlan(double Origin, ClosedRange? Window = nul
     /// <param name="latencyFrames">The latency offset in frames.</param>
     /// <param name="sampleRate">The rate the frames are at — defaults to 48 kHz.</param>
     /// <returns>The window read out of the take and where to put the resulting item, in seconds.</returns>
-    public (FrameRange Window, double Start) Take(int capturedFrames, int latencyFrames, double sampleRate = 48000)
+    public (FrameRange Window, double Start) Take(int capturedFrames, int latencyFrames, double sampleRate = AudioData.SampleRate)
     {
         int captured = Math.Max(0, capturedFrames);
         // Frames from the origin to the band start, plus the latency. Example: origin 3 s, band

@@ -12,7 +12,7 @@ namespace WaveStudio.Core.Recording
         public static readonly ClosedRange ManualRange = new(-200, 200);
 
         /// <summary>Задержка в секундах, переведённая в кадры; не конечное значение — 0.</summary>
-        public static int Frames(double seconds, double sampleRate = 48000)
+        public static int Frames(double seconds, double sampleRate = AudioData.SampleRate)
             => double.IsFinite(seconds) ? Num.RoundToInt(seconds * sampleRate) : 0;
 
         /// <summary>

@@ -137,12 +137,11 @@ namespace WaveStudio.Core.Recording
             }
             if (clicks is { } grid)
             {
-                double rateForClicks = 48000d;
                 // Frame count is length at 48000 Hz, capped at 23,040,000 (480 s), and never below
                 // the mixed project length; e.g. length 10 s gives 480,000 frames.
                 int frames = System.Math.Max((int)System.Math.Min(
-                        Num.Rounded(System.Math.Max(0d, length) * rateForClicks),
-                        23_040_000d),
+                        Num.Rounded(System.Math.Max(0d, length) * AudioData.SampleRate),
+                        AudioMath.MaximumFrames),
                     result.Count);
                 float[] left = new float[frames];
                 float[] right = new float[frames];

@@ -17,7 +17,7 @@ public static class AdaptiveDenoise
 	{
 		// Tracks shorter than one 2048-sample frame are returned unchanged instead of being
 		// denoised with an all-zero profile.
-		if (audio.Count < 2048) return audio;
+		if (audio.Count < FftSize) return audio;
 		float[] left = [], right = [];
 		Parallel.Invoke(
 			() => left = EstimateNoise(audio.Left),

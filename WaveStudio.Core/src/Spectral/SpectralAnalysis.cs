@@ -9,7 +9,7 @@ public static class SpectralAnalysis
 	/// The sample rate is fixed at 48 kHz when frequencies are mapped to bins, so rows are placed
 	/// by 46.875 Hz bins whatever the source rate.
 	/// </summary>
-	private const int FftSize = 1024, HalfSize = FftSize / 2, FrequencyCount = HalfSize + 1, SampleRate = 48000;
+	private const int FftSize = 1024, HalfSize = FftSize / 2, FrequencyCount = HalfSize + 1, SampleRate = AudioData.SampleRate;
 	private static readonly (byte R, byte G, byte B)[] Lut = ColorTable();
 	public const double LowFrequency = 45, HighFrequency = 22000;
 

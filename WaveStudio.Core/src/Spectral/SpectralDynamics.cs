@@ -5,7 +5,7 @@ namespace WaveStudio.Core.Spectral;
 /// <summary>Phase-preserving spectral sibilance reduction.</summary>
 public static class SpectralDynamics
 {
-	private const int FftSize = 1024, Hop = 256, HalfSize = FftSize / 2, FrequencyCount = HalfSize + 1, SampleRate = 48000;
+	private const int FftSize = 1024, Hop = 256, HalfSize = FftSize / 2, FrequencyCount = HalfSize + 1, SampleRate = AudioData.SampleRate;
 
 	public static AudioData Deess(AudioData audio, float sensitivity = 1.6f, float floor = 0.32f,
 		double lowFrequency = 4500)
@@ -25,7 +25,7 @@ public static class SpectralDynamics
 		double hz = SampleRate / (double)FftSize;
 		// With 46.875 Hz bins, the 4500 Hz default gives bin 96 and 10500 Hz gives bin 224; the
 		// upper limit is capped at 512.
-		int low = (int)(lowFrequency / hz), high = Math.Min(512, (int)(10500 / hz));
+		int low = (int)(lowFrequency / hz), high = Math.Min(HalfSize, (int)(10500 / hz));
 		var fft = FFT.Shared(FftSize);
 		var window = Stft.Window(FftSize);
 		int outputLength = count + FftSize * 2, frames = outputLength < FftSize ? 0 : (outputLength - FftSize) / Hop + 1;

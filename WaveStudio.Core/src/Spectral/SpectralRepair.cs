@@ -141,7 +141,7 @@ public static class SpectralRepair
     public static AudioData Repair(AudioData audio, SpectralMask mask, SpectralRepairMode mode)
     {
         // Fixed at 48 kHz. Mask times in seconds are converted with this rate.
-        const double sampleRate = 48000;
+        const double sampleRate = AudioData.SampleRate;
         if (audio.Count == 0 || mask.Extent is not { } extent)
         {
             return audio;
@@ -317,7 +317,7 @@ public static class SpectralRepair
             // A non-finite attenuation falls back to 40 dB. The value is clamped to 3–60 dB, so 40
             // dB gives a floor of 0.01.
             var attenuation = double.IsFinite(mode.AttenuationDB) ? mode.AttenuationDB : 40;
-            var clamped = Math.Min(60, Math.Max(3, attenuation));
+            var clamped = Math.Min(SpectralRepairMode.MaxAttenuation, Math.Max(SpectralRepairMode.MinAttenuation, attenuation));
             floor = (float)Math.Pow(10, -clamped / 20);
         }
 

@@ -13,10 +13,10 @@ public static class SpectralScaleInfo
     public static string Title(this SpectralScale scale) => scale == SpectralScale.Log ? Loc.L("Лог") : Loc.L("Линейная");
     public static double Position(this SpectralScale scale, double frequency)
         => scale == SpectralScale.Log
-            ? Math.Log(Math.Max(1, frequency) / 45) / Math.Log(22000 / 45.0)
-            : frequency / 22000;
+            ? Math.Log(Math.Max(1, frequency) / SpectralAnalysis.LowFrequency) / Math.Log(SpectralAnalysis.HighFrequency / SpectralAnalysis.LowFrequency)
+            : frequency / SpectralAnalysis.HighFrequency;
     public static double Frequency(this SpectralScale scale, double position)
-        => scale == SpectralScale.Log ? 45 * Math.Pow(22000 / 45.0, position) : Math.Max(0, position * 22000);
+        => scale == SpectralScale.Log ? SpectralAnalysis.LowFrequency * Math.Pow(SpectralAnalysis.HighFrequency / SpectralAnalysis.LowFrequency, position) : Math.Max(0, position * SpectralAnalysis.HighFrequency);
     public static double FrequencyAtY(this SpectralScale scale, double y, double top, double bottom)
     {
         var constrained = Math.Min(Math.Max(y, top), bottom);
