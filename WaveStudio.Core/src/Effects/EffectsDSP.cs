@@ -117,7 +117,7 @@ public static class EffectsDSP
         return output;
     }
 
-    /// <summary>Speech leveler (W-126): a short-window RMS-tracking gain,
+    /// <summary>Speech leveler: a short-window RMS-tracking gain,
     /// heavily smoothed so it never pumps. Evens out level without
     /// pushing the peak into clipping (Audacity's Leveller family). A
     /// 0.4 s window is enough to ride consonant/vowel level

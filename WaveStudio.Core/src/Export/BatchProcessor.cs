@@ -5,7 +5,7 @@ using WaveStudio.Core.Model;
 
 namespace WaveStudio.Core.Export;
 
-/// <summary>Пакетная обработка (§1.4). Движок без состояния и без UI: очередь файлов,
+/// <summary>Пакетная обработка. Движок без состояния и без UI: очередь файлов,
 /// один и тот же рэк, папка вывода, формат и (необязательно) частота выхода.</summary>
 public sealed record BatchJob(ImmutableArray<string> Inputs, ImmutableArray<EffectSlot> Rack,
     bool Normalize, string OutputFolder, ExportFormat Format)

@@ -37,7 +37,7 @@ public static class ExportSampleRateInfo
     public static IReadOnlyList<ExportSampleRate> All { get; } = Enum.GetValues<ExportSampleRate>();
 }
 
-/// <summary>Выбор выхода в буфере Export (§1.1): формат, частота, нормализация до цели,
+/// <summary>Выбор выхода в буфере Export: формат, частота, нормализация до цели,
 /// дизеринг. Для lossy-форматов эффективная частота не выше 48 кГц.</summary>
 public sealed record ExportOptions
 {

@@ -2,7 +2,7 @@ using WaveStudio.Core.Model;
 
 namespace WaveStudio.Core.Export;
 
-/// <summary>Сведение сессии в отдельную дорожку (§1.3): микс всех дорожек без мастер-усиления,
+/// <summary>Сведение сессии в отдельную дорожку: микс всех дорожек без мастер-усиления,
 /// за весь таймлайн или за непустой диапазон.</summary>
 public static class Mixdown
 {
